@@ -1,0 +1,13 @@
+using JalveDex.Views;
+using Microsoft.Maui.Controls;
+
+namespace JalveDex
+{
+    public partial class AppShell : Shell
+    {
+        public AppShell()
+        {
+            InitializeComponent();
+        }
+    }
+}

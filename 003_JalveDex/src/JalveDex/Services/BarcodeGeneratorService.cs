@@ -1,0 +1,217 @@
+using Microsoft.Maui.Graphics;
+using SkiaSharp;
+using ZXing;
+using ZXing.Rendering;
+using System;
+using System.Collections.Generic;
+using System.IO;
+
+namespace JalveDex.Services
+{
+    public class BarcodeGeneratorService : IBarcodeGeneratorService
+    {
+        private readonly Dictionary<string, byte[]> _barcodeCache = new();
+        private readonly USPSIntelligentMailEncoder _imbEncoder = new();
+
+        public byte[] GenerateBarcode(string content, string barcodeType, int width, int height, bool showText = true)
+        {
+            if (string.IsNullOrEmpty(content))
+                return null;
+
+            var cacheKey = $"{content}_{barcodeType}_{width}_{height}_{showText}";
+            if (_barcodeCache.TryGetValue(cacheKey, out var cached))
+                return cached;
+
+            try
+            {
+                if (IsIMBType(barcodeType))
+                {
+                    var imbImage = _imbEncoder.EncodeToImage(content, width, height);
+                    if (imbImage != null)
+                    {
+                        _barcodeCache[cacheKey] = imbImage;
+                    }
+                    return imbImage;
+                }
+
+                var format = GetBarcodeFormat(barcodeType);
+                
+                var writer = new BarcodeWriterPixelData
+                {
+                    Format = format,
+                    Options = new ZXing.Common.EncodingOptions
+                    {
+                        Width = width,
+                        Height = showText ? height - 20 : height,
+                        Margin = 2,
+                        PureBarcode = !showText
+                    }
+                };
+
+                var pixelData = writer.Write(content);
+                var imageBytes = ConvertToPng(pixelData.Pixels, pixelData.Width, pixelData.Height, content, showText, height);
+                
+                _barcodeCache[cacheKey] = imageBytes;
+                return imageBytes;
+            }
+            catch (Exception)
+            {
+                return null;
+            }
+        }
+
+        private static bool IsIMBType(string barcodeType)
+        {
+            if (string.IsNullOrEmpty(barcodeType))
+                return false;
+                
+            var type = barcodeType.ToUpperInvariant();
+            return type.Contains("IMB") || type.Contains("INTELLIGENT MAIL") || 
+                   type.Contains("USPS") || type.Contains("ONECODE") ||
+                   type.Contains("4-STATE");
+        }
+
+        private ZXing.BarcodeFormat GetBarcodeFormat(string barcodeType)
+        {
+            return barcodeType?.ToUpperInvariant() switch
+            {
+                "CODE128" or "CODE 128" => ZXing.BarcodeFormat.CODE_128,
+                "CODE 39" or "CODE39" => ZXing.BarcodeFormat.CODE_39,
+                "CODE 93" or "CODE93" => ZXing.BarcodeFormat.CODE_93,
+                "EAN-13" or "EAN13" => ZXing.BarcodeFormat.EAN_13,
+                "EAN-8" or "EAN8" => ZXing.BarcodeFormat.EAN_8,
+                "UPC-A" or "UPCA" => ZXing.BarcodeFormat.UPC_A,
+                "UPC-E" or "UPCE" => ZXing.BarcodeFormat.UPC_E,
+                "ITF-14" or "ITF" or "INTERLEAVED 2 OF 5" => ZXing.BarcodeFormat.ITF,
+                "CODABAR" => ZXing.BarcodeFormat.CODABAR,
+                "QR CODE" or "QRCODE" or "QR" => ZXing.BarcodeFormat.QR_CODE,
+                "DATAMATRIX" or "DATA MATRIX" => ZXing.BarcodeFormat.DATA_MATRIX,
+                "PDF417" => ZXing.BarcodeFormat.PDF_417,
+                "AZTEC" => ZXing.BarcodeFormat.AZTEC,
+                "USPS" or "IMB" or "INTELLIGENT MAIL" or "INTELLIGENT MAIL (USPS)" => ZXing.BarcodeFormat.IMB,
+                _ => ZXing.BarcodeFormat.CODE_128
+            };
+        }
+
+        private byte[] ConvertToPng(byte[] pixels, int width, int height, string content, bool showText, int totalHeight)
+        {
+            using var ms = new MemoryStream();
+
+            int barcodeAreaHeight = showText ? totalHeight - 20 : totalHeight;
+            int rows = totalHeight;
+            int stride = (width * 3 + 3) / 4 * 4;
+            int imageSize = stride * rows;
+            int fileSize = 54 + imageSize;
+
+            ms.Write(new byte[] { 66, 77 });
+            ms.Write(BitConverter.GetBytes(fileSize));
+            ms.Write(new byte[] { 0, 0, 0, 0 });
+            ms.Write(BitConverter.GetBytes(54));
+            ms.Write(BitConverter.GetBytes(40));
+            ms.Write(BitConverter.GetBytes(width));
+            ms.Write(BitConverter.GetBytes(rows));
+            ms.Write(BitConverter.GetBytes((short)1));
+            ms.Write(BitConverter.GetBytes((short)24));
+            ms.Write(BitConverter.GetBytes(0));
+            ms.Write(BitConverter.GetBytes(imageSize));
+            ms.Write(BitConverter.GetBytes(2835));
+            ms.Write(BitConverter.GetBytes(2835));
+            ms.Write(BitConverter.GetBytes(0));
+            ms.Write(BitConverter.GetBytes(0));
+
+            var row = new byte[stride];
+            for (int y = rows - 1; y >= 0; y--)
+            {
+                Array.Clear(row, 0, row.Length);
+                if (y < barcodeAreaHeight)
+                {
+                    for (int x = 0; x < width; x++)
+                    {
+                        int idx = (y * width + x) * 4;
+                        if (idx + 3 < pixels.Length)
+                        {
+                            row[x * 3] = pixels[idx + 2];
+                            row[x * 3 + 1] = pixels[idx + 1];
+                            row[x * 3 + 2] = pixels[idx];
+                        }
+                        else
+                        {
+                            row[x * 3] = 255;
+                            row[x * 3 + 1] = 255;
+                            row[x * 3 + 2] = 255;
+                        }
+                    }
+                }
+                else
+                {
+                    for (int x = 0; x < width; x++)
+                    {
+                        row[x * 3] = 255;
+                        row[x * 3 + 1] = 255;
+                        row[x * 3 + 2] = 255;
+                    }
+                }
+                ms.Write(row, 0, stride);
+            }
+
+            return ms.ToArray();
+        }
+
+        public Microsoft.Maui.Controls.ImageSource GenerateBarcodeImageSource(string content, string barcodeType, int width, int height, bool showText = true)
+        {
+            var bytes = GenerateBarcode(content, barcodeType, width, height, showText);
+            if (bytes == null)
+                return null;
+
+            return Microsoft.Maui.Controls.ImageSource.FromStream(() => new MemoryStream(bytes));
+        }
+
+        public static List<string> Get1DBarcodeTypes()
+        {
+            return new List<string>
+            {
+                "Code 128",
+                "Code 39",
+                "Code 93",
+                "EAN-13",
+                "EAN-8",
+                "UPC-A",
+                "UPC-E",
+                "ITF",
+                "Codabar",
+                "Intelligent Mail (USPS)"
+            };
+        }
+
+        public static List<string> Get2DBarcodeTypes()
+        {
+            return new List<string>
+            {
+                "QR Code",
+                "Data Matrix",
+                "PDF417",
+                "Aztec"
+            };
+        }
+
+        public static List<string> GetAllBarcodeTypes()
+        {
+            var result = new List<string>();
+            result.AddRange(Get1DBarcodeTypes());
+            result.AddRange(Get2DBarcodeTypes());
+            return result;
+        }
+
+        public static bool Is2DBarcode(string barcodeType)
+        {
+            var type = barcodeType?.ToUpperInvariant() ?? "";
+            return type.Contains("QR") || type.Contains("MATRIX") || 
+                   type.Contains("PDF417") || type.Contains("AZTEC");
+        }
+
+        public void ClearCache()
+        {
+            _barcodeCache.Clear();
+        }
+    }
+}

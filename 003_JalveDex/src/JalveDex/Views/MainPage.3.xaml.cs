@@ -1,0 +1,529 @@
+using JalveDex.Models;
+using JalveDex.Services;
+using JalveDex.ViewModels;
+using BriveRen.Client;
+using Microsoft.Maui.Controls.Shapes;
+using Microsoft.Maui.Graphics;
+using System.Linq;
+using JalveDex.CustomViews;
+using JalveDex.CustomViews.PickersAndPopups;
+using JalveDex.Core;
+using LanreviaLogHandler;
+using CommunityToolkit.Maui.Views;
+using Newtonsoft.Json;
+
+namespace JalveDex.Views;
+
+public partial class MainPage : ContentPage
+{
+    private View CreateBarcodePlaceholder(BarcodeLabelObject obj, double zoom, string? errorMessage = null)
+    {
+        var alignment = obj.Alignment switch
+        {
+            TextAlignmentOption.Left => Microsoft.Maui.Controls.LayoutOptions.Start,
+            TextAlignmentOption.Right => Microsoft.Maui.Controls.LayoutOptions.End,
+            _ => Microsoft.Maui.Controls.LayoutOptions.Center
+        };
+
+        var stack = new VerticalStackLayout
+        {
+            Padding = new Microsoft.Maui.Thickness(8 * zoom),
+            Spacing = 4 * zoom,
+            HorizontalOptions = alignment,
+            VerticalOptions = Microsoft.Maui.Controls.LayoutOptions.Center,
+            BackgroundColor = Microsoft.Maui.Graphics.Color.FromArgb("#FFF8E1")
+        };
+
+        // Barcode type label
+        stack.Add(new Label
+        {
+            Text = $"📊 {obj.BarcodeTypeDisplay}",
+            FontSize = 10 * zoom,
+            FontAttributes = FontAttributes.Bold,
+            HorizontalTextAlignment = Microsoft.Maui.TextAlignment.Center,
+            TextColor = Microsoft.Maui.Graphics.Color.FromArgb("#FF8F00")
+        });
+
+        // Draw a simple barcode representation (alternating bars)
+        var barsContainer = new HorizontalStackLayout
+        {
+            HorizontalOptions = Microsoft.Maui.Controls.LayoutOptions.Center,
+            Spacing = 1
+        };
+
+        // Create a visual barcode pattern
+        for (int i = 0; i < 20; i++)
+        {
+            var bar = new BoxView
+            {
+                Color = i % 2 == 0 ? Colors.Black : Colors.Transparent,
+                WidthRequest = (1 + (i % 3)) * zoom,
+                HeightRequest = 30 * zoom
+            };
+            barsContainer.Add(bar);
+        }
+        stack.Add(barsContainer);
+
+        // Barcode data text
+        if (!string.IsNullOrEmpty(errorMessage))
+        {
+            stack.Add(new Label
+            {
+                Text = errorMessage,
+                FontSize = 8 * zoom,
+                TextColor = Colors.Red,
+                HorizontalTextAlignment = Microsoft.Maui.TextAlignment.Center
+            });
+        }
+        else if (obj.ShowHumanReadableText && !string.IsNullOrEmpty(obj.BarcodeData))
+        {
+            stack.Add(new Label
+            {
+                Text = obj.BarcodeData,
+                FontSize = 10 * zoom,
+                FontFamily = "Courier New",
+                HorizontalTextAlignment = Microsoft.Maui.TextAlignment.Center,
+                CharacterSpacing = obj.TextLetterSpacing * zoom,
+            });
+        }
+
+        return stack;
+    }
+
+    private View CreateImageObjectView(ImageLabelObject obj, double zoom)
+    {
+        var containerGrid = new Microsoft.Maui.Controls.Grid
+        {
+            HorizontalOptions = Microsoft.Maui.Controls.LayoutOptions.Fill,
+            VerticalOptions = Microsoft.Maui.Controls.LayoutOptions.Fill,
+            BackgroundColor = Microsoft.Maui.Graphics.Color.FromArgb("#F8F8F8")
+        };
+
+        // Display the actual image if available
+        var imageSource = obj.ImageSource;
+        if (imageSource == null && obj.ImageBytes is { Length: > 0 })
+        {
+            // Reconstruct ImageSource from persisted bytes (e.g. after document reload)
+            imageSource = Microsoft.Maui.Controls.ImageSource.FromStream(() => new MemoryStream(obj.ImageBytes));
+            obj.ImageSource = imageSource;
+        }
+
+        if (imageSource != null)
+        {
+            var image = new Image
+            {
+                Source = imageSource,
+                Aspect = obj.MaintainAspectRatio ? Aspect.AspectFit : Aspect.Fill,
+                HorizontalOptions = Microsoft.Maui.Controls.LayoutOptions.Fill,
+                VerticalOptions = Microsoft.Maui.Controls.LayoutOptions.Fill
+            };
+            containerGrid.Add(image);
+        }
+        else
+        {
+            var placeholderBorder = new Microsoft.Maui.Controls.Border
+            {
+                Stroke = Microsoft.Maui.Graphics.Color.FromArgb("#CCCCCC"),
+                StrokeThickness = 2,
+                StrokeDashArray = new DoubleCollection { 4, 2 },
+                BackgroundColor = Microsoft.Maui.Graphics.Color.FromArgb("#F0F0F0"),
+                HorizontalOptions = Microsoft.Maui.Controls.LayoutOptions.Fill,
+                VerticalOptions = Microsoft.Maui.Controls.LayoutOptions.Fill
+            };
+            var placeholderStack = new VerticalStackLayout
+            {
+                HorizontalOptions = Microsoft.Maui.Controls.LayoutOptions.Center,
+                VerticalOptions = Microsoft.Maui.Controls.LayoutOptions.Center,
+                Spacing = 4
+            };
+
+            placeholderStack.Add(new Label
+            {
+                Text = "Click 'Select Image'",
+                FontSize = 10 * zoom,
+                TextColor = Microsoft.Maui.Graphics.Color.FromArgb("#666666"),
+                HorizontalTextAlignment = Microsoft.Maui.TextAlignment.Center
+            });
+
+            placeholderBorder.Content = placeholderStack;
+            containerGrid.Add(placeholderBorder);
+        }
+
+        return containerGrid;
+    }
+
+    private View CreateShapeObjectView(ShapeLabelObject obj, double zoom)
+    {
+        View shapeView = obj.ShapeType switch
+        {
+            "Rectangle" => new Microsoft.Maui.Controls.Border
+            {
+                BackgroundColor = obj.FillColor,
+                Stroke = new SolidColorBrush(obj.StrokeColor),
+                StrokeThickness = obj.StrokeWidth * zoom,
+                StrokeShape = new RoundRectangle
+                {
+                  CornerRadius = new CornerRadius(0),
+                }
+            },
+            "Circle" => new Ellipse
+            {
+                Fill = new SolidColorBrush(obj.FillColor),
+                Stroke = new SolidColorBrush(obj.StrokeColor),
+                StrokeThickness = obj.StrokeWidth * zoom
+            },
+            "Line" => new Microsoft.Maui.Controls.Shapes.Line
+            {
+                Stroke = new SolidColorBrush(obj.StrokeColor),
+                StrokeThickness = obj.StrokeWidth * zoom,
+                X1 = 0,
+                Y1 = 0,
+                X2 = obj.Width * zoom,
+                Y2 = obj.Height * zoom
+            },
+            _ => new Microsoft.Maui.Controls.Border
+            {
+                BackgroundColor = obj.FillColor,
+                Stroke = new SolidColorBrush(obj.StrokeColor),
+                StrokeThickness = obj.StrokeWidth * zoom
+            }
+        };
+
+        // Wrap in a grid to ensure the Fill background color renders even when BackgroundColor is transparent
+        var grid = new Microsoft.Maui.Controls.Grid
+        {
+            BackgroundColor = obj.FillColor == Microsoft.Maui.Graphics.Colors.Transparent ? Microsoft.Maui.Graphics.Colors.Transparent : Microsoft.Maui.Graphics.Colors.White,
+            HorizontalOptions = Microsoft.Maui.Controls.LayoutOptions.Fill,
+            VerticalOptions = Microsoft.Maui.Controls.LayoutOptions.Fill
+        };
+        grid.Add(shapeView);
+
+        return grid;
+    }
+
+    private View CreateCounterObjectView(CounterLabelObject obj, double zoom)
+    {
+        var label = new Label
+        {
+            Text = obj.FormattedValue,
+            FontSize = obj.FontSize * zoom,
+            FontFamily = obj.FontFamily,
+            FontAttributes = obj.IsBold ? FontAttributes.Bold : FontAttributes.None
+        };
+
+        label.HorizontalTextAlignment = obj.TextAlignment switch
+        {
+            TextAlignmentOption.Left => Microsoft.Maui.TextAlignment.Start,
+            TextAlignmentOption.Right => Microsoft.Maui.TextAlignment.End,
+            _ => Microsoft.Maui.TextAlignment.Center
+        };
+        label.VerticalTextAlignment = Microsoft.Maui.TextAlignment.Center;
+        label.Padding = new Microsoft.Maui.Thickness(8 * zoom);
+
+        // Wrap in a grid to ensure the BackgroundColor is rendered
+        var grid = new Microsoft.Maui.Controls.Grid
+        {
+            BackgroundColor = Microsoft.Maui.Graphics.Colors.White,
+            HorizontalOptions = Microsoft.Maui.Controls.LayoutOptions.Fill,
+            VerticalOptions = Microsoft.Maui.Controls.LayoutOptions.Fill
+        };
+        grid.Add(label);
+
+        return grid;
+    }
+
+    private View CreateDateTimeObjectView(DateTimeLabelObject obj, double zoom)
+    {
+        var label = new Label
+        {
+            Text = obj.FormattedDateTime,
+            FontSize = obj.FontSize * zoom,
+            FontFamily = obj.FontFamily
+        };
+
+        label.HorizontalTextAlignment = obj.TextAlignment switch
+        {
+            TextAlignmentOption.Left => Microsoft.Maui.TextAlignment.Start,
+            TextAlignmentOption.Right => Microsoft.Maui.TextAlignment.End,
+            _ => Microsoft.Maui.TextAlignment.Center
+        };
+        label.VerticalTextAlignment = Microsoft.Maui.TextAlignment.Center;
+        label.Padding = new Microsoft.Maui.Thickness(8 * zoom);
+
+        // Wrap in a grid to ensure the BackgroundColor is rendered
+        var grid = new Microsoft.Maui.Controls.Grid
+        {
+            BackgroundColor = Microsoft.Maui.Graphics.Colors.White,
+            HorizontalOptions = Microsoft.Maui.Controls.LayoutOptions.Fill,
+            VerticalOptions = Microsoft.Maui.Controls.LayoutOptions.Fill
+        };
+        grid.Add(label);
+
+        return grid;
+    }
+
+    private View CreateAddressObjectView(AddressLabelObject obj, double zoom)
+    {
+        var displayText = string.IsNullOrWhiteSpace(obj.FormattedAddress) || string.IsNullOrEmpty(obj.FormattedAddress)
+            ? "Please select a valid address"
+            : obj.FormattedAddress;
+
+        var label = new Label
+        {
+            Text = displayText,
+            FontSize = obj.FontSize * zoom,
+            FontFamily = obj.FontFamily,
+            LineHeight = obj.LineSpacing,
+            Padding = new Microsoft.Maui.Thickness(10 * zoom)
+        };
+
+        label.HorizontalTextAlignment = obj.TextAlignment switch
+        {
+            TextAlignmentOption.Left => Microsoft.Maui.TextAlignment.Start,
+            TextAlignmentOption.Right => Microsoft.Maui.TextAlignment.End,
+            _ => Microsoft.Maui.TextAlignment.Center
+        };
+
+        var fontStyle = Microsoft.Maui.Controls.FontAttributes.None;
+        if (obj.IsBold) fontStyle |= FontAttributes.Bold;
+        if (obj.IsItalic) fontStyle |= FontAttributes.Italic;
+        label.FontAttributes = fontStyle;
+
+        if (obj.IsUnderline)
+            label.TextDecorations = Microsoft.Maui.TextDecorations.Underline;
+
+        // Wrap in a grid to ensure the BackgroundColor is rendered
+        var grid = new Microsoft.Maui.Controls.Grid
+        {
+            BackgroundColor = Microsoft.Maui.Graphics.Colors.White,
+            HorizontalOptions = Microsoft.Maui.Controls.LayoutOptions.Fill,
+            VerticalOptions = Microsoft.Maui.Controls.LayoutOptions.Fill
+        };
+
+        // Generate Intelligent Mail barcode strip if enabled
+        ImageSource? imbImageSource = null;
+        if (obj.ShowIntelligentMailBarcode && !string.IsNullOrEmpty(obj.ZipCode))
+        {
+            string? imbScannableString = USPSIntelligentMailEncoder.GenerateDataFromAddress(
+                obj.ImbBarcodeId,
+                obj.ImbServiceType,
+                obj.ImbMailerId,
+                obj.ImbSerialNumber,
+                obj.ZipCode);
+
+            if (imbScannableString != null)
+            {
+                imbImageSource = _barcodeService.GenerateBarcodeImageSource(
+                    imbScannableString,
+                    "Intelligent Mail (USPS)",
+                    650,
+                    35,
+                    false);
+            }
+        }
+
+        // If IMb barcode, add it as a separate element with proper height
+        if (imbImageSource != null)
+        {
+            var imbImage = new Image
+            {
+                Source = imbImageSource,
+                Aspect = Aspect.AspectFit,
+                HorizontalOptions = Microsoft.Maui.Controls.LayoutOptions.Fill,
+                HeightRequest = 12 * zoom,
+                BackgroundColor = Microsoft.Maui.Graphics.Colors.White
+            };
+
+            if (obj.BarcodeAbove)
+            {
+                // IMb barcode at top, address text at bottom
+                grid.RowDefinitions.Add(new Microsoft.Maui.Controls.RowDefinition { Height = Microsoft.Maui.GridLength.Auto });
+                grid.RowDefinitions.Add(new Microsoft.Maui.Controls.RowDefinition { Height = Microsoft.Maui.GridLength.Star });
+                grid.Add(imbImage);
+                Microsoft.Maui.Controls.Grid.SetRow(imbImage, 0);
+                grid.Add(label);
+                Microsoft.Maui.Controls.Grid.SetRow(label, 1);
+            }
+            else
+            {
+                // Address text at top, IMb barcode at bottom
+                grid.RowDefinitions.Add(new Microsoft.Maui.Controls.RowDefinition { Height = Microsoft.Maui.GridLength.Star });
+                grid.RowDefinitions.Add(new Microsoft.Maui.Controls.RowDefinition { Height = Microsoft.Maui.GridLength.Auto });
+                grid.Add(label);
+                Microsoft.Maui.Controls.Grid.SetRow(label, 0);
+                grid.Add(imbImage);
+                Microsoft.Maui.Controls.Grid.SetRow(imbImage, 1);
+            }
+        }
+        else
+        {
+            grid.Add(label);
+        }
+
+        return grid;
+    }
+
+#region event handlers
+
+    private void OnObjectTapped(LabelObject obj)
+    {
+        if (_viewModel.SelectedObject != null)
+        {
+            _viewModel.SaveSelectionStateToDocument();
+        }
+        
+        _viewModel.SelectObject(obj);
+
+        var isBarcode = obj is BarcodeLabelObject;
+        
+        if (obj is AddressLabelObject addressObj)
+        {
+          if (_viewModel.SelectedAddressMap.TryGetValue(obj.Id, out var addressList) && addressList != null && addressList.Count > 0)
+          {
+            // This label has a PER-ITEM address list
+            // Make a copy for the picker to prevent modifying the template
+            _importedAddresses = addressList.Select(a => new AddressData
+            {
+              Index = a.Index,
+              Name = a.Name,
+              Address1 = a.Address1,
+              Address2 = a.Address2,
+              City = a.City,
+              State = a.State,
+              ZipCode = a.ZipCode,
+              Country = a.Country,
+              IsSelected = a.IsSelected,
+              IsCurrentSelectedPickerItem = a.IsCurrentSelectedPickerItem
+            }).ToList();
+            UpdateAddressListPicker(true);
+
+            // Find the pre-selected item
+            var selectedFromList = addressList.FirstOrDefault(a => a.IsCurrentSelectedPickerItem) 
+                                   ?? addressList.FirstOrDefault(a => a.IsSelected);
+            
+            var selectedAddress = selectedFromList;
+            if (selectedAddress != null)
+            {
+              // Fill label with selected data
+              addressObj.Name = selectedAddress.Name;
+              addressObj.AddressLine1 = selectedAddress.Address1;
+              addressObj.AddressLine2 = selectedAddress.Address2;
+              addressObj.City = selectedAddress.City;
+              addressObj.State = selectedAddress.State;
+              addressObj.ZipCode = selectedAddress.ZipCode;
+              addressObj.Country = selectedAddress.Country;
+            }
+          }
+          else if (_viewModel.CurrentLabel.SelectedAddressIndices != null && _viewModel.CurrentLabel.SelectedAddressIndices.ContainsKey(obj.Id))
+          {
+            addressListPicker.ResetPickerState(LanguageResourceManager.LBL_NONE);
+            AddressesLoadedLabel.Text = LanguageResourceManager.LBL_REIMPORT_ADDRESSES;
+            
+          }
+          else
+          {
+            addressListPicker.ResetPickerState(LanguageResourceManager.LBL_NONE);
+            AddressesLoadedLabel.Text = LanguageResourceManager.LBL_IMPORT_CSV_EXCEL;
+          }
+        }
+        
+        if(!isBarcode) ActionSingleton.Instance.UnfocusBarcodeManualEditorAction?.Invoke();
+    }
+
+    private void OnObjectPan(LabelObject obj, View container, PanUpdatedEventArgs e)
+    {
+        try
+        {
+            var zoom = _viewModel.ZoomLevel;
+            var labelSize = _viewModel.CurrentLabel.Size;
+            var gridSettings = GridSettingsService.Instance.Settings;
+
+            switch (e.StatusType)
+            {
+                case Microsoft.Maui.GestureStatus.Started:
+                    _draggedObject = obj;
+                    _objectStartPosition = new Microsoft.Maui.Graphics.Point(obj.X, obj.Y);
+                    _snapX = null;
+                    _snapY = null;
+                    _viewModel.SelectObject(obj);
+                    break;
+
+                case Microsoft.Maui.GestureStatus.Running:
+                    if (_draggedObject != null)
+                    {
+                        var pixelToScreen = zoom;
+                        double newPixelX = _objectStartPosition.X + e.TotalX / pixelToScreen;
+                        double newPixelY = _objectStartPosition.Y + e.TotalY / pixelToScreen;
+
+                        // Clamp position within print margins
+                        var marginLeftPx = labelSize.MarginLeftPixels;
+                        var marginTopPx = labelSize.MarginTopPixels;
+                        var marginRightPx = labelSize.MarginRightPixels;
+                        var marginBottomPx = labelSize.MarginBottomPixels;
+
+                        double maxX = labelSize.WidthPixels - marginRightPx - obj.Width;
+                        double maxY = labelSize.HeightPixels - marginBottomPx - obj.Height;
+
+                        // Ensure minimum position
+                        maxX = Math.Max(marginLeftPx, maxX);
+                        maxY = Math.Max(marginTopPx, maxY);
+
+                        newPixelX = Math.Max(marginLeftPx, Math.Min(newPixelX, maxX));
+                        newPixelY = Math.Max(marginTopPx, Math.Min(newPixelY, maxY));
+
+                        // Apply grid snapping
+                        if (gridSettings.SnapToGrid && gridSettings.GridSizePixels > 0)
+                        {
+                            newPixelX = SnapToGrid(newPixelX, gridSettings.GridSizePixels);
+                            newPixelY = SnapToGrid(newPixelY, gridSettings.GridSizePixels);
+                        }
+
+                        obj.X = newPixelX;
+                        obj.Y = newPixelY;
+
+                        // Apply snapline snapping (when grid snapping is disabled)
+                        if (gridSettings.SnapToSnaplines && !gridSettings.SnapToGrid)
+                        {
+                            UpdateSnaplines(obj, zoom);
+                        }
+                        else
+                        {
+                            ClearSnaplines();
+                        }
+                    }
+                    break;
+
+                case Microsoft.Maui.GestureStatus.Completed:
+                case Microsoft.Maui.GestureStatus.Canceled:
+                    if (_draggedObject != null)
+                    {
+                        // Apply final snapped position
+                        if (gridSettings.SnapToSnaplines && !gridSettings.SnapToGrid)
+                        {
+                            if (_snapX.HasValue) obj.X = _snapX.Value;
+                            if (_snapY.HasValue) obj.Y = _snapY.Value;
+                        }
+                        else if (gridSettings.SnapToGrid && gridSettings.GridSizePixels > 0)
+                        {
+                            obj.X = SnapToGrid(obj.X, gridSettings.GridSizePixels);
+                            obj.Y = SnapToGrid(obj.Y, gridSettings.GridSizePixels);
+                        }
+
+                        ClearSnaplines();
+                        RefreshCanvas();
+                        UpdatePositionSizePanel(_draggedObject);
+                    }
+                    _draggedObject = null;
+                    _snapX = null;
+                    _snapY = null;
+                    break;
+            }
+        }
+        catch (Exception ex)
+        {
+            LogHandler.LogError(ex);
+        }
+    }
+    #endregion
+    
+}
