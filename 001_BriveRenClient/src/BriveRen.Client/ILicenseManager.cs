@@ -4,7 +4,6 @@ using BriveRen.Client.MachineCode;
 using BriveRen.Client.Models;
 using BriveRen.Client.Storage;
 using BriveRen.Shared.DTOs;
-using BriveRen.Shared.Security;
 
 namespace BriveRen.Client;
 

@@ -21,7 +21,7 @@ public partial class LicenseManager : ILicenseManager, IDisposable
         return await DeactivateAsync(license.LicenseKey);
     }
 
-    public async Task<string> GetPortalUrlAsync(string licenseKey)
+    public async Task<string?> GetSubscriptionPortalUrlAsync(string licenseKey)
     {
         var request = new PortalRequest { LicenseKey = licenseKey };
         var response = await apiClient.CreatePortalSessionAsync(request);
@@ -39,17 +39,17 @@ public partial class LicenseManager : ILicenseManager, IDisposable
         return await apiClient.GetCustomerLicensesAsync(customerEmail);
     }
 
-    public async Task<List<StripePriceInfo>> GetPricesAsync(string productCode)
+    public async Task<List<StripePriceInfo>?> GetAvailablePricesAsync(string productCode)
     {
         var response = await apiClient.GetPricesAsync(productCode);
         return response.Success ? response.Prices : new List<StripePriceInfo>();
     }
 
-    public async Task<string?> CreateCheckoutSessionAsync(
+    public async Task<string?> GetCheckoutUrlAsync(
     string productCode,
     string stripePriceId,
     string customerEmail,
-    string customerName)
+    string? customerName = null)
     {
         var request = new CheckoutRequest
         {

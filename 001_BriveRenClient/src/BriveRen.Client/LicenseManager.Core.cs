@@ -52,9 +52,9 @@ public partial class LicenseManager : ILicenseManager, IDisposable
     {
         var checkout = await CreateCheckoutAsync(
             managerOptions.AppId,
+            planType,
             email,
-            name,
-            planType);
+            name);
 
         if (!checkout.Success || string.IsNullOrEmpty(checkout.CheckoutUrl))
         {

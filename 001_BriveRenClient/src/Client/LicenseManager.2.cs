@@ -1,5 +1,4 @@
 using System.Collections.Concurrent;
-using BriveRen.Client.Internal;
 using BriveRen.Client.Localization;
 using BriveRen.Client.MachineCode;
 using BriveRen.Client.Models;
@@ -111,7 +110,7 @@ public partial class LicenseManager : ILicenseManager, IDisposable
         Func<string, Task> openCheckoutUrlAsync,
         CancellationToken cancellationToken)
     {
-        CheckoutResponse createResponse = await CreateZohoCheckoutAsync(managerOptions.AppId, email, customerName, planId);
+        CheckoutResponse createResponse = await CreateZohoCheckoutAsync(managerOptions.AppId, planId, email, customerName);
 
         if (!createResponse.Success || String.IsNullOrEmpty(createResponse.CheckoutUrl))
             return new SubscriptionResult { Success = false, Message = createResponse.Message ?? SubscriptionMessages.FailedToCreateCheckout };
@@ -158,8 +157,8 @@ public partial class LicenseManager : ILicenseManager, IDisposable
     /// <returns>Checkout result.</returns>
     public async Task<CheckoutResultResponse> WaitForZohoCheckoutAsync(
         string sessionId,
-        TimeSpan? pollingInterval = null,
         TimeSpan? maxWaitTime = null,
+        TimeSpan? pollingInterval = null,
         IProgress<string>? progress = null,
         CancellationToken cancellationToken = default)
     {
@@ -216,8 +215,8 @@ public partial class LicenseManager : ILicenseManager, IDisposable
     /// <returns>Checkout result.</returns>
     public async Task<CheckoutResultResponse> WaitForCheckoutAsync(
         string sessionId,
-        TimeSpan? pollingInterval = null,
         TimeSpan? maxWaitTime = null,
+        TimeSpan? pollingInterval = null,
         IProgress<string>? progress = null,
         CancellationToken cancellationToken = default)
     {

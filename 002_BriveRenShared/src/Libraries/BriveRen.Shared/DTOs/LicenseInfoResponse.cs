@@ -1,0 +1,5 @@
+namespace BriveRen.Shared.DTOs;
+
+public class LicenseInfoResponse
+{
+}

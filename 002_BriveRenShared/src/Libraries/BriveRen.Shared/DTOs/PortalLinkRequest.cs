@@ -1,0 +1,6 @@
+namespace BriveRen.Shared.DTOs;
+
+public class PortalLinkRequest
+{
+    public string Email { get; set; } = string.Empty;
+}

@@ -1,0 +1,7 @@
+namespace BriveRen.Shared.Enums;
+
+public enum LicenseType
+{
+    Subscription,
+    SafeWin
+}
