@@ -4,6 +4,7 @@ using System.Linq;
 using Microsoft.Maui.Controls;
 using Microsoft.Maui.Graphics;
 using CommunityToolkit.Mvvm.ComponentModel;
+using System.Text.Json.Serialization;
 
 namespace JalveDex.Models;
 
@@ -46,6 +47,7 @@ public partial class BarcodeLabelObject : LabelObject
     private string barcodeSize = "Medium";
 
     [ObservableProperty]
+    [property: JsonIgnore]
     private ImageSource? barcodeImageSource; // Rendered barcode image
 
     [ObservableProperty]

@@ -1,6 +1,7 @@
 using System;
 using Microsoft.Maui.Controls;
 using CommunityToolkit.Mvvm.ComponentModel;
+using System.Text.Json.Serialization;
 
 namespace JalveDex.Models;
 
@@ -10,6 +11,7 @@ public partial class ImageLabelObject : LabelObject
     private string? imagePath;
 
     [ObservableProperty]
+    [property: JsonIgnore]
     private ImageSource? imageSource;
 
     [ObservableProperty]

@@ -244,7 +244,9 @@ namespace JalveDex.Services
                 int printHeightCM = ConvertPixelsToCM(labelImage.Height, 300);
                 
                 // Use the rendered label image directly for proper print scaling
+                #if MACCATALYST
                 await PrintImageMac(aspectRatio, labelImage, printWidthCM, printHeightCM);
+                #endif
                 
                 return true;
             }
@@ -301,6 +303,7 @@ namespace JalveDex.Services
             }
         }
 
+        #endif
         private async Task<bool> PrintBatchLabelsMacAsync(List<LabelDocument> labels)
         {
             try
@@ -333,7 +336,9 @@ namespace JalveDex.Services
                     return false;
                 }
                 
+                #if MACCATALYST
                 await PrintMultipleImageMac(bitmaps, aspectRatios, sizes);
+                #endif
                 
                 return true;
             }
@@ -343,6 +348,7 @@ namespace JalveDex.Services
             }
         }
         
+        #if MACCATALYST
         private Task PrintMultipleImageMac(List<SkiaSharp.SKBitmap> bitmaps, List<float> aspectRatios, List<(int widthCM, int heightCM)> sizes)
         {
             var tcs = new TaskCompletionSource();
@@ -374,12 +380,12 @@ namespace JalveDex.Services
             
             return tcs.Task;
         }
-        #endif
         
         public static UIPrintInfoOrientation GetPrintOrientation(SkiaSharp.SKBitmap sKBitmap)
         {
             return sKBitmap.Width > sKBitmap.Height ? UIPrintInfoOrientation.Landscape : UIPrintInfoOrientation.Portrait;
         }
+        #endif
         
         private int ConvertPixelsToCM(int pixels, int dpi)
         {
@@ -856,7 +862,9 @@ namespace JalveDex.Services
                 int printHeightCM = ConvertPixelsToCM(labelImage.Height, (int)PrintDPI);
                 
                 // Print the rendered image - will preserve selected page size proportions
+                #if MACCATALYST
                 await PrintImageMac(aspectRatio, labelImage, printWidthCM, printHeightCM);
+                #endif
                 
                 return true;
             }
@@ -909,7 +917,9 @@ namespace JalveDex.Services
                     return false;
                 }
                 
+                #if MACCATALYST
                 await PrintMultipleImageMac(bitmaps, aspectRatios, sizes);
+                #endif
                 
                 return true;
             }

@@ -1,4 +1,3 @@
-using BriveRen.Client.Enums;
 using BriveRen.Client.Models;
 
 namespace JalveDex.Services
@@ -7,7 +6,7 @@ namespace JalveDex.Services
     {
         Task<LicenseValidationResult> ValidateLicenseAsync(string? licenseKey = null);
         Task<LicenseValidationResult> ValidateLicenseAsRetryAsync(string? licenseKey = null);
-        Task<LicenseActivationResult> ActivateLicenseAsync(string licenseKey);
+        Task<ActivationResult> ActivateLicenseAsync(string licenseKey);
         Task<bool> DeactivateLicense();
         LicenseInfo CurrentLicense { get; }
         LicenseValidationResult LastValidationResult { get; }

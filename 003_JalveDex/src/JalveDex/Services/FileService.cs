@@ -258,7 +258,7 @@ public class FileService : IFileService
 
     public string GetAppDataPath()
     {
-        var basePath = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
+        var basePath = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create);
         var appPath = Path.Combine(basePath, AppFolderName);
         
         if (!Directory.Exists(appPath))

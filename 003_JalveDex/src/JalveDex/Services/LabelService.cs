@@ -1,7 +1,6 @@
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using JalveDex.Models;
-using JalveDex.Resources;
 using Microsoft.Maui.Graphics;
 using Microsoft.Extensions.DependencyInjection;
 
@@ -299,29 +298,5 @@ public class LabelService : ILabelService
         options.Converters.Add(new ColorJsonConverter());
         
         return options;
-    }
-}
-
-public class ColorJsonConverter : JsonConverter<Color>
-{
-    public override Color Read(ref Utf8JsonReader reader, Type typeToConvert, JsonSerializerOptions options)
-    {
-        var hex = reader.GetString();
-        if (string.IsNullOrEmpty(hex))
-            return Colors.Black;
-            
-        try
-        {
-            return Color.FromArgb(hex);
-        }
-        catch
-        {
-            return Colors.Black;
-        }
-    }
-
-    public override void Write(Utf8JsonWriter writer, Color value, JsonSerializerOptions options)
-    {
-        writer.WriteStringValue(value.ToArgbHex());
     }
 }

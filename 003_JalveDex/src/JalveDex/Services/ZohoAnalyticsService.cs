@@ -422,7 +422,11 @@ namespace JalveDex.Services
                 AnalyticsData.ReportStartDate = reportStartDate;
                 AnalyticsData.ReportEndDate = reportEndDate;
                 AnalyticsData.AnonymousId = anonymousId;
+#if IOS || MACCATALYST
                 AnalyticsData.AppId = NSBundle.MainBundle.BundleIdentifier;
+#else
+                AnalyticsData.AppId = AppInfo.PackageName;
+#endif
                 AnalyticsData.AppVersion = "1.0.0.10";
                 AnalyticsData.DaysSinceLastUpload = lastSentDate == DateTime.MinValue ?
                     0 : (int)(now - lastSentDate).TotalDays;

@@ -117,7 +117,7 @@ namespace JalveDex.Utilities
             _activeRootGrid = null;
         }
 
-        public static async Task<int> ShowMessage(string msgText, MessageType msgType)
+        public static async Task<int> ShowMessage(string msgText, MessageType msgType = MessageType.Information)
         {
             try
             {

@@ -1,10 +1,8 @@
 using System.Collections.ObjectModel;
 using JalveDex.Models;
-using JalveDex.Renderers;
 using JalveDex.Services;
 using BriveRen.Client;
 using LanreviaLogHandler;
-using CommunityToolkit.Maui.Storage;
 using CommunityToolkit.Mvvm.ComponentModel;
 
 namespace JalveDex.ViewModels;
@@ -227,30 +225,9 @@ public partial class MainViewModel : ObservableObject
     {
         if (value == null) return;
 
-        var settings = _settingsService.Settings;
-        settings.PrinterName = value.Name;
-        foreach (var profile in settings.PrinterProfiles)
-            profile.IsDefaultPrinter = (profile.Name == value.Name);
-        _settingsService.Save();
-
-        // Reload label sizes from the active printer profile, if any
-        var activeProfile = settings.PrinterProfiles.FirstOrDefault(p => p.Name == value.Name);
-        if (activeProfile?.LabelSizes is { Count: > 0 })
-        {
-            var sizes = activeProfile.LabelSizes.Select(s => new LabelSize
-            {
-                Name = s.Name,
-                WidthInches = s.WidthInches,
-                HeightInches = s.HeightInches,
-                WidthInDots = (int)Math.Round(s.WidthInches * activeProfile.Dpi),
-                HeightInDots = (int)Math.Round(s.HeightInches * activeProfile.Dpi),
-                Orientation = s.Orientation,
-            });
-            AvailableLabelSizes = new ObservableCollection<LabelSize>(
-                sizes.DistinctBy(s => s.Name)
-                     .OrderBy(s => s.WidthInches)
-                     .ThenBy(s => s.HeightInches));
-        }
+        // Remember the printer and make it the one printing uses
+        _printService.SelectedPrinter = value;
+        Preferences.Set("pref_last_printer", value.Name);
     }
 
     [ObservableProperty]

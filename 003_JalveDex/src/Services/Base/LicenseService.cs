@@ -2,19 +2,14 @@ using BriveRen.Client;
 using Microsoft.Maui.Hosting;
 using Microsoft.Maui.Storage;
 using System.Security.Cryptography;
-using JalveDex.Helpers;
 using BriveRen.Client.Models;
-using BriveRen.Client.Enums;
 using JalveDex.Core;
-using BriveRen.Client.Interfaces;
-using JalveDex.ViewModels.Popups.Licence;
 
 namespace JalveDex.Services
 {
-    public class LicenseService
+    public class LicenseService : ILicenseService
     {
-        private ILicenseClient _licenseClient;
-        private readonly ISettingDataService _settingDataService;
+        private ILicenseManager _licenseClient;
         public event EventHandler<LicenseInfo>? LicenseChanged;
         public event EventHandler<LicenseValidationResult>? ValidationCompleted;
 
@@ -23,18 +18,20 @@ namespace JalveDex.Services
 
         public bool HasValidLicense => CurrentLicense.IsValid;
 
-        public LicenseService(ILicenseCryptoProvider cryptoProvider, IUserSettingRespository userSettingRespository, IPublicKeyLoader publicKeyLoader, ISettingDataService settingDataService)
+        public LicenseService()
         {
-            _licenseClient = new LicenseClient("https://license-api.example/mvp1/license", userSettingRespository,
-                                                cryptoProvider, publicKeyLoader);
-            _settingDataService = settingDataService;
+            _licenseClient = BriveRen.Client.Services.LicenseService.Create(new LicenseManagerOptions
+            {
+                ServerUrl = Environment.GetEnvironmentVariable("JALVEDEX_LICENSE_URL") ?? "https://license-api.example/mvp1/license",
+                AppId = "JalveDex Printer"
+            });
         }
 
         public async Task<LicenseValidationResult> ValidateLicenseAsRetryAsync(string? licenseKey = null)
         {
             try
             {
-                var result = await _licenseClient.ValidateLicenseAsRetryAsync(productName: "JalveDex Printer");
+                var result = await ValidateWithServerAsync(licenseKey);
                 LastValidationResult = result;
                 CurrentLicense = result.License ?? CurrentLicense;
 
@@ -65,7 +62,7 @@ namespace JalveDex.Services
         {
             try
             {
-                var result = await _licenseClient.ValidateLicenseAsync(productName: "JalveDex Printer");
+                var result = await ValidateWithServerAsync(licenseKey);
 
                 LastValidationResult = result;
                 CurrentLicense = result.License ?? CurrentLicense;
@@ -93,18 +90,19 @@ namespace JalveDex.Services
             }
         }
 
-        public async Task<LicenseActivationResult> ActivateLicenseAsync(string licenseKey)
+        public async Task<ActivationResult> ActivateLicenseAsync(string licenseKey)
         {
-            LicenseActivationResult result = await _licenseClient.ActivateLicenseAsync(licenseKey);
+            ActivationResult result = await _licenseClient.ActivateAsync(licenseKey);
             return result;
         }
 
         public async Task<bool> DeactivateLicense()
         {
-            bool success = await _licenseClient.DeactivateLicenseAsync();
+            var licenseKey = _licenseClient.GetLocalLicense()?.LicenseKey;
+            bool success = (await _licenseClient.DeactivateAsync()).Success;
             if (success)
             {
-                var revokedResult = await _licenseClient.ValidateLicenseAsync(productName: "JalveDex Printer");
+                var revokedResult = await ValidateWithServerAsync(licenseKey);
                 if (revokedResult.ValidationType == LicenseValidationType.Revoked)
                 {
                     CurrentLicense.IsValid = false;
@@ -116,10 +114,35 @@ namespace JalveDex.Services
             return success;
         }
 
-        public async Task<LicenseInfo> GetLocalLicense()
+        public Task<LicenseInfo> GetLocalLicense()
         {
-            LicenseInfo result = await _licenseClient.GetLocalLicenseInfoAsync();
-            return result;
+            LicenseInfo result = _licenseClient.GetLocalLicense() ?? new LicenseInfo();
+            return Task.FromResult(result);
+        }
+
+        public Task<ActivationResult> ActivateBySerialKey(string serialKey)
+        {
+            return _licenseClient.ActivateBySerialAsync(serialKey, "JalveDex Printer");
+        }
+
+        public async Task<bool> ValidateAsync(string licenseKey)
+        {
+            return (await ValidateLicenseAsync(licenseKey)).IsValid;
+        }
+
+        /// <summary>
+        /// Checks the given or the stored license key with the license server
+        /// </summary>
+        private async Task<LicenseValidationResult> ValidateWithServerAsync(string? licenseKey)
+        {
+            var key = string.IsNullOrEmpty(licenseKey) ? _licenseClient.GetLocalLicense()?.LicenseKey : licenseKey;
+            var license = await _licenseClient.ValidateAsync(key!);
+            return new LicenseValidationResult
+            {
+                IsValid = license.IsValid,
+                ValidationType = license.IsValid ? LicenseValidationType.Valid : LicenseValidationType.Revoked,
+                License = license
+            };
         }
     }
 }
