@@ -7,6 +7,7 @@ using System.Windows.Input;
 using Microsoft.Maui.Controls;
 using Microsoft.Maui.Controls.Shapes;
 using Microsoft.Maui.Graphics;
+using JalveDex.Core;
 using JalveDex.Models;
 
 namespace JalveDex.CustomViews;
@@ -23,7 +24,7 @@ public class PickerPopup : Border
         var option = popup.ItemsSource?.Cast<object>().ElementAtOrDefault((int)n);
         if (option != null && !popup.IsMultiSelect)
         {
-            popup.lbl_Name_ty.Text = ((dynamic)option).Key;
+            popup.lbl_Name_ty.Text = KeyOf(option);
         }
     });
     public static readonly BindableProperty IsCenterProperty = BindableProperty.Create(nameof(IsCenter), typeof(bool), typeof(PickerPopup), false);
@@ -199,6 +200,9 @@ public class PickerPopup : Border
         }
     }
 
+    // Text of an item: its Key (PickerOption), else the item itself (plain strings, numbers), as the Mac version shows them
+    static string KeyOf(object item) => item.GetType().GetProperty("Key") is { } key ? key.GetValue(item)?.ToString() ?? "" : item.ToString() ?? "";
+
     void UpdateLabelFromItem(object item)
     {
         var items = ItemsSource?.Cast<object>().ToList();
@@ -209,7 +213,7 @@ public class PickerPopup : Border
                 var selected = SelectedIndexes ?? new ObservableCollection<int>();
                 string LocalizedString = selected.Count switch
                 {
-                    <= 2 => string.Join(", ", selected.Where(i => i >= 0 && i < items.Count).Select(i => (string)((dynamic)items[i]).Key)),
+                    <= 2 => string.Join(", ", selected.Where(i => i >= 0 && i < items.Count).Select(i => KeyOf(items[i]))),
                     _ => $"{selected.Count} items",
                 };
 
@@ -225,11 +229,11 @@ public class PickerPopup : Border
             {
                 for (int i = 0; i < items.Count; i++)
                 {
-                    object value = ((dynamic)items[i]).Value;
+                    object value = items[i];
                     if (Equals(value, item))
                     {
                         SelectedIndex = i;
-                        lbl_Name_ty.Text = ((dynamic)items[i]).Key;
+                        lbl_Name_ty.Text = KeyOf(items[i]);
                         break;
                     }
                 }
@@ -237,7 +241,7 @@ public class PickerPopup : Border
         }
         if(string.IsNullOrEmpty(lbl_Name_ty.Text) && items != null && items.Count > 0)
         {
-            lbl_Name_ty.Text = ((dynamic)items[0]).Key;
+            lbl_Name_ty.Text = KeyOf(items[0]);
             if (!IsMultiSelect)
             {
                 SelectedIndex = 0;
@@ -270,7 +274,7 @@ public class PickerPopup : Border
         for (int i = 0; i < items.Count; i++)
         {
             var option = items[i];
-            string key = ((dynamic)option).Key;
+            string key = KeyOf(option);
 
             if (IsMultiSelect)
             {
@@ -295,11 +299,20 @@ public class PickerPopup : Border
                     {
                         selected.Remove(index);
                     }
+                    if (LabelObjectType == JalveDex.Models.LabelObjectType.Address)
+                        ActionSingleton.Instance.MapSelectedAddressesToAddressDataAction?.Invoke(index, -1, args.Value, false, false);
+                    ActionSingleton.Instance.UpdatePrintCopiesAction?.Invoke();
                     UpdateSelectAllCheckboxState();
                 };
 
                 var rowTap = new TapGestureRecognizer();
-                rowTap.Tapped += (s, a) => checkBox.IsChecked = !checkBox.IsChecked;
+                rowTap.Tapped += (s, a) =>
+                {
+                    // As the Mac version: a tapped item becomes the current one, is checked and is reported
+                    SelectedIndex = index;
+                    checkBox.IsChecked = true;
+                    ItemTappedCommand?.Execute(option);
+                };
                 row.GestureRecognizers.Add(rowTap);
 
                 ItemsContainer.Add(row);
@@ -351,11 +364,11 @@ public class PickerPopup : Border
             var items = ItemsSource.Cast<object>().ToList();
             for (int i = 0; i < items.Count; i++)
             {
-                object value = ((dynamic)items[i]).Value;
+                object value = items[i];
                 if (Equals(value, data))
                 {
                     SelectedIndex = i;
-                    lbl_Name_ty.Text = ((dynamic)items[i]).Key;
+                    lbl_Name_ty.Text = KeyOf(items[i]);
                     break;
                 }
             }
@@ -367,7 +380,7 @@ public class PickerPopup : Border
         if (sender is Button b && b.BindingContext is { } p && ItemsSource != null)
         {
             var items = ItemsSource.Cast<object>().ToList();
-            object value = ((dynamic)p).Value;
+            object value = p;
             SelectedItem = value;
             SelectedIndex = items.IndexOf(p);
 
@@ -392,8 +405,17 @@ public class PickerPopup : Border
 
     public void ResetPickerState(string? defaultLabelText = null)
     {
+        SelectedIndexes?.Clear();
         SelectedIndex = -1;
         lbl_Name_ty.Text = defaultLabelText;
+        // As the Mac version: start again from the first item
+        if (ItemsSource?.Cast<object>().Any() == true)
+        {
+            SelectedIndexes?.Add(0);
+            SelectedIndex = 0;
+            UpdateLabelFromItem(SelectedItem);
+        }
+        ActionSingleton.Instance.UpdatePrintCopiesAction?.Invoke();
     }
 
     public void InitializeOldPickerState(int currentlySelectedIndex)

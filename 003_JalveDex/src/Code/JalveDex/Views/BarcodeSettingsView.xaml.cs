@@ -8,7 +8,7 @@ namespace JalveDex.Views;
 
 public partial class BarcodeSettingsView : ContentView
 {
-    private async void BarcodeDataSourceToggle_Clicked(object? sender, EventArgs e)
+    private async void OnBarcodeDataSourceToggled(object? sender, EventArgs e)
     {
         if ((sender as Button)?.CommandParameter?.ToString() == "Manual")
         {

@@ -1,0 +1,11 @@
+using System.Globalization;
+using Microsoft.Maui.Controls;
+
+namespace JalveDex.Converters;
+
+public class InverseBoolConverter : IValueConverter
+{
+    public object? Convert(object? value, Type targetType, object? parameter, CultureInfo culture) => value is not true;
+
+    public object? ConvertBack(object? value, Type targetType, object? parameter, CultureInfo culture) => value is not true;
+}
