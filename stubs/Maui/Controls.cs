@@ -102,12 +102,12 @@ namespace Microsoft.Maui.Controls
         public object? CommandParameter { get => GetValue(CommandParameterProperty); set => SetValue(CommandParameterProperty, value); }
         public event EventHandler? Clicked;
 
-        /// <summary>A user's click: raises Clicked and runs Command (nothing happens while disabled).</summary>
+        /// <summary>A user's click: runs Command, then raises Clicked, as MAUI does (nothing happens while disabled).</summary>
         public void SendClicked()
         {
             if (!IsEnabled) return;
-            Clicked?.Invoke(this, EventArgs.Empty);
             if (Command?.CanExecute(CommandParameter) == true) Command.Execute(CommandParameter);
+            Clicked?.Invoke(this, EventArgs.Empty);
         }
     }
 

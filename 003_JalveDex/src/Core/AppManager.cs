@@ -30,7 +30,7 @@ public class AppManager
             }
 
             using var client = new HttpClient();
-            string noCacheUrl = $"{"https://downloads.example/label_update.txt"}?t={DateTime.UtcNow.Ticks}";
+            string noCacheUrl = $"{Environment.GetEnvironmentVariable("JALVEDEX_UPDATE_URL") ?? "https://downloads.example/label_update.txt"}?t={DateTime.UtcNow.Ticks}";
             string content = await client.GetStringAsync(noCacheUrl);
 
             // Split content into lines

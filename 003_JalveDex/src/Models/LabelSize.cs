@@ -20,10 +20,18 @@ public class LabelSize
     public double CornerRadius { get; set; }
     public bool IsCustom { get; set; }
 
+    private static bool useMetric;
+
     /// <summary>
-    /// Show sizes in millimeters instead of inches
+    /// Show sizes in millimeters instead of inches; setting it raises OnUnitChanged
     /// </summary>
-    public static bool UseMetric { get; set; }
+    public static bool UseMetric
+    {
+        get => useMetric;
+        set { useMetric = value; OnUnitChanged?.Invoke(); }
+    }
+
+    public static event Action? OnUnitChanged;
 
     public double WidthPixels => WidthInches * Dpi;
     public double HeightPixels => HeightInches * Dpi;

@@ -10,6 +10,8 @@ using CommunityToolkit.Mvvm.ComponentModel;
 #if MACCATALYST
 using UIKit;
 using Foundation;
+#else
+using JalveDex.Stubs;
 #endif
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Maui.ApplicationModel;
@@ -246,6 +248,8 @@ namespace JalveDex.Services
                 // Use the rendered label image directly for proper print scaling
                 #if MACCATALYST
                 await PrintImageMac(aspectRatio, labelImage, printWidthCM, printHeightCM);
+                #else
+                await PrintDialog.PrintAsync([labelImage]);
                 #endif
                 
                 return true;
@@ -338,6 +342,8 @@ namespace JalveDex.Services
                 
                 #if MACCATALYST
                 await PrintMultipleImageMac(bitmaps, aspectRatios, sizes);
+                #else
+                await PrintDialog.PrintAsync(bitmaps);
                 #endif
                 
                 return true;
@@ -864,6 +870,8 @@ namespace JalveDex.Services
                 // Print the rendered image - will preserve selected page size proportions
                 #if MACCATALYST
                 await PrintImageMac(aspectRatio, labelImage, printWidthCM, printHeightCM);
+                #else
+                await PrintDialog.PrintAsync([labelImage]);
                 #endif
                 
                 return true;
@@ -919,6 +927,8 @@ namespace JalveDex.Services
                 
                 #if MACCATALYST
                 await PrintMultipleImageMac(bitmaps, aspectRatios, sizes);
+                #else
+                await PrintDialog.PrintAsync(bitmaps);
                 #endif
                 
                 return true;

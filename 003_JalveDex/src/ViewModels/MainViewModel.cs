@@ -40,6 +40,7 @@ namespace JalveDex.ViewModels
         {
             IsLoading = true;
             CurrentLabel = await _templateService.CreateLabelFromTemplateAsync(template);
+            _labelService.SetCurrentLabel(CurrentLabel);
             SelectedObject = null;
             CurrentScreen = "Designer";
             IsLoading = false;
@@ -66,6 +67,7 @@ namespace JalveDex.ViewModels
         public void LoadLabelSizeToEdit(LabelSize size)
         {
             if (size == null) return;
+            _loadingSizeToEdit = true; // the Edit* hooks change no label while a size is shown
 
             EditUseMetric = LabelSize.UseMetric;
             SelectedUnit = EditUseMetric ? "Millimeters (mm)" : "Inches (in)";
@@ -90,6 +92,7 @@ namespace JalveDex.ViewModels
             }
             EditCornerRadius = size.CornerRadius;
             HasLabelSizeChanges = false;
+            _loadingSizeToEdit = false;
         }
 
         [RelayCommand]
@@ -399,6 +402,8 @@ namespace JalveDex.ViewModels
                 {
                     Name = original.Name,
                     Size = original.Size,
+                    ShowBorder = original.ShowBorder,
+                    BackgroundColor = original.BackgroundColor,
                     Objects = new ObservableCollection<LabelObject>()
                 };
 

@@ -1,7 +1,10 @@
 using JalveDex.Models;
 using BriveRen.Client;
 using Microsoft.Maui.Storage;
+using System.Globalization;
+using System.Text;
 using System.Text.Json;
+using ExcelDataReader;
 
 namespace JalveDex.Services;
 
@@ -276,5 +279,27 @@ public class FileService : IFileService
             Directory.CreateDirectory(templatesPath);
             
         return templatesPath;
+    }
+
+    /// <summary>
+    /// Rows of the first sheet of an Excel file (.xlsx, .xls) as cell texts, header row first, as the CSV import
+    /// splits a .csv file; null for any other file
+    /// </summary>
+    public static List<string[]>? ReadExcelRows(Stream stream, string fileName)
+    {
+        if (Path.GetExtension(fileName).ToLowerInvariant() is not (".xlsx" or ".xls"))
+            return null;
+
+        Encoding.RegisterProvider(CodePagesEncodingProvider.Instance); // .xls text is in Windows code pages
+        using var reader = ExcelReaderFactory.CreateReader(stream);
+        var rows = new List<string[]>();
+        while (reader.Read())
+        {
+            var row = Enumerable.Range(0, reader.FieldCount)
+                .Select(i => Convert.ToString(reader.GetValue(i), CultureInfo.InvariantCulture)?.Trim() ?? string.Empty).ToArray();
+            if (row.Any(cell => cell.Length > 0))
+                rows.Add(row);
+        }
+        return rows;
     }
 }

@@ -89,9 +89,9 @@ public class LabelService : ILabelService
         }
         catch (Exception ex)
         {
-            // Return empty label on failure to avoid null reference exceptions
+            // Return null on failure, as every caller checks
             // Let the caller handle user-facing error messages
-            return new LabelDocument();
+            return null;
         }
     }
 

@@ -1,6 +1,7 @@
 using JalveDex.Models;
 using Microsoft.Maui.Controls;
 using Microsoft.Maui.Graphics;
+using System.Globalization;
 using System.Xml.Linq;
 
 namespace JalveDex.Services;
@@ -59,6 +60,8 @@ public static class LabelXmlSerializer
 
     public static LabelDocument? Deserialize(string xml)
     {
+        var culture = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = CultureInfo.InvariantCulture; // numbers are written invariantly (XmlConvert)
         try
         {
             var doc = XDocument.Parse(xml);
@@ -106,6 +109,10 @@ public static class LabelXmlSerializer
         {
             LanreviaLogHandler.LogHandler.LogError(ex);
             return null;
+        }
+        finally
+        {
+            CultureInfo.CurrentCulture = culture;
         }
     }
 

@@ -16,7 +16,7 @@ namespace JalveDex.Services
 
             try
             {
-                _regBrowser = new ALBrowser("https://registration.example/product-registration");
+                _regBrowser = new ALBrowser(Environment.GetEnvironmentVariable("JALVEDEX_REGISTRATION_URL") ?? "https://registration.example/product-registration");
                 _regBrowser.NavigatingReceived += RegisterProductReceived;
 
                 _regBrowser.WidthRequest = 700;

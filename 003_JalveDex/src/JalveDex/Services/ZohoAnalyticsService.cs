@@ -286,7 +286,7 @@ namespace JalveDex.Services
                     ]);
 
                     var dataResponse = await client.PostAsync(
-                        "https://accounts.zoho.com/oauth/v2/token",
+                        (Environment.GetEnvironmentVariable("JALVEDEX_ZOHO_ACCOUNTS_URL") ?? "https://accounts.zoho.com") + "/oauth/v2/token",
                         content
                     );
 
@@ -507,7 +507,7 @@ namespace JalveDex.Services
                     new("CONFIG", jsonString)
                 };
 
-                var apiUrl = "https://analyticsapi.zoho.com/restapi/v2/workspaces/YOUR_WORKSPACE_ID/views/YOUR_VIEW_ID/rows";
+                var apiUrl = (Environment.GetEnvironmentVariable("JALVEDEX_ZOHO_ANALYTICS_URL") ?? "https://analyticsapi.zoho.com") + "/restapi/v2/workspaces/YOUR_WORKSPACE_ID/views/YOUR_VIEW_ID/rows";
 
                 var request = new HttpRequestMessage(HttpMethod.Post, apiUrl)
                 {

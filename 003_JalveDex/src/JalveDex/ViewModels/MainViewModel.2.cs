@@ -125,9 +125,9 @@ public partial class MainViewModel : ObservableObject
             var addresses = new List<Models.AddressData>();
             try
             {
-                var lines = System.IO.File.ReadAllLines(filePath);
-                if (lines.Length < 2) return addresses;
-                var headers = lines[0].Split(',').Select(h => h.Trim().ToLowerInvariant()).ToArray();
+                var lines = ReadDataFileRows(filePath);
+                if (lines.Count < 2) return addresses;
+                var headers = lines[0].Select(h => h.Trim().ToLowerInvariant()).ToArray();
 
                 int FindColumn(params string[] names)
                 {
@@ -146,10 +146,10 @@ public partial class MainViewModel : ObservableObject
                 int si = FindColumn("state", "province", "region");
                 int zi = FindColumn("zip", "postal", "zipcode");
                 int ii = FindColumn("country");
-                for (int i = 1; i < lines.Length; i++)
+                for (int i = 1; i < lines.Count; i++)
                 {
-                    if (string.IsNullOrWhiteSpace(lines[i])) continue;
-                    var cols = lines[i].Split(',');
+                    if (string.IsNullOrWhiteSpace(string.Join(",", lines[i]))) continue;
+                    var cols = lines[i];
 
                     string GetCol(int index) => index >= 0 && index < cols.Length ? cols[index].Trim() : string.Empty;
 
@@ -175,13 +175,13 @@ public partial class MainViewModel : ObservableObject
             var rows = new List<Dictionary<string, string>>();
             try
             {
-                var lines = System.IO.File.ReadAllLines(filePath);
-                if (lines.Length < 2) return rows;
-                var headers = lines[0].Split(',').Select(h => h.Trim()).ToArray();
-                for (int i = 1; i < lines.Length; i++)
+                var lines = ReadDataFileRows(filePath);
+                if (lines.Count < 2) return rows;
+                var headers = lines[0].Select(h => h.Trim()).ToArray();
+                for (int i = 1; i < lines.Count; i++)
                 {
-                    if (string.IsNullOrWhiteSpace(lines[i])) continue;
-                    var cols = lines[i].Split(',');
+                    if (string.IsNullOrWhiteSpace(string.Join(",", lines[i]))) continue;
+                    var cols = lines[i];
                     var row = new Dictionary<string, string>();
                     for (int h = 0; h < headers.Length; h++)
                         row[headers[h]] = h < cols.Length ? cols[h].Trim() : "";
@@ -191,6 +191,13 @@ public partial class MainViewModel : ObservableObject
             catch (Exception ex) { ex.LogError(); }
             return rows;
         });
+    }
+
+    // Header row first: the rows of an Excel sheet, or the lines of a CSV file split on ','
+    private static List<string[]> ReadDataFileRows(string filePath)
+    {
+        using var stream = File.OpenRead(filePath);
+        return FileService.ReadExcelRows(stream, filePath) ?? System.IO.File.ReadAllLines(filePath).Select(l => l.Split(',')).ToList();
     }
 
     private void OnObjectSelected(object? sender, LabelObject obj)
@@ -230,6 +237,8 @@ public partial class MainViewModel : ObservableObject
         Preferences.Set("pref_last_printer", value.Name);
     }
 
+    partial void OnSelectedPrinterOptionChanged(PickerOption<string, PrinterInfo>? value) => SelectedPrinter = value?.Value;
+
     [ObservableProperty]
     private bool useMillimeters = false;
 
@@ -250,15 +259,20 @@ public partial class MainViewModel : ObservableObject
     [ObservableProperty]
     private double zoomLevel = 1.0;
 
+    private bool _loadingSizeToEdit;
+
+    // Edit fields show millimeters when EditUseMetric (LoadLabelSizeToEdit)
+    private double EditToInches(double value) => EditUseMetric ? Math.Round(value / 25.4, 4) : value;
+
     [ObservableProperty]
     private double editWidth = 4;
 
-    partial void OnEditWidthChanged(double value) { CurrentLabel?.SetWidthInches(value); }
+    partial void OnEditWidthChanged(double value) { if (!_loadingSizeToEdit) CurrentLabel?.SetWidthInches(EditToInches(value)); }
 
     [ObservableProperty]
     private double editHeight = 6;
 
-    partial void OnEditHeightChanged(double value) { CurrentLabel?.SetHeightInches(value); }
+    partial void OnEditHeightChanged(double value) { if (!_loadingSizeToEdit) CurrentLabel?.SetHeightInches(EditToInches(value)); }
 
     [ObservableProperty]
     private bool editUseMetric = false;
@@ -266,25 +280,25 @@ public partial class MainViewModel : ObservableObject
     [ObservableProperty]
     private double editMarginTop = 0.0;
 
-    partial void OnEditMarginTopChanged(double value) { CurrentLabel?.SetMarginTopInches(value); }
+    partial void OnEditMarginTopChanged(double value) { if (!_loadingSizeToEdit) CurrentLabel?.SetMarginTopInches(EditToInches(value)); }
 
     [ObservableProperty]
     private double editMarginBottom = 0.0;
 
-    partial void OnEditMarginBottomChanged(double value) { CurrentLabel?.SetMarginBottomInches(value); }
+    partial void OnEditMarginBottomChanged(double value) { if (!_loadingSizeToEdit) CurrentLabel?.SetMarginBottomInches(EditToInches(value)); }
 
     [ObservableProperty]
     private double editMarginLeft = 0.0;
 
-    partial void OnEditMarginLeftChanged(double value) { CurrentLabel?.SetMarginLeftInches(value); }
+    partial void OnEditMarginLeftChanged(double value) { if (!_loadingSizeToEdit) CurrentLabel?.SetMarginLeftInches(EditToInches(value)); }
 
     [ObservableProperty]
     private double editMarginRight = 0.0;
 
-    partial void OnEditMarginRightChanged(double value) { CurrentLabel?.SetMarginRightInches(value); }
+    partial void OnEditMarginRightChanged(double value) { if (!_loadingSizeToEdit) CurrentLabel?.SetMarginRightInches(EditToInches(value)); }
 
     [ObservableProperty]
     private double editCornerRadius = 0.0;
 
-    partial void OnEditCornerRadiusChanged(double value) { CurrentLabel?.SetCornerRadiusInches(value); }
+    partial void OnEditCornerRadiusChanged(double value) { if (!_loadingSizeToEdit) CurrentLabel?.SetCornerRadiusInches(value); }
 }

@@ -18,6 +18,14 @@ public partial class MainViewModel : ObservableObject
     private List<AddressData> _globalImportedAddresses = new();
     private object? _barcodeSettingsView;
 
+    public List<AddressData> GlobalImportedAddresses => _globalImportedAddresses;
+    public Views.BarcodeSettingsView? BarcodeSettingsView => _barcodeSettingsView as Views.BarcodeSettingsView;
+
+    /// <summary>
+    /// Display names of the imported addresses, shown by the address picker
+    /// </summary>
+    public ObservableCollection<string> AddressList { get; } = new();
+
     /// <summary>
     /// Object Id -> its data rows (IsSelected = printed)
     /// </summary>
@@ -35,6 +43,8 @@ public partial class MainViewModel : ObservableObject
 
     [ObservableProperty]
     private string selectedUnit = "Inches (in)";
+
+    partial void OnSelectedUnitChanged(string value) => EditUseMetric = value == "Millimeters (mm)";
 
     /// <summary>
     /// Number of labels to print, kept in the current label
@@ -63,6 +73,7 @@ public partial class MainViewModel : ObservableObject
 
         _labelService.LabelChanged += OnLabelChanged;
         _labelService.ObjectSelected += OnObjectSelected;
+        Core.ActionSingleton.Instance.UpdatePrintCopiesAction = UpdatePrintCopies;
 
         RefreshLabelSizes();
         CurrentLabel = _labelService.CurrentLabel;

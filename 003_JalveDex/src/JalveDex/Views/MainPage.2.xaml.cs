@@ -1,6 +1,5 @@
 using System.ComponentModel;
 using Microsoft.Maui.Layouts;
-using Microsoft.Maui.ApplicationModel.DataTransfer;
 using JalveDex.ViewModels;
 using JalveDex.Models;
 using JalveDex.Services;

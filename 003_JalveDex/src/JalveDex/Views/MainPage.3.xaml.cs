@@ -6,7 +6,6 @@ using Microsoft.Maui.Controls.Shapes;
 using Microsoft.Maui.Graphics;
 using System.Linq;
 using JalveDex.CustomViews;
-using JalveDex.CustomViews.PickersAndPopups;
 using JalveDex.Core;
 using LanreviaLogHandler;
 using CommunityToolkit.Maui.Views;

@@ -18,13 +18,9 @@ namespace JalveDex.Services
 
         public bool HasValidLicense => CurrentLicense.IsValid;
 
-        public LicenseService()
+        public LicenseService(ILicenseManager licenseClient)
         {
-            _licenseClient = BriveRen.Client.Services.LicenseService.Create(new LicenseManagerOptions
-            {
-                ServerUrl = Environment.GetEnvironmentVariable("JALVEDEX_LICENSE_URL") ?? "https://license-api.example/mvp1/license",
-                AppId = "JalveDex Printer"
-            });
+            _licenseClient = licenseClient;
         }
 
         public async Task<LicenseValidationResult> ValidateLicenseAsRetryAsync(string? licenseKey = null)
@@ -120,9 +116,16 @@ namespace JalveDex.Services
             return Task.FromResult(result);
         }
 
-        public Task<ActivationResult> ActivateBySerialKey(string serialKey)
+        public async Task<ActivationResult> ActivateBySerialKey(string serialKey)
         {
-            return _licenseClient.ActivateBySerialAsync(serialKey, "JalveDex Printer");
+            try
+            {
+                return await _licenseClient.ActivateBySerialAsync(serialKey, "JalveDex Printer");
+            }
+            catch (Exception ex)
+            {
+                return new ActivationResult { Success = false, Message = ex.Message };
+            }
         }
 
         public async Task<bool> ValidateAsync(string licenseKey)

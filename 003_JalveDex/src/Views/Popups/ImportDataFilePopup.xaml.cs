@@ -96,26 +96,26 @@ public partial class ImportDataFilePopup : Popup
     private async Task ProcessStreamAsync(Stream stream, string fileName)
     {
         using var reader = new StreamReader(stream);
-        var content = await reader.ReadToEndAsync();
         // Split into lines. Note: This simple split doesn't handle newlines inside quotes, 
         // but works for standard CSV rows.
-        var split = content.Split(new[] { "\r\n", "\n" }, StringSplitOptions.RemoveEmptyEntries);
+        var split = FileService.ReadExcelRows(stream, fileName)?.Select(row => row.ToList()).ToList()
+            ?? (await reader.ReadToEndAsync()).Split(new[] { "\r\n", "\n" }, StringSplitOptions.RemoveEmptyEntries).Select(ParseCsvLine).ToList();
 
-        if (split.Length < 2)
+        if (split.Count < 2)
         {
             await ShowErrorAsync("File is empty or has no data rows.");
             return;
         }
 
         // First line is Header
-        _csvHeaders = ParseCsvLine(split[0]);
+        _csvHeaders = split[0];
 
         // Parse all data rows immediately to Dictionaries
-        _allRowsData = new List<Dictionary<string, string>>(split.Length - 1);
+        _allRowsData = new List<Dictionary<string, string>>(split.Count - 1);
 
-        for (int i = 1; i < split.Length; i++)
+        for (int i = 1; i < split.Count; i++)
         {
-            var rawValues = ParseCsvLine(split[i]);
+            var rawValues = split[i];
             _allRowsData.Add(ParseCsvLineToDictionary(rawValues));
         }
 

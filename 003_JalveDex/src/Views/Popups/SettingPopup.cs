@@ -1,8 +1,6 @@
 using JalveDex.Core;
-using JalveDex.Helpers;
 using JalveDex.Models;
 using JalveDex.Services;
-using JalveDex.ViewModels.Popups;
 using BriveRen.Client.Models;
 using CommunityToolkit.Maui;
 using Microsoft.Extensions.DependencyInjection;

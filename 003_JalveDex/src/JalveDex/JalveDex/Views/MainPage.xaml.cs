@@ -1,4 +1,3 @@
-using JalveDex.Controls;
 using JalveDex.CustomViews;
 using JalveDex.Models;
 using JalveDex.Services;

@@ -39,6 +39,7 @@ namespace JalveDex.Views
         }
         private void RegisterDropEvent()
         {
+#if MACCATALYST // file drop on the platform view (Core/DragDropExtensions.cs)
             Loaded += (sender, args) => 
             {
                 DropZoneBorder.RegisterDrop(Handler?.MauiContext, HandleViewDrop);
@@ -48,6 +49,7 @@ namespace JalveDex.Views
             {
                 DropZoneBorder.UnRegisterDrop(Handler?.MauiContext);
             };
+#endif
         }
         private void OnFilesDroppedWindows(List<string> filePaths)
         {
@@ -92,13 +94,12 @@ namespace JalveDex.Views
             {
                 using var stream = await file.OpenReadAsync();
                 using var reader = new StreamReader(stream);
-                var content = await reader.ReadToEndAsync();
-
-                var lines = content.Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries);
-                if (lines.Length < 2)
+                var lines = FileService.ReadExcelRows(stream, file.FileName)
+                    ?? (await reader.ReadToEndAsync()).Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries).Select(ParseCsvLine).ToList();
+                if (lines.Count < 2)
                     return;
 
-                _csvHeaders = ParseCsvLine(lines[0]);
+                _csvHeaders = lines[0];
 
                 // Check for required columns (case-insensitive partial match)
                 bool hasName = _csvHeaders.Any(h => h.IndexOf("Name", StringComparison.OrdinalIgnoreCase) >= 0 || h.IndexOf("Company", StringComparison.OrdinalIgnoreCase) >= 0);
@@ -115,9 +116,9 @@ namespace JalveDex.Views
 
                 _csvRows = new List<string[]>();
                 _currentFilePath = file.FullPath;
-                for (int i = 1; i < lines.Length; i++)
+                for (int i = 1; i < lines.Count; i++)
                 {
-                    _csvRows.Add(ParseCsvLine(lines[i]));
+                    _csvRows.Add(lines[i]);
                 }
 
                 MainThread.BeginInvokeOnMainThread(() =>

@@ -1,0 +1,53 @@
+// Stand-in for the platform head (the MacCatalyst / Windows app host): it creates the MauiApp with the app's own
+// MauiProgram.CreateMauiApp(), opens the App's window, shows its root page so the start-up work runs, lets that work
+// run for a bounded time, prints which page and which popups are showing, and exits.
+// Usage: JalveDex.Host [--serial SERIAL]. With --serial it acts as the user on the registration page: its browser goes
+// to the thank-you page (reg_thank_you?serial=SERIAL), as the registration site does once the form is sent.
+using CommunityToolkit.Maui.Views;
+using JalveDex;
+using Microsoft.Maui;
+using Microsoft.Maui.Controls;
+
+var serial = args.Length == 2 && args[0] == "--serial" ? args[1] : null;
+var window = StandInHost.Start(MauiProgram.CreateMauiApp());
+Settle();
+
+var browser = StandInHost.OpenPopups.ToList().SelectMany(Views).OfType<WebView>().FirstOrDefault();
+if (serial != null && browser?.Source is UrlWebViewSource { Url: { } page })
+{
+    var thanks = new Uri(new Uri(page), "reg_thank_you?serial=" + Uri.EscapeDataString(serial)).AbsoluteUri;
+    Console.WriteLine("[host] registration page goes to " + thanks);
+    browser.SendNavigating(new WebNavigatingEventArgs(WebNavigationEvent.NewPage, new UrlWebViewSource { Url = thanks }, thanks));
+    Settle();
+}
+
+Console.WriteLine("page: " + (window.Page is NavigationPage nav ? nav.CurrentPage : window.Page)?.GetType().FullName);
+foreach (var popup in StandInHost.OpenPopups.ToList())
+{
+    var web = Views(popup).OfType<WebView>().FirstOrDefault()?.Source as UrlWebViewSource;
+    Console.WriteLine("popup: " + popup.GetType().FullName + (web == null ? "" : " with a browser on " + web.Url));
+}
+if (StandInHost.OpenPopups.Count == 0) Console.WriteLine("popup: none");
+
+// Runs the UI loop (awaits go on by themselves) until the open popups have stayed the same for a second, or 30 s pass.
+static void Settle()
+{
+    var (end, last, since) = (DateTime.UtcNow.AddSeconds(30), "", DateTime.UtcNow);
+    while (DateTime.UtcNow < end)
+    {
+        StandInHost.RunDispatched();
+        var open = string.Join(",", StandInHost.OpenPopups.ToList().Select(p => p.GetHashCode()));
+        if (open != last) (last, since) = (open, DateTime.UtcNow);
+        else if (open.Length > 0 && DateTime.UtcNow - since > TimeSpan.FromSeconds(1)) return;
+        Thread.Sleep(50);
+    }
+}
+
+static IEnumerable<View> Views(View? view) => view switch
+{
+    null => [],
+    Layout layout => layout.Children.OfType<View>().SelectMany(Views).Prepend(layout),
+    ContentView content => Views(content.Content).Prepend(content),
+    Border border => Views(border.Content).Prepend(border),
+    _ => [view],
+};

@@ -1,0 +1,126 @@
+using System.Runtime.CompilerServices;
+using JalveDex.Models;
+using JalveDex.Services;
+using JalveDex.ViewModels;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Maui.Storage;
+using SkiaSharp;
+using Xunit;
+using ZXing;
+
+namespace JalveDex.Tests;
+
+// Tests that use the app's container and host share its static state: they run one at a time, alone
+[CollectionDefinition("App", DisableParallelization = true)]
+public class AppCollection;
+
+[Collection("App")]
+public class PrintAndAnalyticsTests
+{
+    private static readonly string PrintDir = Directory.CreateTempSubdirectory("jalvedex-print-").FullName;
+    private static readonly List<ZohoAnalyticsStandIn.Row> Rows = new();
+
+    // Every test of this assembly prints into PrintDir and uploads analytics to a Zoho stand-in of its own
+    [ModuleInitializer]
+    internal static void UseStandIns()
+    {
+        Environment.SetEnvironmentVariable("JALVEDEX_PRINT_DIR", PrintDir);
+        AppDomain.CurrentDomain.ProcessExit += (_, _) => Directory.Delete(PrintDir, true);
+        var zoho = ZohoAnalyticsStandIn.Create(0, Rows);
+        zoho.StartAsync().GetAwaiter().GetResult();
+        Environment.SetEnvironmentVariable("JALVEDEX_ZOHO_ACCOUNTS_URL", zoho.Urls.First());
+        Environment.SetEnvironmentVariable("JALVEDEX_ZOHO_ANALYTICS_URL", zoho.Urls.First());
+    }
+
+    private static T Place<T>(T obj, double x, double y, double width, double height) where T : LabelObject
+    {
+        (obj.X, obj.Y, obj.Width, obj.Height) = (x, y, width, height);
+        return obj;
+    }
+
+    // A rectangle of the label (screen pixels) on a Letter page printed at 300 dpi, label centred
+    private static uint[] Pixels(SKBitmap page, LabelSize size, double x, double y, double width, double height)
+    {
+        double scale = 300 / 96.0, left = (2550 - size.WidthInches * 300) / 2 + x * scale, top = (3300 - size.HeightInches * 300) / 2 + y * scale;
+        return (from py in Enumerable.Range((int)top, (int)(height * scale))
+                from px in Enumerable.Range((int)left, (int)(width * scale))
+                select (uint)page.GetPixel(px, py)).ToArray();
+    }
+
+    private static int Dark(uint[] pixels) => pixels.Count(p => new SKColor(p).Red < 96);
+
+    [Fact]
+    public async Task PrintingTwoSelectedAddressesWritesTwoPagesOfTheLabel()
+    {
+        var vm = MauiProgram.CreateMauiApp().Services.GetRequiredService<MainViewModel>();
+        await vm.InitializeAsync();
+        var size = LabelSize.GetDefaultSizes()[1];
+        vm.ChangeLabelSizeCommand.Execute(size);
+        vm.AddTextObjectCommand.Execute(null);
+        Place((TextLabelObject)vm.SelectedObject!, 20, 20, 200, 40).Content = "HELLO";
+        vm.AddBarcodeObjectCommand.Execute(null);
+        Place((BarcodeLabelObject)vm.SelectedObject!, 20, 100, 300, 120).BarcodeData = "JD-4242";
+        vm.AddAddressObjectCommand.Execute(null);
+        var address = Place(vm.SelectedObject!, 20, 300, 340, 150);
+        vm.SelectedAddressMap[address.Id] =
+        [
+            new() { Index = 0, Name = "Ann Lee", Address1 = "1 Elm St", City = "Austin", State = "TX", ZipCode = "78701", IsSelected = true },
+            new() { Index = 1, Name = "Bo Ray", Address1 = "22 Oak Ave", City = "Salem", State = "OR", ZipCode = "97301", IsSelected = true },
+        ];
+        vm.UpdatePrintCopies();
+        var earlier = Directory.GetFiles(PrintDir);
+
+        await vm.PrintCommand.ExecuteAsync(null);
+
+        var pages = Directory.GetFiles(PrintDir).Except(earlier).Order().Select(SKBitmap.Decode).ToList();
+        Assert.Equal(2, pages.Count);
+        foreach (var page in pages)
+        {
+            var read = new BarcodeReaderGeneric().Decode(new RGBLuminanceSource(page.Bytes, page.Width, page.Height, RGBLuminanceSource.BitmapFormat.BGRA32));
+            Assert.Equal(("JD-4242", BarcodeFormat.CODE_128), (read?.Text, read?.BarcodeFormat));
+            Assert.True(Dark(Pixels(page, size, 20, 20, 200, 40)) > 500);
+            Assert.Equal(0, Dark(Pixels(page, size, 20, 460, 340, 100)));
+        }
+        Assert.Equal(Pixels(pages[0], size, 20, 20, 200, 40), Pixels(pages[1], size, 20, 20, 200, 40));
+        Assert.NotEqual(Pixels(pages[0], size, 20, 300, 340, 150), Pixels(pages[1], size, 20, 300, 340, 150));
+    }
+
+    [Fact]
+    public async Task PrintPreviewWithNoPrinterConnectedFails()
+    {
+        var services = MauiProgram.CreateMauiApp().Services;
+        var vm = services.GetRequiredService<MainViewModel>();
+        await vm.InitializeAsync();
+        var earlier = Directory.GetFiles(PrintDir);
+
+        Assert.DoesNotContain(vm.AvailablePrinters, p => p.IsConnected);
+        Assert.False(await services.GetRequiredService<IPrintService>().PrintPreviewAsync(vm.CurrentLabel!));
+        Assert.Equal(earlier, Directory.GetFiles(PrintDir));
+    }
+
+    [Fact]
+    public async Task UploadSendsTheCountersUnlessDataPrivacyForbidsIt()
+    {
+        var services = MauiProgram.CreateMauiApp().Services;
+        var vm = services.GetRequiredService<MainViewModel>();
+        var analytics = services.GetRequiredService<ZohoAnalyticsService>();
+        var settings = services.GetRequiredService<SettingService>();
+        var counts = analytics.AnalyticsData.ObjectCounts;
+        var (texts, barcodes) = (counts.TextObjects, counts.BarcodeObjects);
+        vm.AddTextObjectCommand.Execute(null);
+        vm.AddTextObjectCommand.Execute(null);
+        vm.AddBarcodeObjectCommand.Execute(null);
+        // The last report went out eight days ago, more than the weekly interval
+        Preferences.Default.Set("pref_zoho_analytics_date", DateTime.Now.AddDays(-8).ToString("yyyy-MM-dd HH:mm:ss"));
+        int sent = Rows.Count;
+
+        settings.DataPrivacyStatus = false;
+        await analytics.UploadAnalyticsAsync();
+        Assert.Equal(sent, Rows.Count);
+
+        settings.DataPrivacyStatus = true;
+        await analytics.UploadAnalyticsAsync();
+        var row = Assert.Single(Rows.Skip(sent)).Columns;
+        Assert.Equal((texts + 2, barcodes + 1, "8"), ((int)row["objectCounts.textObjects"]!, (int)row["objectCounts.barcodeObjects"]!, (string?)row["daysSinceLastUpload"]));
+    }
+}
