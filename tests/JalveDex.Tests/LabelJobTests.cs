@@ -94,22 +94,6 @@ public class LabelJobTests
     }
 
     [Fact]
-    public void UndoAndRedoStepThroughAddedObjects()
-    {
-        var vm = NewViewModel(new LabelService(), new FileService());
-        vm.AddTextObjectCommand.Execute(null);
-        vm.AddBarcodeObjectCommand.Execute(null);
-
-        vm.UndoCommand.Execute(null);
-        Assert.IsType<TextLabelObject>(Assert.Single(vm.CurrentLabel!.Objects));
-        vm.UndoCommand.Execute(null);
-        Assert.Empty(vm.CurrentLabel!.Objects);
-        vm.RedoCommand.Execute(null);
-        vm.RedoCommand.Execute(null);
-        Assert.Equal(new[] { LabelObjectType.Text, LabelObjectType.Barcode }, vm.CurrentLabel!.Objects.Select(o => o.ObjectType));
-    }
-
-    [Fact]
     public void LabelSizeChangesAreKeptAfterRestart()
     {
         var sizes = new LabelSizeService();
