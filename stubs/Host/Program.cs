@@ -1,14 +1,17 @@
 // Stand-in for the platform head (the MacCatalyst / Windows app host): it creates the MauiApp with the app's own
 // MauiProgram.CreateMauiApp(), opens the App's window, shows its root page so the start-up work runs, lets that work
 // run for a bounded time, prints which page and which popups are showing, and exits.
-// Usage: JalveDex.Host [--serial SERIAL]. With --serial it acts as the user on the registration page: its browser goes
-// to the thank-you page (reg_thank_you?serial=SERIAL), as the registration site does once the form is sent.
+// Usage: JalveDex.Host [--serial SERIAL] [--click NAME]. With --serial it acts as the user on the registration page: its
+// browser goes to the thank-you page (reg_thank_you?serial=SERIAL), as the registration site does once the form is sent.
+// With --click it then acts as the user clicking the button named NAME (x:Name) in the topmost open popup.
+// When the app asks to quit (Application.Quit), the host ends, as the platform ends the process.
 using CommunityToolkit.Maui.Views;
 using JalveDex;
 using Microsoft.Maui;
 using Microsoft.Maui.Controls;
 
-var serial = args.Length == 2 && args[0] == "--serial" ? args[1] : null;
+string? Option(string name) => args.SkipWhile(a => a != name).Skip(1).FirstOrDefault();
+var (serial, click) = (Option("--serial"), Option("--click"));
 var window = StandInHost.Start(MauiProgram.CreateMauiApp());
 Settle();
 
@@ -18,6 +21,12 @@ if (serial != null && browser?.Source is UrlWebViewSource { Url: { } page })
     var thanks = new Uri(new Uri(page), "reg_thank_you?serial=" + Uri.EscapeDataString(serial)).AbsoluteUri;
     Console.WriteLine("[host] registration page goes to " + thanks);
     browser.SendNavigating(new WebNavigatingEventArgs(WebNavigationEvent.NewPage, new UrlWebViewSource { Url = thanks }, thanks));
+    Settle();
+}
+if (click != null && StandInHost.OpenPopups.LastOrDefault()?.FindByName(click) is Button button)
+{
+    Console.WriteLine("[host] the user clicks " + click);
+    button.SendClicked();
     Settle();
 }
 
@@ -36,6 +45,11 @@ static void Settle()
     while (DateTime.UtcNow < end)
     {
         StandInHost.RunDispatched();
+        if (StandInHost.QuitRequested)
+        {
+            Console.WriteLine("[host] the app quit: the host ends");
+            Environment.Exit(0);
+        }
         var open = string.Join(",", StandInHost.OpenPopups.ToList().Select(p => p.GetHashCode()));
         if (open != last) (last, since) = (open, DateTime.UtcNow);
         else if (open.Length > 0 && DateTime.UtcNow - since > TimeSpan.FromSeconds(1)) return;

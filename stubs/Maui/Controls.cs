@@ -105,7 +105,7 @@ namespace Microsoft.Maui.Controls
         /// <summary>A user's click: runs Command, then raises Clicked, as MAUI does (nothing happens while disabled).</summary>
         public void SendClicked()
         {
-            if (!IsEnabled) return;
+            if (!IsEnabled || !StandInHost.Reaches(this)) return;
             if (Command?.CanExecute(CommandParameter) == true) Command.Execute(CommandParameter);
             Clicked?.Invoke(this, EventArgs.Empty);
         }
@@ -142,7 +142,7 @@ namespace Microsoft.Maui.Controls
         public event EventHandler? Completed;
 
         /// <summary>A user pressing Return.</summary>
-        public void SendCompleted() => Completed?.Invoke(this, EventArgs.Empty);
+        public void SendCompleted() { if (StandInHost.Reaches(this)) Completed?.Invoke(this, EventArgs.Empty); }
     }
 
     public class Entry : InputView { }
@@ -388,6 +388,9 @@ namespace Microsoft.Maui.Controls
         public SelectionMode SelectionMode { get => (SelectionMode)GetValue(SelectionModeProperty); set => SetValue(SelectionModeProperty, value); }
         public object? SelectedItem { get => GetValue(SelectedItemProperty); set => SetValue(SelectedItemProperty, value); }
         public event EventHandler<SelectionChangedEventArgs>? SelectionChanged;
+
+        /// <summary>A user's tap on an item: it becomes the selected item.</summary>
+        public void SendSelected(object? item) { if (StandInHost.Reaches(this)) SelectedItem = item; }
     }
 
     public class DataTemplate
@@ -420,6 +423,7 @@ namespace Microsoft.Maui.Controls
         /// <summary>A user's tap on <paramref name="sender"/> (the view that carries this recognizer).</summary>
         public void SendTapped(View sender, Point? position = null)
         {
+            if (!StandInHost.Reaches(sender)) return;
             Tapped?.Invoke(sender, new TappedEventArgs(CommandParameter) { Position = position });
             if (Command?.CanExecute(CommandParameter) == true) Command.Execute(CommandParameter);
         }
@@ -438,7 +442,9 @@ namespace Microsoft.Maui.Controls
     {
         public event EventHandler<PanUpdatedEventArgs>? PanUpdated;
         public void SendPan(View sender, GestureStatus status, double totalX = 0, double totalY = 0)
-            => PanUpdated?.Invoke(sender, new PanUpdatedEventArgs(status, 1, totalX, totalY));
+        {
+            if (StandInHost.Reaches(sender)) PanUpdated?.Invoke(sender, new PanUpdatedEventArgs(status, 1, totalX, totalY));
+        }
     }
 
     public class PointerEventArgs : EventArgs
@@ -450,8 +456,8 @@ namespace Microsoft.Maui.Controls
     public class PointerGestureRecognizer : GestureRecognizer
     {
         public event EventHandler<PointerEventArgs>? PointerEntered, PointerExited;
-        public void SendPointerEntered(View sender, Point? position = null) => PointerEntered?.Invoke(sender, new PointerEventArgs { Position = position });
-        public void SendPointerExited(View sender, Point? position = null) => PointerExited?.Invoke(sender, new PointerEventArgs { Position = position });
+        public void SendPointerEntered(View sender, Point? position = null) { if (StandInHost.Reaches(sender)) PointerEntered?.Invoke(sender, new PointerEventArgs { Position = position }); }
+        public void SendPointerExited(View sender, Point? position = null) { if (StandInHost.Reaches(sender)) PointerExited?.Invoke(sender, new PointerEventArgs { Position = position }); }
     }
 
     public static class ToolTipProperties

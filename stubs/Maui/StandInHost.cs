@@ -11,18 +11,21 @@
 //     StandInHost.Popups         List<Popup>     every popup shown with ShowPopupAsync; StandInHost.OpenPopups: those not closed.
 //                                                ShowPopupAsync completes when the popup calls CloseAsync / CloseAsync(result).
 //     StandInHost.LaunchedUris   List<Uri>       Launcher.OpenAsync.
-//     StandInHost.QuitRequested  bool            Application.Quit() was called (the process is not ended).
+//     StandInHost.QuitRequested  bool            Application.Quit() was called (the host ends the process).
 //   Platform:
 //     StandInHost.Start(MauiApp)           resolves the IApplication registered by UseMauiApp<T>() and opens its window.
 //     StandInHost.Open(IApplication)       creates the window (Application.CreateWindow), loads it, makes its page appear.
 //     StandInHost.RunDispatched()          runs the actions posted with Dispatcher.Dispatch (a turn of the UI loop).
 //     StandInHost.Reset()                  empties the queues and records.
+//   The thread that opens the window or runs the UI loop is the UI thread: its SynchronizationContext posts to the loop,
+//   so the app's awaits come back to it, as on a device.
 //   Acting as the user, on the elements themselves: Button.SendClicked(), TapGestureRecognizer.SendTapped(view[, point]),
 //     PanGestureRecognizer.SendPan(view, status, x, y), PointerGestureRecognizer.SendPointerEntered/Exited(view),
 //     setting Entry/Editor/SearchBar.Text (TextChanged), InputView.SendCompleted(), VisualElement.Focus()/Unfocus(),
-//     Switch.IsToggled, CheckBox/RadioButton.IsChecked, Slider.Value, Picker.SelectedIndex, CollectionView.SelectedItem,
+//     Switch.IsToggled, CheckBox/RadioButton.IsChecked, Slider.Value, Picker.SelectedIndex, CollectionView.SendSelected(item),
 //     WebView.SendNavigating/SendNavigated, Page.SendAppearing/SendDisappearing, VisualElement.Layout(rect) (there is no
-//     layout pass, so sizes stay -1 until a host gives one).
+//     layout pass, so sizes stay -1 until a host gives one). Popups are modal: while one is open, a Send* call on an
+//     element outside the topmost open popup does nothing.
 // Every dialog, popup, launch and quit is also written to the console, prefixed "[host]".
 using CommunityToolkit.Maui.Views;
 using Microsoft.Extensions.DependencyInjection;
@@ -45,9 +48,33 @@ namespace Microsoft.Maui
 
         public static Window Start(MauiApp app) => Open(app.Services.GetRequiredService<IApplication>());
 
-        public static Window Open(IApplication application) => ((Application)application).OpenWindow();
+        public static Window Open(IApplication application)
+        {
+            SynchronizationContext.SetSynchronizationContext(UiThread.Instance);
+            return ((Application)application).OpenWindow();
+        }
 
-        public static int RunDispatched() => Dispatching.Dispatcher.Main.RunPending();
+        public static int RunDispatched()
+        {
+            SynchronizationContext.SetSynchronizationContext(UiThread.Instance);
+            return Dispatching.Dispatcher.Main.RunPending();
+        }
+
+        sealed class UiThread : SynchronizationContext
+        {
+            internal static readonly UiThread Instance = new();
+            public override void Post(SendOrPostCallback d, object? state) => Dispatching.Dispatcher.Main.Dispatch(() => d(state));
+        }
+
+        /// <summary>Whether a user's action reaches the element: while popups are open, only inside the topmost one.</summary>
+        internal static bool Reaches(Element element)
+        {
+            Popup? top;
+            lock (Gate) top = OpenPopups.LastOrDefault();
+            for (Element? e = element; top != null && e != null; e = e.Parent)
+                if (ReferenceEquals(e, top)) return true;
+            return top == null;
+        }
 
         public static void Reset()
         {

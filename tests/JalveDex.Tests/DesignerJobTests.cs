@@ -10,7 +10,6 @@ using JalveDex.Views.Popups;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Maui;
 using Microsoft.Maui.Controls;
-using Microsoft.Maui.Dispatching;
 using Microsoft.Maui.Graphics;
 using SkiaSharp;
 using Xunit;
@@ -20,7 +19,7 @@ namespace JalveDex.Tests;
 
 /// <summary>The designer's jobs, from the control where the user starts them, on MainPage as CreateMauiApp joins it.</summary>
 [Collection("App")]
-public class DesignerJobTests : IDisposable
+public class DesignerJobTests
 {
     private static readonly string Home = Environment.GetEnvironmentVariable("HOME")!;
     // File > Save puts labels in Documents/JalveDex/Labels
@@ -28,16 +27,6 @@ public class DesignerJobTests : IDisposable
     private MainPage _page = null!;
     private MainViewModel _vm = null!;
     private IServiceProvider _services = null!;
-
-    private readonly SynchronizationContext? _context = SynchronizationContext.Current;
-
-    public void Dispose() => SynchronizationContext.SetSynchronizationContext(_context);
-
-    // The UI thread: the app's awaits come back to it, as on a device, when the host runs it (StandInHost.RunDispatched)
-    private sealed class UiThread(IDispatcher dispatcher) : SynchronizationContext
-    {
-        public override void Post(SendOrPostCallback d, object? state) => dispatcher.Dispatch(() => d(state));
-    }
 
     // A fresh app with its designer page showing
     private void Open()
@@ -47,7 +36,8 @@ public class DesignerJobTests : IDisposable
         GridSettingsService.Instance.UpdateSettings(false, false, 0.1, false);
         _services = MauiProgram.CreateMauiApp().Services;
         _page = _services.GetRequiredService<MainPage>();
-        SynchronizationContext.SetSynchronizationContext(new UiThread(_page.Dispatcher));
+        // This thread runs the UI loop: the app's awaits come back to it
+        StandInHost.RunDispatched();
         _vm = _services.GetRequiredService<MainViewModel>();
         ((Application)_services.GetRequiredService<IApplication>()).MainPage = new NavigationPage(_page);
         _page.SendAppearing();
@@ -143,9 +133,11 @@ public class DesignerJobTests : IDisposable
     public void ToolbarButtonsAddEachKindOfObjectAndShowItsPanel()
     {
         Open();
+        // The page is built from MainPage.xaml
+        Assert.IsType<AbsoluteLayout>(E<Border>("LabelCanvas").Content);
         var kinds = new (string Button, Type Kind, string Panel)[]
         {
-            ("btnAddBarcode", typeof(BarcodeLabelObject), "BarcodeSettingsView"), ("btnAddAddress", typeof(AddressLabelObject), "AddressPropertiesPanel"),
+            ("btnAddText", typeof(TextLabelObject), "TextPropertiesPanel"), ("btnAddBarcode", typeof(BarcodeLabelObject), "BarcodeSettingsView"), ("btnAddAddress", typeof(AddressLabelObject), "AddressPropertiesPanel"),
             ("btnAddImage", typeof(ImageLabelObject), "ImagePropertiesPanel"), ("btnAddShape", typeof(ShapeLabelObject), "ShapePropertiesPanel"),
             ("btnAddCounter", typeof(CounterLabelObject), "CounterPropertiesPanel"), ("btnAddDateTime", typeof(DateTimeLabelObject), "DateTimePropertiesPanel"),
         };
@@ -407,7 +399,7 @@ public class DesignerJobTests : IDisposable
         CollectionView list = null!;
         Until(() => (list = All(page.Content).OfType<CollectionView>().FirstOrDefault(c => c.ItemsSource?.Cast<object>().FirstOrDefault() is LabelTemplate)!) != null);
         var badge = list.ItemsSource!.Cast<LabelTemplate>().First(t => t.Category == "Name Badge");
-        list.SelectedItem = badge;
+        list.SendSelected(badge);
         Until(() => nav.CurrentPage == _page);
         Assert.Equal((badge.Size.WidthInches, badge.Size.HeightInches), (_vm.CurrentLabel!.Size.WidthInches, _vm.CurrentLabel.Size.HeightInches));
 
@@ -431,7 +423,7 @@ public class DesignerJobTests : IDisposable
         welcome.SendAppearing();
         var list = All(welcome.Content).OfType<CollectionView>().Single();
         Until(() => list.ItemsSource?.Cast<RecentFile>().Any(r => r.FilePath == path) == true);
-        list.SelectedItem = list.ItemsSource!.Cast<RecentFile>().First(r => r.FilePath == path);
+        list.SendSelected(list.ItemsSource!.Cast<RecentFile>().First(r => r.FilePath == path));
         Until(() => nav.CurrentPage == _page);
         Assert.IsType<CounterLabelObject>(Assert.Single(_vm.CurrentLabel!.Objects));
     }

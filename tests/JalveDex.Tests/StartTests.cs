@@ -1,3 +1,4 @@
+using JalveDex.Models;
 using JalveDex.Views;
 using JalveDex.Views.Popups;
 using Microsoft.Maui;
@@ -33,11 +34,9 @@ public class StartTests
 
     private static SerialKeyPopup? OpenSerialKeyPopup() => StandInHost.OpenPopups.OfType<SerialKeyPopup>().FirstOrDefault();
 
-    // The app runs as on the host: no xunit sync context, whose waiting for async void handlers would never end.
     // The stored state is set once the App exists (the start-up work runs on the next turn of the UI loop).
     private static void Start(bool registered, string serial = "")
     {
-        SynchronizationContext.SetSynchronizationContext(null);
         Environment.SetEnvironmentVariable("JALVEDEX_LICENSE_URL", LicenseUrl);
         StandInHost.Reset();
         var window = StandInHost.Start(MauiProgram.CreateMauiApp());
@@ -73,5 +72,36 @@ public class StartTests
         Assert.StartsWith("Serial number 'SN-8' is not known.", string.Concat(message.Spans.Select(s => s.Text)));
         Assert.Equal("SN-8", Preferences.Get("pref_product_serial_number", ""));
         Assert.Same(popup, OpenSerialKeyPopup());
+    }
+
+    [Fact]
+    public void AnUnreadableLicenceFileGivesSerialKeyPopupThatCoversTheWelcomePageUntilQuit()
+    {
+        var file = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "BriveRen", "JalveDex Printer", "license.dat");
+        Directory.CreateDirectory(Path.GetDirectoryName(file)!);
+        SerialKeyPopup popup;
+        // Another program holds the licence file, so it can't be read
+        using (new FileStream(file, FileMode.Create, FileAccess.Write, FileShare.None))
+        {
+            Start(registered: true, serial: "SN-7");
+            popup = Until(OpenSerialKeyPopup);
+        }
+        File.Delete(file);
+
+        var nav = (NavigationPage)Application.Current!.Windows[0].Page!;
+        var welcome = (WelcomePage)nav.CurrentPage!;
+        StandInHost.FilePicks.Enqueue(Path.Combine(Path.GetTempPath(), "some.lbl"));
+        // New label, From template, Open existing, then a recent file
+        var stack = (VerticalStackLayout)((ScrollView)((Grid)welcome.Content!).Children[1]).Content!;
+        foreach (var tile in ((HorizontalStackLayout)stack.Children[2]).Children.OfType<Border>())
+            tile.GestureRecognizers.OfType<TapGestureRecognizer>().Single().SendTapped(tile);
+        ((VerticalStackLayout)stack.Children[3]).Children.OfType<CollectionView>().Single().SendSelected(new RecentFile { Name = "gone", FilePath = "/gone.lbl" });
+        StandInHost.RunDispatched();
+
+        Assert.Same(welcome, nav.CurrentPage);
+        Assert.Single(StandInHost.FilePicks);
+        Assert.Empty(StandInHost.Dialogs);
+        popup.FindByName<Button>("btnQuit").SendClicked();
+        Assert.True(StandInHost.QuitRequested);
     }
 }

@@ -41,7 +41,7 @@ public class FileLicenseStorage : ILicenseStorage
             aes.Key = _key;
             return JsonSerializer.Deserialize<StoredLicenseData>(aes.DecryptCbc(bytes[16..], bytes[..16]));
         }
-        catch (Exception ex) when (ex is CryptographicException or JsonException or ArgumentException)
+        catch (Exception ex) when (ex is CryptographicException or JsonException or ArgumentException or IOException or UnauthorizedAccessException)
         {
             return null; // unreadable or from another machine
         }
