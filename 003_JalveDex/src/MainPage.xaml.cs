@@ -275,6 +275,7 @@ public partial class MainPage : ContentPage
                 LabelSize.OnUnitChanged += OnUnitChanged;
 
                 _viewModel.SetDisplayUnit(useMetric);
+                _viewModel.LoadLabelSizeToEdit(_viewModel.CurrentLabel.Size);
                 await RefreshLabelSizePicker();
                 UpdateRulers();
 

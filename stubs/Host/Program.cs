@@ -12,6 +12,8 @@ using Microsoft.Maui.Controls;
 
 string? Option(string name) => args.SkipWhile(a => a != name).Skip(1).FirstOrDefault();
 var (serial, click) = (Option("--serial"), Option("--click"));
+// As on macOS, the user's Documents folder exists (Save puts labels there)
+Directory.CreateDirectory(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments, Environment.SpecialFolderOption.DoNotVerify));
 var window = StandInHost.Start(MauiProgram.CreateMauiApp());
 Settle();
 

@@ -212,7 +212,9 @@ namespace Microsoft.Maui.Controls
             if (_mode is not (BindingMode.TwoWay or BindingMode.OneWayToSource) || _leafProperty is not { CanWrite: true }) return;
             if (_binding.Converter != null)
                 value = _binding.Converter.ConvertBack(value, _leafProperty.PropertyType, _binding.ConverterParameter, CultureInfo.CurrentUICulture);
-            _leafProperty.SetValue(_leafObject, TypeConversion.Convert(value, _leafProperty.PropertyType));
+            try { value = TypeConversion.Convert(value, _leafProperty.PropertyType); }
+            catch (Exception e) when (e is FormatException or OverflowException or InvalidCastException) { return; } // as MAUI: the source stays unchanged
+            _leafProperty.SetValue(_leafObject, value);
         }
 
         public void Detach()

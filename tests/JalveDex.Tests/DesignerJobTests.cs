@@ -257,6 +257,11 @@ public class DesignerJobTests
         Assert.Equal("4", E<Entry>("LabelWidthEntry").Text);
 
         E<Entry>("LabelWidthEntry").Text = "5";
+        // A non-number typed in a size field is refused there and changes nothing else
+        var margin = E<Entry>("entryLabelMarginTop");
+        var before = (margin.Text, E<Entry>("LabelHeightEntry").Text, _vm.EditMarginTop);
+        margin.Text = "0.1x";
+        Assert.Equal(before, (margin.Text, E<Entry>("LabelHeightEntry").Text, _vm.EditMarginTop));
         Click("btnApply");
         Assert.Equal(5, new LabelSizeService().GetAllLabelSizes().Single(s => s.Id == shipping.Id).WidthInches);
 
@@ -280,6 +285,7 @@ public class DesignerJobTests
     {
         Open();
         Pick(E<PickerPopup>("UnitsPicker"), "Millimeters (mm)");
+        Assert.Equal(_vm.CurrentLabel!.Size.WidthMm.ToString(), E<Entry>("LabelWidthEntry").Text);
         var size = _vm.AvailableLabelSizes.First(s => s.Name == "Barcode Label");
         var (width, height) = (size.WidthInches, size.HeightInches);
         Pick(E<PickerPopup>("LabelSizePicker"), size.FullDisplayName);
@@ -393,9 +399,12 @@ public class DesignerJobTests
     public void TemplatesGiveTheDesignerTheirLabel()
     {
         Open();
-        var page = new TemplateSelectionPage(_services.GetRequiredService<TemplateSelectionViewModel>());
-        var nav = new NavigationPage(page);
-        page.SendAppearing();
+        // From template, on the welcome page
+        var welcome = new WelcomePage();
+        var nav = new NavigationPage(welcome);
+        nav.SendAppearing();
+        Tap((View)((HorizontalStackLayout)((VerticalStackLayout)((ScrollView)((Grid)welcome.Content!).Children[1]).Content!).Children[2]).Children[1]);
+        var page = Assert.IsType<TemplateSelectionPage>(nav.CurrentPage);
         CollectionView list = null!;
         Until(() => (list = All(page.Content).OfType<CollectionView>().FirstOrDefault(c => c.ItemsSource?.Cast<object>().FirstOrDefault() is LabelTemplate)!) != null);
         var badge = list.ItemsSource!.Cast<LabelTemplate>().First(t => t.Category == "Name Badge");
@@ -510,8 +519,14 @@ public class DesignerJobTests
         All(picker).OfType<HorizontalStackLayout>().Select(r => r.Children.FirstOrDefault()).OfType<CheckBox>().Skip(1).ElementAt(2).IsChecked = true;
         Assert.Equal(2, _vm.PrintCopies);
 
+        // The third row picked, then a second address object: it shows the first row, as it prints
+        Tap(All(picker).OfType<HorizontalStackLayout>().Where(r => r.Children.FirstOrDefault() is CheckBox).Skip(1).ElementAt(2));
+        Assert.Equal("Cy Day", address.Name);
+        var second = Add<AddressLabelObject>("btnAddAddress");
+        Assert.Equal(("Ann Lee", 0), (second.Name, picker.SelectedIndex));
+
         OpenFile(Save("addresses-" + file));
-        var rows = _vm.SelectedAddressMap[_vm.CurrentLabel!.Objects.Single().Id];
+        var rows = _vm.SelectedAddressMap[_vm.CurrentLabel!.Objects.First().Id];
         Assert.Equal(["Ann Lee", "Cy Day"], rows.Where(a => a.IsSelected).Select(a => a.Name));
         Assert.Equal(2, _vm.PrintCopies);
     }

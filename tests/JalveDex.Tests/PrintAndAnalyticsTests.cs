@@ -1,3 +1,5 @@
+using System.Net;
+using System.Net.Sockets;
 using System.Runtime.CompilerServices;
 using JalveDex.Models;
 using JalveDex.Services;
@@ -88,9 +90,16 @@ public class PrintAndAnalyticsTests
     [Fact]
     public async Task PrintPreviewWithNoPrinterConnectedFails()
     {
+        // CUPS on a closed local port lists no printer
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var closed = listener.LocalEndpoint.ToString();
+        listener.Stop();
+        Environment.SetEnvironmentVariable("CUPS_SERVER", closed);
         var services = MauiProgram.CreateMauiApp().Services;
         var vm = services.GetRequiredService<MainViewModel>();
         await vm.InitializeAsync();
+        Environment.SetEnvironmentVariable("CUPS_SERVER", null);
         var earlier = Directory.GetFiles(PrintDir);
 
         Assert.DoesNotContain(vm.AvailablePrinters, p => p.IsConnected);

@@ -421,6 +421,18 @@ public class PickerPopup : Border
     public void InitializeOldPickerState(int currentlySelectedIndex)
     {
         this.OldSelectedIndex = currentlySelectedIndex;
+        // As the Mac version: the persisted rows are checked and the item at that index becomes the current one
+        if (SelectedIndexes is null || SelectedIndexes.Count == 0)
+            return;
+
+        SyncCheckboxStatesWithSelectedIndexes();
+        var selectedItem = ItemsSource?.Cast<object>().ElementAtOrDefault(currentlySelectedIndex);
+        if (selectedItem is not null)
+        {
+            SelectedItem = selectedItem;
+            SelectedIndex = currentlySelectedIndex;
+            UpdateLabelFromItem(selectedItem);
+        }
     }
 
     private void OnSelectAllCheckedChanged(object? s, CheckedChangedEventArgs e)

@@ -66,12 +66,13 @@ public partial class TemplateSelectionPage : ContentPage
     /// </summary>
     private async Task NavigateToMainPage()
     {
-        await Navigation.PopToRootAsync();
+        var navigation = Navigation.NavigationStack[0].Navigation;
+        await navigation.PopToRootAsync();
         var mainPage = MauiProgram.Services?.GetService<MainPage>();
         if (mainPage != null)
         {
             NavigationPage.SetHasNavigationBar(mainPage, false);
-            await Navigation.PushAsync(mainPage);
+            await navigation.PushAsync(mainPage);
         }
     }
     

@@ -39,22 +39,22 @@ public partial class MainPage : ContentPage
         //Label Entries
         entryLabelMarginTop.TextChanged += (s, e) =>
         {
-            DecimalEntryValidation(e.NewTextValue, e.OldTextValue, LabelHeightEntry);
+            DecimalEntryValidation(e.NewTextValue, e.OldTextValue, entryLabelMarginTop);
         };
 
         entryLabelMarginBottom.TextChanged += (s, e) =>
         {
-            DecimalEntryValidation(e.NewTextValue, e.OldTextValue, LabelHeightEntry);
+            DecimalEntryValidation(e.NewTextValue, e.OldTextValue, entryLabelMarginBottom);
         };
 
         entryLabelMarginLeft.TextChanged += (s, e) =>
         {
-            DecimalEntryValidation(e.NewTextValue, e.OldTextValue, LabelHeightEntry);
+            DecimalEntryValidation(e.NewTextValue, e.OldTextValue, entryLabelMarginLeft);
         };
 
         entryLabelMarginRight.TextChanged += (s, e) =>
         {
-            DecimalEntryValidation(e.NewTextValue, e.OldTextValue, LabelHeightEntry);
+            DecimalEntryValidation(e.NewTextValue, e.OldTextValue, entryLabelMarginRight);
         };
 
         LabelHeightEntry.TextChanged += (s, e) =>
