@@ -120,6 +120,19 @@ public class LicenseManagerTests : IDisposable
     }
 
     [Fact]
+    public void PortalLinkToken_CarriesItsCustomer_AlteredIsRefused()
+    {
+        var issued = new DateTime(2026, 12, 1, 8, 0, 0, DateTimeKind.Utc);
+        var token = OfflineUnlockCodeCodec.EncodePortalLinkToken(new PortalLinkTokenPayload
+        {
+            CustomerId = 42, CustomerEmail = Email, StripeCustomerId = "cus_42", IssuedAt = issued, ExpiresAt = issued.AddHours(1)
+        }, "token-key");
+        var read = OfflineUnlockCodeCodec.DecodePortalLinkToken(token, "token-key")!;
+        Assert.Equal((42, Email, "cus_42", issued, issued.AddHours(1)), (read.CustomerId, read.CustomerEmail, read.StripeCustomerId, read.IssuedAt, read.ExpiresAt));
+        Assert.Null(OfflineUnlockCodeCodec.DecodePortalLinkToken(token[..40] + (token[40] == 'A' ? 'B' : 'A') + token[41..], "token-key"));
+    }
+
+    [Fact]
     public void ActivateOffline_RefusesOtherMachineTamperedOtherVendorKeyAndMissingConfig()
     {
         var manager = Create(offlineKey: "vendor-key");

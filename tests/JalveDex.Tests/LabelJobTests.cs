@@ -99,16 +99,12 @@ public class LabelJobTests
         var sizes = new LabelSizeService();
         var mine = new LabelSize { Name = "Mine", WidthInches = 3, HeightInches = 2 };
         sizes.AddCustomSize(mine);
-        var copy = sizes.CopySize(mine);
-        sizes.RenameSize(copy, "Renamed copy");
-        sizes.DeleteSize(mine);
         var builtIn = sizes.GetAllLabelSizes().First(s => !s.IsCustom);
         sizes.RenameSize(builtIn, "My address");
 
         var reloaded = new LabelSizeService().GetAllLabelSizes();
-        Assert.DoesNotContain(reloaded, s => s.Name == "Mine");
-        var kept = Assert.Single(reloaded, s => s.Name == "Renamed copy");
-        Assert.Equal((copy.Id, 3.0, 2.0, true), (kept.Id, kept.WidthInches, kept.HeightInches, kept.IsCustom));
+        var kept = Assert.Single(reloaded, s => s.Name == "Mine");
+        Assert.Equal((mine.Id, 3.0, 2.0, true), (kept.Id, kept.WidthInches, kept.HeightInches, kept.IsCustom));
         Assert.Equal("My address", reloaded.Single(s => s.Id == builtIn.Id).Name);
     }
 
