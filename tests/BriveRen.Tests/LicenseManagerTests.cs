@@ -249,5 +249,17 @@ public class LicenseManagerTests : IDisposable
         await Assert.ThrowsAsync<InvalidOperationException>(() => Create(new StandInCustomerAuthProvider(null)).AutoActivateAsync());
         Assert.Empty(_opened);
         NothingStored();
+
+        // A server that answers 401 with no body, as when the token has expired: the call fails, it does not throw
+        var url = $"http://127.0.0.1:{FreePort()}/";
+        using var unauthorized = new HttpListener { Prefixes = { url } };
+        unauthorized.Start();
+        _ = Task.Run(async () =>
+        {
+            var context = await unauthorized.GetContextAsync();
+            context.Response.StatusCode = 401;
+            context.Response.Close();
+        });
+        Assert.Equal("Failed to fetch licenses", (await Create(new StandInCustomerAuthProvider(Email), url: url).GetMyLicensesAsync())!.Message);
     }
 }
