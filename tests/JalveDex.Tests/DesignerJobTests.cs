@@ -165,6 +165,16 @@ public class DesignerJobTests
         var handle = All(ViewOf(shape).Parent).OfType<Border>().First(b => b.ClassId == "ResizeHandle_SE");
         Pan(handle, 20, 5);
         Assert.Equal((x + 30, y - 20, w + 20, h + 5), (shape.X, shape.Y, shape.Width, shape.Height));
+        // Dragged past the label's edge, the handle's edge stops there and the opposite one stays
+        var size = _vm.CurrentLabel!.Size;
+        Pan(handle, 1000, 1000);
+        Assert.Equal((x + 30, y - 20, size.WidthPixels - x - 30, size.HeightPixels - y + 20), (shape.X, shape.Y, shape.Width, shape.Height));
+
+        // A view the canvas has replaced follows its object no more
+        var replaced = (View)ViewOf(shape).Parent!.Parent!;
+        _page.RefreshCanvas();
+        shape.X -= 10;
+        Assert.Equal((x + 30) * _vm.ZoomLevel, AbsoluteLayout.GetLayoutBounds(replaced).X);
     }
 
     [Fact]
@@ -315,6 +325,16 @@ public class DesignerJobTests
         Pick(E<PickerPopup>("ShapeTypePicker"), "Rectangle");
         E<Entry>("StrokeWidthEntry").Text = "4";
         Assert.Equal(("Rectangle", 4.0), (shape.ShapeType, shape.StrokeWidth));
+        // A half-transparent fill keeps its alpha in the panel and through the colour picker's sliders
+        shape.FillColor = Color.FromArgb("#80102030");
+        _vm.SelectObject(text);
+        _vm.SelectObject(shape);
+        Assert.Equal("#80102030", E<Entry>("FillColorEntry").Text);
+        Click("FillColorPickerButton");
+        var colors = All(E<Grid>("MainGrid")).OfType<ColorPickerPopup>().Single();
+        All(colors).OfType<Slider>().First().Value = 255;
+        All(colors).OfType<Button>().Single(b => b.Text == "Select").SendClicked();
+        Assert.Equal(("#80FF2030", 0x80 / 255f), (E<Entry>("FillColorEntry").Text, shape.FillColor.Alpha));
 
         var counter = Add<CounterLabelObject>("btnAddCounter");
         E<Entry>("CounterStartEntry").Text = "7";
@@ -324,6 +344,10 @@ public class DesignerJobTests
         var date = Add<DateTimeLabelObject>("btnAddDateTime");
         Pick(E<PickerPopup>("DateFormatPicker"), "YYYY-MM-DD");
         Assert.Equal("YYYY-MM-DD", date.DateFormat);
+        // With the time included (as a label file can have it), the canvas shows it after the date
+        (date.IncludeTime, date.TimeFormat, date.UseCurrentDateTime, date.FixedDateTime) = (true, "HH:mm", false, new DateTime(2024, 5, 6, 7, 8, 9));
+        _page.RefreshCanvas();
+        Assert.Contains(All(E<AbsoluteLayout>("ObjectsContainer")).OfType<Label>(), l => l.Text == "2024-05-06 07:08");
 
         var image = Add<ImageLabelObject>("btnAddImage");
         var png = Path.Combine(Home, "logo.png");
@@ -459,6 +483,11 @@ public class DesignerJobTests
 
         settings.FindByName<Button>("btnClose").SendClicked();
         Assert.DoesNotContain(settings, E<Grid>("MainGrid").Children);
+
+        // The panel as XAML creates it keeps the auto-update switch too
+        var autoUpdate = new SettingPopup().FindByName<Switch>("switchAutoUpdate");
+        autoUpdate.IsToggled = !autoUpdate.IsToggled;
+        Assert.Equal(autoUpdate.IsToggled, _services.GetRequiredService<SettingService>().AutoUpdateStatus);
     }
 
     [Fact]
@@ -538,6 +567,11 @@ public class DesignerJobTests
         Until(() => _vm.SelectedPrinterOption != null);
         Assert.Same(_vm.SelectedPrinterOption!.Value, _vm.SelectedPrinter);
         Assert.Equal(_vm.SelectedPrinter!.Name, Microsoft.Maui.Storage.Preferences.Get("pref_last_printer", ""));
+        // Showing the page again lists each printer once
+        _page.SendDisappearing();
+        _page.SendAppearing();
+        Until(() => !_vm.IsLoading);
+        Assert.Equal(_vm.AvailablePrinters.Select(p => p.Name), _vm.AvailablePrinterOptions.Select(o => o.Key));
 
         // A label opened with a border: the printed page has it, and nothing else
         _vm.CurrentLabel!.ShowBorder = true;

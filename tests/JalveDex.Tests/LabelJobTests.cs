@@ -124,6 +124,13 @@ public class LabelJobTests
         foreach (var (original, copy) in label.Objects.Zip(fromTemplate.Objects))
             Assert.Equivalent(Props(original, "Id", "ImageSource"), Props(copy, "Id", "ImageSource"));
 
+        // A second template of the same name is kept beside it; a renamed one is kept once, under its new name
+        var other = await templates.CreateTemplateFromLabelAsync(new LabelDocument { Name = "Other" }, "Shelf tag");
+        Assert.Equal(2, (await templates.GetUserTemplatesAsync()).Count(t => t.Name == "Shelf tag"));
+        other.Name = "Bin tag";
+        await templates.SaveTemplateAsync(other);
+        Assert.Equal("Bin tag", Assert.Single(await templates.GetUserTemplatesAsync(), t => t.Id == other.Id).Name);
+
         var shipping = (await templates.GetBuiltInTemplatesAsync()).Single(t => t.Category == "Shipping");
         Assert.Equal(new[] { LabelObjectType.Address, LabelObjectType.Barcode },
             (await templates.CreateLabelFromTemplateAsync(shipping)).Objects.Select(o => o.ObjectType));

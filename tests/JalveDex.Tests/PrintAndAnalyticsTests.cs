@@ -60,6 +60,10 @@ public class PrintAndAnalyticsTests
         vm.ChangeLabelSizeCommand.Execute(size);
         vm.AddTextObjectCommand.Execute(null);
         Place((TextLabelObject)vm.SelectedObject!, 20, 20, 200, 40).Content = "HELLO";
+        // Vertical text at the top left of a box wider than high stays in its box
+        vm.AddTextObjectCommand.Execute(null);
+        var vertical = Place((TextLabelObject)vm.SelectedObject!, 250, 20, 120, 40);
+        (vertical.Content, vertical.IsVertical, vertical.TextAlignment, vertical.VerticalAlignment) = ("HI", true, TextAlignmentOption.Left, VerticalAlignmentOption.Top);
         vm.AddBarcodeObjectCommand.Execute(null);
         Place((BarcodeLabelObject)vm.SelectedObject!, 20, 100, 300, 120).BarcodeData = "JD-4242";
         vm.AddAddressObjectCommand.Execute(null);
@@ -81,6 +85,8 @@ public class PrintAndAnalyticsTests
             var read = new BarcodeReaderGeneric().Decode(new RGBLuminanceSource(page.Bytes, page.Width, page.Height, RGBLuminanceSource.BitmapFormat.BGRA32));
             Assert.Equal(("JD-4242", BarcodeFormat.CODE_128), (read?.Text, read?.BarcodeFormat));
             Assert.True(Dark(Pixels(page, size, 20, 20, 200, 40)) > 500);
+            Assert.True(Dark(Pixels(page, size, 250, 20, 120, 40)) > 50);
+            Assert.Equal(0, Dark(Pixels(page, size, 250, 0, 120, 20)) + Dark(Pixels(page, size, 250, 60, 120, 40)));
             Assert.Equal(0, Dark(Pixels(page, size, 20, 460, 340, 100)));
         }
         Assert.Equal(Pixels(pages[0], size, 20, 20, 200, 40), Pixels(pages[1], size, 20, 20, 200, 40));
@@ -105,6 +111,34 @@ public class PrintAndAnalyticsTests
         Assert.DoesNotContain(vm.AvailablePrinters, p => p.IsConnected);
         Assert.False(await services.GetRequiredService<IPrintService>().PrintPreviewAsync(vm.CurrentLabel!));
         Assert.Equal(earlier, Directory.GetFiles(PrintDir));
+    }
+
+    [Fact]
+    public async Task UpdateDownloadOfAFileAlreadyPartlyThereIsTheServersFileWhenTheServerSendsItWhole()
+    {
+        // An update server that ignores the range asked for and sends the whole file
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var url = $"http://{listener.LocalEndpoint}/JalveDex.zip";
+        listener.Stop();
+        using var server = new HttpListener { Prefixes = { url.Replace("JalveDex.zip", "") } };
+        server.Start();
+        _ = Task.Run(async () =>
+        {
+            var context = await server.GetContextAsync();
+            await context.Response.OutputStream.WriteAsync("NEW INSTALLER"u8.ToArray());
+            context.Response.Close();
+        });
+        MauiProgram.CreateMauiApp();
+        var path = Path.Combine(Directory.CreateTempSubdirectory("jalvedex-update-").FullName, "JalveDex.zip");
+        File.WriteAllText(path, "OLD");
+
+        await JalveDex.Core.AppManager.DownloadFile(url, path, new Progress<double>());
+
+        if (Microsoft.Maui.Networking.Connectivity.Current.NetworkAccess == Microsoft.Maui.Networking.NetworkAccess.Internet)
+            Assert.Equal("NEW INSTALLER", File.ReadAllText(path));
+        else
+            Assert.True(JalveDex.Core.AppManager.DownloadFailed);
     }
 
     [Fact]

@@ -148,7 +148,7 @@ public class AppManager
                 if (Connectivity.Current.NetworkAccess != NetworkAccess.Internet)
                 {
                     LogHandler.LogInfo("No internet connection available for update check");
-                    return;
+                    break;
                 }
 
                 using (var client = new HttpClient())
@@ -175,11 +175,15 @@ public class AppManager
 
                         response.EnsureSuccessStatusCode();
 
+                        // A server that ignores the range sends the whole file again: start it over
+                        if (response.StatusCode != System.Net.HttpStatusCode.PartialContent)
+                            existingFileLength = 0;
+
                         var contentLength = response.Content.Headers.ContentLength;
                         long totalBytesToDownload = contentLength.HasValue ? contentLength.Value + existingFileLength : existingFileLength;
                         byte[] buffer = new byte[1048576]; // 1 MB
 
-                        using (var fileStream = new FileStream(filePath, FileMode.Append, FileAccess.Write, FileShare.None))
+                        using (var fileStream = new FileStream(filePath, existingFileLength > 0 ? FileMode.Append : FileMode.Create, FileAccess.Write, FileShare.None))
                         using (var contentStream = await response.Content.ReadAsStreamAsync())
                         {
                             var totalReadBytes = existingFileLength;

@@ -59,8 +59,9 @@ namespace JalveDex.CustomViews
 				nameof(SelectedIndexes),
 				typeof(ObservableCollection<int>),
 				typeof(PickerPopup),
-				new ObservableCollection<int>(),
-				BindingMode.TwoWay);
+				null,
+				BindingMode.TwoWay,
+				defaultValueCreator: _ => new ObservableCollection<int>());
 
 		public ObservableCollection<int> SelectedIndexes
 		{
@@ -186,12 +187,17 @@ namespace JalveDex.CustomViews
 				control.UpdateLabelFromItem(newValue);
 			}
 			else
-				// Wait until loaded, then apply
-				control.Loaded += (_, _) =>
+			{
+				// Wait until loaded, then apply the value selected by then, once
+				EventHandler? applyOnLoaded = null;
+				applyOnLoaded = (_, _) =>
 								  {
-									  control.UpdateSelectedItemByValue(newValue);
-									  control.UpdateLabelFromItem(newValue);
+									  control.Loaded -= applyOnLoaded;
+									  control.UpdateSelectedItemByValue(control.SelectedItem);
+									  control.UpdateLabelFromItem(control.SelectedItem);
 								  };
+				control.Loaded += applyOnLoaded;
+			}
 		}
 
 		public static readonly BindableProperty ContentBackgroundColorProperty =
@@ -792,6 +798,8 @@ namespace JalveDex.CustomViews
 
 			bool selectedSet = false;
 
+			// In multi-select mode, checking and unchecking cells here changes no selected indexes
+			_isBulkUpdatingItems = IsMultiSelect;
 			foreach (var cell in _listView.TemplatedItems.OfType<CustomViewCell>())
 			{
 				if (!selectedSet && Equals(cell.BindingContext, data))
@@ -812,6 +820,7 @@ namespace JalveDex.CustomViews
 					}
 				}
 			}
+			_isBulkUpdatingItems = false;
 		}
 
 

@@ -413,6 +413,7 @@ public class PickerPopup : Border
         {
             SelectedIndexes?.Add(0);
             SelectedIndex = 0;
+            SelectedItem = ItemsSource.Cast<object>().First();
             UpdateLabelFromItem(SelectedItem);
         }
         ActionSingleton.Instance.UpdatePrintCopiesAction?.Invoke();

@@ -57,6 +57,9 @@ namespace JalveDex.Models
                     _ => dateToDisplay.ToString("MM/dd/yyyy")
                 };
 
+                if (IncludeTime)
+                    dateString += " " + dateToDisplay.ToString(TimeFormat);
+
                 return dateString;
             }
         }

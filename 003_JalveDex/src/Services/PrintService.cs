@@ -1097,6 +1097,8 @@ namespace JalveDex.Services
 
             // Available width/height inside padding
             float availableWidth = (float)obj.Width - (textPadding * 2);
+            // The box the text is laid out in: the object's own, or for vertical text the rotated one
+            float boxX = (float)obj.X, boxY = (float)obj.Y, boxWidth = (float)obj.Width, boxHeight = (float)obj.Height;
             
             // Handle vertical text by rotating the text
             if (obj.IsVertical)
@@ -1104,6 +1106,7 @@ namespace JalveDex.Services
                 var centerX = (float)(obj.X + obj.Width / 2);
                 var centerY = (float)(obj.Y + obj.Height / 2);
                 canvas.RotateDegrees(270, centerX, centerY); // Rotate 270 degrees
+                (boxX, boxY, boxWidth, boxHeight) = (centerX - boxHeight / 2, centerY - boxWidth / 2, boxHeight, boxWidth);
                 availableWidth = (float)obj.Height - (textPadding * 2); // Swap dimensions for vertical text
             }
             
@@ -1117,9 +1120,9 @@ namespace JalveDex.Services
             // Calculate horizontal position respecting padding
             float xPos = paint.TextAlign switch
             {
-                SkiaSharp.SKTextAlign.Center => (float)(obj.X + obj.Width / 2),
-                SkiaSharp.SKTextAlign.Right => (float)(obj.X + obj.Width - textPadding),
-                _ => (float)(obj.X + textPadding)
+                SkiaSharp.SKTextAlign.Center => boxX + boxWidth / 2,
+                SkiaSharp.SKTextAlign.Right => boxX + boxWidth - textPadding,
+                _ => boxX + textPadding
             };
             
             // Handle multi-line text with wrapping using letter spacing
@@ -1149,10 +1152,10 @@ namespace JalveDex.Services
             
             float startY = obj.VerticalAlignment switch
             {
-                VerticalAlignmentOption.Top => (float)obj.Y + textPadding - lineHeight.Ascent,
-                VerticalAlignmentOption.Middle => (float)obj.Y + ((float)obj.Height - totalHeight) / 2 - lineHeight.Ascent,
-                VerticalAlignmentOption.Bottom => (float)obj.Y + (float)obj.Height - totalHeight - textPadding - lineHeight.Ascent,
-                _ => (float)obj.Y + ((float)obj.Height - totalHeight) / 2 - lineHeight.Ascent
+                VerticalAlignmentOption.Top => boxY + textPadding - lineHeight.Ascent,
+                VerticalAlignmentOption.Middle => boxY + (boxHeight - totalHeight) / 2 - lineHeight.Ascent,
+                VerticalAlignmentOption.Bottom => boxY + boxHeight - totalHeight - textPadding - lineHeight.Ascent,
+                _ => boxY + (boxHeight - totalHeight) / 2 - lineHeight.Ascent
             };
 
             // Draw wrapped lines that fit within the text box bounds
@@ -1160,8 +1163,8 @@ namespace JalveDex.Services
             foreach (var wrappedLine in wrappedLines)
             {
                 // Check if this line fits within the vertical bounds of the text box
-                if (currentY - lineHeight.Ascent >= obj.Y + textPadding &&
-                    currentY - lineHeight.Descent <= obj.Y + obj.Height - textPadding)
+                if (currentY - lineHeight.Ascent >= boxY + textPadding &&
+                    currentY - lineHeight.Descent <= boxY + boxHeight - textPadding)
                 {
                     if (obj.LetterSpacing > 0)
                     {

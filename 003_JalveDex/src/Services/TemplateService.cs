@@ -80,15 +80,20 @@ public class TemplateService : ITemplateService
                 Directory.CreateDirectory(templatesPath);
             }
             
-            // Create filename from template name
-            var fileName = SanitizeFileName(template.Name) + ".template.json";
+            // Create filename from template name and id, so templates of the same name keep their own files
+            var fileName = SanitizeFileName(template.Name) + "." + template.Id + ".template.json";
             var filePath = Path.Combine(templatesPath, fileName);
+            var oldFilePath = template.FilePath;
             
             template.FilePath = filePath;
             template.ModifiedAt = DateTime.Now;
             
             var json = JsonSerializer.Serialize(template, GetJsonOptions());
             await File.WriteAllTextAsync(filePath, json);
+            
+            // A renamed template leaves no file under its old name
+            if (!string.IsNullOrEmpty(oldFilePath) && oldFilePath != filePath && File.Exists(oldFilePath))
+                File.Delete(oldFilePath);
             
             _cachedTemplates = null;
             return true;

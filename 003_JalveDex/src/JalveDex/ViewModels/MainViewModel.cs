@@ -40,6 +40,7 @@ public partial class MainViewModel : ObservableObject
             
             var printers = (await _printService.GetPrintersAsync()).ToList();
             AvailablePrinters = new ObservableCollection<PrinterInfo>(printers);
+            AvailablePrinterOptions.Clear();
             foreach (var p in AvailablePrinters)
             {
                 AvailablePrinterOptions.Add(new PickerOption<string, PrinterInfo>()

@@ -344,10 +344,11 @@ namespace JalveDex.Views
                     double maxX = labelSize.WidthPixels - labelSize.MarginRightPixels - minX;
                     double maxY = labelSize.HeightPixels - labelSize.MarginBottomPixels - minY;
 
-                    newX = Math.Max(minX, Math.Min(newX, minX + maxX - newWidth));
-                    newY = Math.Max(minY, Math.Min(newY, minY + maxY - newHeight));
-                    newWidth = Math.Min(newWidth, minX + maxX - newX);
-                    newHeight = Math.Min(newHeight, minY + maxY - newY);
+                    // The dragged edges stop at the margins; the opposite edges stay where they are
+                    newWidth = Math.Min(newX + newWidth, minX + maxX) - Math.Max(minX, newX);
+                    newHeight = Math.Min(newY + newHeight, minY + maxY) - Math.Max(minY, newY);
+                    newX = Math.Max(minX, newX);
+                    newY = Math.Max(minY, newY);
 
                     obj.X = newX;
                     obj.Y = newY;

@@ -157,7 +157,7 @@ public partial class MainPage : ContentPage
         string url = "https://scanner.example/labelscan/";
         string encodedReferer = Uri.EscapeDataString(url);
         string encodedEmail = Uri.EscapeDataString(settings.LicenseEmail);
-        string finalUrl = $"ambirscan://open?url={encodedEmail}";
+        string finalUrl = $"ambirscan://open?url={encodedReferer}";
 
         await Launcher.Default.OpenAsync(finalUrl);
     }

@@ -621,8 +621,12 @@ public partial class MainPage : ContentPage
         handle.GestureRecognizers.Add(panGesture);
     }
 
+    // The pan's total offset at its previous update: each update resizes by what it adds
+    private Point _resizePanLastTotal;
+
     private void OnResizeHandlePan(LabelObject obj, string position, PanUpdatedEventArgs e)
     {
+        if (e.StatusType == GestureStatus.Started) _resizePanLastTotal = Point.Zero;
         if (e.StatusType != GestureStatus.Running) return;
         
         // Only shapes have all of these property values needed for resizing
@@ -632,8 +636,9 @@ public partial class MainPage : ContentPage
         }
         
         double zoom = ViewModel.ZoomLevel;
-        double deltaX = e.TotalX / zoom;
-        double deltaY = e.TotalY / zoom;
+        double deltaX = (e.TotalX - _resizePanLastTotal.X) / zoom;
+        double deltaY = (e.TotalY - _resizePanLastTotal.Y) / zoom;
+        _resizePanLastTotal = new Point(e.TotalX, e.TotalY);
         
         switch (position)
         {
@@ -1902,7 +1907,6 @@ public partial class MainPage : ContentPage
         ViewModel.PrintSegmentTotals = [];
         ViewModel.PrintSegmentTotals.Add(0);
         ViewModel.PrintAddressesCompleted = 0;
-        ViewModel.PrintAddressStartIndex = 0;
         
         // Resume logic if printing on pause
         if (ViewModel.PrintingPaused)
@@ -1912,6 +1916,7 @@ public partial class MainPage : ContentPage
         }
         else
         {
+            ViewModel.PrintAddressStartIndex = 0;
             // Validate and apply starting number even when not paused
             if (ViewModel.StartingLabelIndex < 0)
                 ViewModel.StartingLabelIndex = 0;
@@ -2115,7 +2120,7 @@ public partial class MainPage : ContentPage
         }
         
         UpdatePositionSizePanel(ViewModel.SelectedLabelObject);
-        ViewModel.SelectedLabelObject.RequestRedraw();
+        ViewModel.SelectedLabelObject?.RequestRedraw();
     }
 
     private void ImbServiceTypeEntryUnfocused(object sender, FocusEventArgs e)
@@ -2131,7 +2136,7 @@ public partial class MainPage : ContentPage
         }
         
         UpdatePositionSizePanel(ViewModel.SelectedLabelObject);
-        ViewModel.SelectedLabelObject.RequestRedraw();
+        ViewModel.SelectedLabelObject?.RequestRedraw();
     }
 
     private void ImbMailerIdEntryUnfocused(object sender, FocusEventArgs e)
@@ -2147,7 +2152,7 @@ public partial class MainPage : ContentPage
         }
         
         UpdatePositionSizePanel(ViewModel.SelectedLabelObject);
-        ViewModel.SelectedLabelObject.RequestRedraw();
+        ViewModel.SelectedLabelObject?.RequestRedraw();
     }
 
     private void ImbSerialNumberEntryUnfocused(object sender, FocusEventArgs e)
@@ -2163,7 +2168,7 @@ public partial class MainPage : ContentPage
         }
         
         UpdatePositionSizePanel(ViewModel.SelectedLabelObject);
-        ViewModel.SelectedLabelObject.RequestRedraw();
+        ViewModel.SelectedLabelObject?.RequestRedraw();
     }
     #endregion
 }

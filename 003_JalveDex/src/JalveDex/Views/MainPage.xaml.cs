@@ -337,6 +337,9 @@ public partial class MainPage : ContentPage
         }
     }
 
+    // The change handler of each object's current canvas view, removed when the view is built again
+    private readonly System.Runtime.CompilerServices.ConditionalWeakTable<LabelObject, System.ComponentModel.PropertyChangedEventHandler> _objectViewHandlers = new();
+
     private View CreateObjectView(LabelObject obj, double zoom)
     {
         View content;
@@ -390,7 +393,9 @@ public partial class MainPage : ContentPage
         View finalView = CreateResizableContainer(obj, border, zoom);
 
         // Update selection appearance when IsSelected changes
-        obj.PropertyChanged += (s, e) =>
+        if (_objectViewHandlers.TryGetValue(obj, out var oldHandler))
+            obj.PropertyChanged -= oldHandler;
+        System.ComponentModel.PropertyChangedEventHandler handler = (s, e) =>
         {
             if (e.PropertyName == nameof(LabelObject.IsSelected))
             {
@@ -448,6 +453,8 @@ public partial class MainPage : ContentPage
                 }
             }
         };
+        _objectViewHandlers.AddOrUpdate(obj, handler);
+        obj.PropertyChanged += handler;
 
         return finalView;
     }

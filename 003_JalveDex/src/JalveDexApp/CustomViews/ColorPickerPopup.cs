@@ -286,7 +286,7 @@ public class ColorPickerPopup : ContentView
     {
         if (_isUpdating) return;
         
-        _selectedColor = Color.FromRgb((int)_redSlider.Value, (int)_greenSlider.Value, (int)_blueSlider.Value);
+        _selectedColor = Color.FromRgba((int)_redSlider.Value, (int)_greenSlider.Value, (int)_blueSlider.Value, (int)(_selectedColor.Alpha * 255));
         UpdateUI(true);
     }
 
@@ -341,8 +341,10 @@ public class ColorPickerPopup : ContentView
         int r = (int)(color.Red * 255);
         int g = (int)(color.Green * 255);
         int b = (int)(color.Blue * 255);
+        int a = (int)(color.Alpha * 255);
         
-        return $"#{r:X2}{g:X2}{b:X2}";
+        // Opaque colors as #RRGGBB, others keep their alpha as #AARRGGBB
+        return a < 255 ? $"#{a:X2}{r:X2}{g:X2}{b:X2}" : $"#{r:X2}{g:X2}{b:X2}";
     }
 
     public static Color HexToColor(string hex)

@@ -201,8 +201,8 @@ namespace JalveDex.Views
             await HandleImportAddressPopupCallback(
                 await FilePickerService.ExtractFilePermissions(
                     await FilePickerService.PickFilesAsync(new FilePickerFileType(new Dictionary<DevicePlatform, IEnumerable<string>>{ 
-                        { DevicePlatform.iOS,    new[] { "ada" } }, { DevicePlatform.MacCatalyst, new[] { "ada" } }, { DevicePlatform.Android,  new[] { "ada" } }, 
-                        { DevicePlatform.WinUI,  new[] { "ada" } }, { DevicePlatform.Tizen,  new[] { "ada" } } 
+                        { DevicePlatform.iOS,    new[] { "public.comma-separated-values-text", "org.openxmlformats.spreadsheetml.sheet", "com.microsoft.excel.xls" } }, { DevicePlatform.MacCatalyst, new[] { "csv", "xlsx", "xls" } }, { DevicePlatform.Android,  new[] { "text/csv", "application/vnd.openxmlformats-officedocument.spreadsheetml.sheet", "application/vnd.ms-excel" } }, 
+                        { DevicePlatform.WinUI,  new[] { ".csv", ".xlsx", ".xls" } }, { DevicePlatform.Tizen,  new[] { "text/csv", "application/vnd.openxmlformats-officedocument.spreadsheetml.sheet", "application/vnd.ms-excel" } } 
                     }), true)
                 )
             );

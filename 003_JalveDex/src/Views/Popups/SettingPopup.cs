@@ -50,6 +50,7 @@ namespace JalveDex.Views.Popups
         {
             InitializeComponent();
             _licenseService = MauiProgram.Services.GetService<LicenseService>();
+            _settingService = MauiProgram.Services.GetService<SettingService>();
             _selectedUnit = RulerUnit.Inches;
 
             InitializeSettings();

@@ -253,9 +253,10 @@ public partial class ImportAddressPopup : Popup
 
             uniqueIdPicker.SelectedIndexChanged += (s, e) =>
             {
-                if (uniqueIdPicker.SelectedIndex <= 0) return;
+                if (uniqueIdPicker.SelectedIndex <= 0) { _columnMapping.Remove("UniqueId"); return; }
 
                 var selectedColumn = headers[uniqueIdPicker.SelectedIndex - 1];
+                _columnMapping["UniqueId"] = selectedColumn;
                 var values = new List<string>();
 
                 // 実際のデータ行から値を取得（インデックス1から、つまりヘッダー行を除外）

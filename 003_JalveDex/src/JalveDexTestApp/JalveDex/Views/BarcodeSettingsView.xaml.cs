@@ -270,6 +270,11 @@ namespace JalveDex.Views
                 _viewModel.ColumnName = barcodeObj.ColumnName ?? "";
                 _viewModel.ColumnJustification = barcodeObj.ColumnJustification;
                 _viewModel.Symbology = barcodeObj.Symbology;
+                // The size and alignment groups show the object's values, one button each
+                _viewModel.BarcodeSize = barcodeObj.BarcodeSize;
+                _viewModel.BarcodeAlignment = barcodeObj.BarcodeAlignment;
+                UpdateBarcodeSizeButtons();
+                UpdateBarcodeAlignmentButtons();
             }
 
             if (BarcodeLetterSpacingSlider != null)

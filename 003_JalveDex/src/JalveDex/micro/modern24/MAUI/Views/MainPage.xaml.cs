@@ -1684,8 +1684,9 @@ public partial class MainPage : ContentPage
 
         MainThread.BeginInvokeOnMainThread(() =>
         {
-            HorizontalRuler.WidthRequest = viewModel.LabelWidth * zoom / (viewModel.UseMillimeters ? 1 : 25.4);
-            VerticalRuler.HeightRequest = viewModel.LabelHeight * zoom / (viewModel.UseMillimeters ? 1 : 25.4);
+            // The rulers span the canvas (label size times zoom) in either display unit
+            HorizontalRuler.WidthRequest = viewModel.LabelWidth * zoom;
+            VerticalRuler.HeightRequest = viewModel.LabelHeight * zoom;
         });
     }
 
@@ -1782,10 +1783,10 @@ public partial class MainPage : ContentPage
     {
         if (BindingContext is not MainViewModel viewModel)
             return;
-        viewModel.ObjectXEntry = ((obj.Container?.X ?? 0) / viewModel.ZoomLevel / 100 * 25.4).ToString("F3");
-        viewModel.ObjectYEntry = ((obj.Container?.Y ?? 0) / viewModel.ZoomLevel / 100 * 25.4).ToString("F3");
-        viewModel.ObjectWidthEntry = (obj.Container?.Width / viewModel.ZoomLevel / 100 * 25.4)?.ToString("F3") ?? "0.000";
-        viewModel.ObjectHeightEntry = (obj.Container?.Height / viewModel.ZoomLevel / 100 * 25.4)?.ToString("F3") ?? "0.000";
+        viewModel.ObjectXEntry = ((obj.Container?.X ?? 0) / (viewModel.ZoomLevel / 100.0) * 25.4).ToString("F3");
+        viewModel.ObjectYEntry = ((obj.Container?.Y ?? 0) / (viewModel.ZoomLevel / 100.0) * 25.4).ToString("F3");
+        viewModel.ObjectWidthEntry = (obj.Container?.Width / (viewModel.ZoomLevel / 100.0) * 25.4)?.ToString("F3") ?? "0.000";
+        viewModel.ObjectHeightEntry = (obj.Container?.Height / (viewModel.ZoomLevel / 100.0) * 25.4)?.ToString("F3") ?? "0.000";
     }
 
     #endregion PanelPositionSize
