@@ -13,7 +13,7 @@ using BriveRen.Shared.Enums;
 namespace BriveRen.Client;
 
 /// <summary>
-/// Main entry point for license management. Emits LicenseLost event when background heartbeat fails (F-CLI-09).
+/// Main entry point for license management. Emits LicenseLost event when background heartbeat fails.
 /// </summary>
 public partial class LicenseManager : ILicenseManager, IDisposable
 {
