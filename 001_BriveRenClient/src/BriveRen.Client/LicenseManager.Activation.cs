@@ -1,12 +1,6 @@
-using System.Net.Http.Json;
-using System.Text.Json;
-using Microsoft.Extensions.DependencyInjection;
 using BriveRen.Client.Models;
-using BriveRen.Client.Services;
 using BriveRen.Shared.DTOs;
 using BriveRen.Shared.Enums;
-using LicenseInfo = BriveRen.Client.Models.LicenseInfo;
-using ActivationResult = BriveRen.Client.Models.ActivationResult;
 
 namespace BriveRen.Client;
 
@@ -113,7 +107,7 @@ public partial class LicenseManager : ILicenseManager, IDisposable
 
     public async Task<ActivationResult> AutoActivateAsync()
     {
-        var savedKey = await GetSavedLicenseKeyAsync();
+        var accessToken = await GetAccessTokenAsync();
         var machineCode = GetMachineCode();
 
         var request = new AutoActivateRequest
@@ -123,7 +117,7 @@ public partial class LicenseManager : ILicenseManager, IDisposable
             MachineName = Environment.MachineName
         };
 
-        var response = await apiClient.AutoActivateAsync(request, savedKey);
+        var response = await apiClient.AutoActivateAsync(request, accessToken);
 
         if (!response.Success)
         {

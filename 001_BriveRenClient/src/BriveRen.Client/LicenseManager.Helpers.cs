@@ -22,11 +22,6 @@ public partial class LicenseManager : ILicenseManager, IDisposable
             ?? throw new InvalidOperationException("Customer sign-in was cancelled.");
     }
 
-    private Task<string> d() => GetAccessTokenAsync();
-
-    // activate-auto authenticates with the customer's Entra token.
-    private Task<string> GetSavedLicenseKeyAsync() => GetAccessTokenAsync();
-
     private void SaveLocalLicense(string licenseKey, string machineCode, ActivationResponse response)
         => StoreLicense(licenseKey, machineCode, response.LicenseType, response.Features, response.ExpiresAt, response.ActivationExpiresAt, response.IsHidden);
 

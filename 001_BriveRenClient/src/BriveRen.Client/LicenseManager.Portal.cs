@@ -1,43 +1,34 @@
-using System;
-using System.Collections.Generic;
-using System.Net.Http;
-using System.Net.Http.Json;
-using System.Net.Http.Headers;
-using System.Security.Cryptography;
-using System.Text.Json;
-using System.Threading.Tasks;
 using BriveRen.Shared;
 using BriveRen.Shared.DTOs;
-using BriveRen.Client.Models;
 
 namespace BriveRen.Client
 {
     public partial class LicenseManager : ILicenseManager, IDisposable
     {
-        private async System.Threading.Tasks.Task<List<ZohoPlanInfo>> LoadZohoPlansAsync(string key)
+        private async Task<List<ZohoPlanInfo>> LoadZohoPlansAsync(string productCode)
         {
-            var response = await apiClient.GetZohoPlansAsync(key);
+            var response = await apiClient.GetZohoPlansAsync(productCode);
             return response.Success ? response.Plans : new List<ZohoPlanInfo>();
         }
 
-        private async System.Threading.Tasks.Task<SubscriptionLookupResponse> LookupSubscriptionAsync(string key, System.Func<string, System.Threading.Tasks.Task> openPortal)
+        private async Task<SubscriptionLookupResponse> LookupSubscriptionAsync(string email, Func<string, Task> openPortal)
         {
-            var lookup = await apiClient.CheckSubscriptionProviderAsync(key);
+            var lookup = await apiClient.CheckSubscriptionProviderAsync(email);
             if (lookup.Success && lookup.Provider == ResourceStrings.LookupString(11913) && !string.IsNullOrEmpty(lookup.PortalUrl))
                 await openPortal(lookup.PortalUrl);
             return lookup;
         }
 
-        private async System.Threading.Tasks.Task<bool> OpenPortalSessionAsync(System.Func<string, System.Threading.Tasks.Task> openPortal)
+        private async Task<bool> OpenPortalSessionAsync(Func<string, Task> openPortal)
         {
-            var token = await d();
+            var token = await GetAccessTokenAsync();
             var session = await apiClient.GetMyPortalSessionAsync(token);
             if (!session.Success || string.IsNullOrEmpty(session.PortalUrl)) return false;
             await openPortal(session.PortalUrl);
             return true;
         }
 
-        private async Task<bool> OpenSubscriptionUrlAsync(string key, System.Func<string, System.Threading.Tasks.Task> openPortal)
+        private async Task<bool> OpenSubscriptionUrlAsync(string key, Func<string, Task> openPortal)
         {
             var url = await GetSubscriptionPortalUrlAsync(key);
             if (string.IsNullOrEmpty(url)) return false;
@@ -45,7 +36,7 @@ namespace BriveRen.Client
             return true;
         }
 
-        private async Task<bool> NavigateSubscriptionPortalAsync(string key, System.Func<string, System.Threading.Tasks.Task> openPortal)
+        private async Task<bool> NavigateSubscriptionPortalAsync(string key, Func<string, Task> openPortal)
         {
             var url = await GetSubscriptionPortalUrlAsync(key);
             if (string.IsNullOrEmpty(url)) return false;
@@ -55,13 +46,13 @@ namespace BriveRen.Client
 
         private async Task<PortalLinkResponse> RequestPortalLinkAsync()
         {
-            var token = await d();
+            var token = await GetAccessTokenAsync();
             return await apiClient.RequestMyPortalLinkAsync(token);
         }
 
         private async Task<PortalLinkResponse> RequestZohoPortalLinkAsync()
         {
-            var token = await d();
+            var token = await GetAccessTokenAsync();
             return await apiClient.RequestMyZohoPortalLinkAsync(token);
         }
     }
