@@ -1,8 +1,4 @@
-using BriveRen.Client.Auth;
-using BriveRen.Client.Http;
-using BriveRen.Client.MachineCode;
 using BriveRen.Client.Models;
-using BriveRen.Client.Storage;
 using BriveRen.Shared.DTOs;
 
 namespace BriveRen.Client;

@@ -1,4 +1,3 @@
-using System.Net.Http.Json;
 using BriveRen.Client.Models;
 using BriveRen.Shared;
 using BriveRen.Shared.DTOs;

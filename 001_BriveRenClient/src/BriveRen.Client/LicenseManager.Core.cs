@@ -1,5 +1,4 @@
 using BriveRen.Client.Models;
-using BriveRen.Shared;
 using BriveRen.Shared.DTOs;
 
 namespace BriveRen.Client;

@@ -1,12 +1,8 @@
-using System.Collections.Concurrent;
 using BriveRen.Client.Localization;
-using BriveRen.Client.MachineCode;
 using BriveRen.Client.Models;
 using BriveRen.Client.Resources;
-using BriveRen.Client.Services;
 using BriveRen.Shared.DTOs;
 using BriveRen.Shared.Enums;
-using Microsoft.Extensions.DependencyInjection;
 
 namespace BriveRen.Client;
 

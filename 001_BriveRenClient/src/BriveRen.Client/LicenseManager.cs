@@ -1,14 +1,11 @@
-using System.Security.Cryptography;
 using BriveRen.Client.Auth;
 using BriveRen.Client.Heartbeat;
 using BriveRen.Client.Http;
 using BriveRen.Client.MachineCode;
 using BriveRen.Client.Models;
 using BriveRen.Client.Storage;
-using BriveRen.Shared;
 using BriveRen.Shared.Crypto;
 using BriveRen.Shared.DTOs;
-using BriveRen.Shared.Enums;
 
 namespace BriveRen.Client;
 

@@ -1,5 +1,4 @@
 using System.Net.Http.Json;
-using BriveRen.Client.Models;
 using BriveRen.Shared.DTOs;
 
 namespace BriveRen.Client.Http;
