@@ -44,14 +44,14 @@ public partial class LicenseManager : ILicenseManager, IDisposable
     public async Task<SubscriptionResult> SubscribeWithCheckoutAsync(
         string email,
         string? name = null,
-        string? planType = null,
+        string? stripePriceId = null,
         IProgress<string>? progress = null,
         Func<string, Task>? openBrowserAsync = null,
         CancellationToken cancellationToken = default)
     {
         var checkout = await CreateCheckoutAsync(
             managerOptions.AppId,
-            planType,
+            stripePriceId,
             email,
             name);
 
