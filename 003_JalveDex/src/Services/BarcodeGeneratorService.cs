@@ -49,7 +49,7 @@ namespace JalveDex.Services
                 };
 
                 var pixelData = writer.Write(content);
-                var imageBytes = ConvertToPng(pixelData.Pixels, pixelData.Width, pixelData.Height, content, showText, height);
+                var imageBytes = ConvertToBmp(pixelData.Pixels, pixelData.Width, pixelData.Height, content, showText, height);
                 
                 _barcodeCache[cacheKey] = imageBytes;
                 return imageBytes;
@@ -93,7 +93,7 @@ namespace JalveDex.Services
             };
         }
 
-        private byte[] ConvertToPng(byte[] pixels, int width, int height, string content, bool showText, int totalHeight)
+        private byte[] ConvertToBmp(byte[] pixels, int width, int height, string content, bool showText, int totalHeight)
         {
             using var ms = new MemoryStream();
 
