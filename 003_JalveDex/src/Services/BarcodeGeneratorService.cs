@@ -1,7 +1,4 @@
-using Microsoft.Maui.Graphics;
-using SkiaSharp;
 using ZXing;
-using ZXing.Rendering;
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -71,25 +68,25 @@ namespace JalveDex.Services
                    type.Contains("4-STATE");
         }
 
-        private ZXing.BarcodeFormat GetBarcodeFormat(string barcodeType)
+        private BarcodeFormat GetBarcodeFormat(string barcodeType)
         {
             return barcodeType?.ToUpperInvariant() switch
             {
-                "CODE128" or "CODE 128" => ZXing.BarcodeFormat.CODE_128,
-                "CODE 39" or "CODE39" => ZXing.BarcodeFormat.CODE_39,
-                "CODE 93" or "CODE93" => ZXing.BarcodeFormat.CODE_93,
-                "EAN-13" or "EAN13" => ZXing.BarcodeFormat.EAN_13,
-                "EAN-8" or "EAN8" => ZXing.BarcodeFormat.EAN_8,
-                "UPC-A" or "UPCA" => ZXing.BarcodeFormat.UPC_A,
-                "UPC-E" or "UPCE" => ZXing.BarcodeFormat.UPC_E,
-                "ITF-14" or "ITF" or "INTERLEAVED 2 OF 5" => ZXing.BarcodeFormat.ITF,
-                "CODABAR" => ZXing.BarcodeFormat.CODABAR,
-                "QR CODE" or "QRCODE" or "QR" => ZXing.BarcodeFormat.QR_CODE,
-                "DATAMATRIX" or "DATA MATRIX" => ZXing.BarcodeFormat.DATA_MATRIX,
-                "PDF417" => ZXing.BarcodeFormat.PDF_417,
-                "AZTEC" => ZXing.BarcodeFormat.AZTEC,
-                "USPS" or "IMB" or "INTELLIGENT MAIL" or "INTELLIGENT MAIL (USPS)" => ZXing.BarcodeFormat.IMB,
-                _ => ZXing.BarcodeFormat.CODE_128
+                "CODE128" or "CODE 128" => BarcodeFormat.CODE_128,
+                "CODE 39" or "CODE39" => BarcodeFormat.CODE_39,
+                "CODE 93" or "CODE93" => BarcodeFormat.CODE_93,
+                "EAN-13" or "EAN13" => BarcodeFormat.EAN_13,
+                "EAN-8" or "EAN8" => BarcodeFormat.EAN_8,
+                "UPC-A" or "UPCA" => BarcodeFormat.UPC_A,
+                "UPC-E" or "UPCE" => BarcodeFormat.UPC_E,
+                "ITF-14" or "ITF" or "INTERLEAVED 2 OF 5" => BarcodeFormat.ITF,
+                "CODABAR" => BarcodeFormat.CODABAR,
+                "QR CODE" or "QRCODE" or "QR" => BarcodeFormat.QR_CODE,
+                "DATAMATRIX" or "DATA MATRIX" => BarcodeFormat.DATA_MATRIX,
+                "PDF417" => BarcodeFormat.PDF_417,
+                "AZTEC" => BarcodeFormat.AZTEC,
+                "USPS" or "IMB" or "INTELLIGENT MAIL" or "INTELLIGENT MAIL (USPS)" => BarcodeFormat.IMB,
+                _ => BarcodeFormat.CODE_128
             };
         }
 
