@@ -55,19 +55,19 @@ public class LabelService : ILabelService
     {
         try
         {
-            var json = await File.ReadAllTextAsync(filePath);
+            var fileText = await File.ReadAllTextAsync(filePath);
             
             LabelDocument? label = null;
             
             if (System.IO.Path.GetExtension(filePath).ToLowerInvariant() == ".lbl")
             {
-                label = LabelXmlSerializer.Deserialize(json);
+                label = LabelXmlSerializer.Deserialize(fileText);
             }
             else
             {
                 // Legacy JSON support
                 var options = GetJsonOptions();
-                label = JsonSerializer.Deserialize<LabelDocument>(json, options);
+                label = JsonSerializer.Deserialize<LabelDocument>(fileText, options);
             }
 
             if (label != null)
@@ -109,9 +109,9 @@ public class LabelService : ILabelService
                 path = System.IO.Path.ChangeExtension(path, ".lbl");
             }
 
-            var json = LabelXmlSerializer.Serialize(label);
+            var xml = LabelXmlSerializer.Serialize(label);
             
-            await File.WriteAllTextAsync(path, json);
+            await File.WriteAllTextAsync(path, xml);
             
             label.FilePath = path;
             label.IsDirty = false;
