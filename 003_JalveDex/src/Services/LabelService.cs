@@ -1,7 +1,5 @@
 using System.Text.Json;
-using System.Text.Json.Serialization;
 using JalveDex.Models;
-using Microsoft.Maui.Graphics;
 using Microsoft.Extensions.DependencyInjection;
 
 namespace JalveDex.Services;
@@ -59,7 +57,7 @@ public class LabelService : ILabelService
             
             LabelDocument? label = null;
             
-            if (System.IO.Path.GetExtension(filePath).ToLowerInvariant() == ".lbl")
+            if (Path.GetExtension(filePath).ToLowerInvariant() == ".lbl")
             {
                 label = LabelXmlSerializer.Deserialize(fileText);
             }
@@ -106,7 +104,7 @@ public class LabelService : ILabelService
             // Ensure .lbl extension
             if (!path.EndsWith(".lbl", StringComparison.OrdinalIgnoreCase))
             {
-                path = System.IO.Path.ChangeExtension(path, ".lbl");
+                path = Path.ChangeExtension(path, ".lbl");
             }
 
             var xml = LabelXmlSerializer.Serialize(label);
