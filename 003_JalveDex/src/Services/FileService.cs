@@ -1,5 +1,4 @@
 using JalveDex.Models;
-using BriveRen.Client;
 using Microsoft.Maui.Storage;
 using System.Globalization;
 using System.Text;
