@@ -23,8 +23,7 @@ public class LabelSizeService : ILabelSizeService
 
     private string GetAppDataPath()
     {
-        var path = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Library", "Application Support", "JalveDex");
-        return path;
+        return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Library", "Application Support", "JalveDex");
     }
 
     public ObservableCollection<LabelSize> GetAllLabelSizes()
