@@ -333,7 +333,7 @@ namespace JalveDex.Services
                     return;
                 }
 
-                var timerDay = GlobalUtility.GetAnalyticsTimer("timerAnalytics") ?? 10080;
+                var uploadIntervalMinutes = GlobalUtility.GetAnalyticsTimer("timerAnalytics") ?? 10080;
 
                 if (Connectivity.NetworkAccess != NetworkAccess.Internet)
                 {
@@ -374,7 +374,7 @@ namespace JalveDex.Services
                 {
                     var totalMinutesSinceLastUpload = (now - lastSentDate).TotalMinutes;
 
-                    if (totalMinutesSinceLastUpload >= timerDay)
+                    if (totalMinutesSinceLastUpload >= uploadIntervalMinutes)
                     {
                         shouldUpload = true;
                     }
