@@ -393,8 +393,7 @@ namespace JalveDex.Services
                 var reportStartDate = lastSentDate == DateTime.MinValue ? now : lastSentDate;
                 var reportEndDate = now;
 
-                string anonymousId = string.Empty;
-                anonymousId = GetMachineCodeForMac();
+                string anonymousId = GetMachineCodeForMac();
 
                 // Check if this is the first install report
                 bool isFirstInstallReport = !Preferences.Default.Get("pref_zoho_first_report", false);
@@ -416,8 +415,7 @@ namespace JalveDex.Services
                 }
 
                 var osVersion = Environment.OSVersion.Version;
-                double osVersionNumber;
-                osVersionNumber = double.Parse($"{osVersion.Major}.{osVersion.Minor}", CultureInfo.InvariantCulture);
+                double osVersionNumber = double.Parse($"{osVersion.Major}.{osVersion.Minor}", CultureInfo.InvariantCulture);
 
                 AnalyticsData.ReportStartDate = reportStartDate;
                 AnalyticsData.ReportEndDate = reportEndDate;
