@@ -295,8 +295,8 @@ namespace JalveDex.Services
                         return null;
                     }
 
-                    var response = await dataResponse.Content.ReadAsStringAsync();
-                    dynamic tokenResponse = JsonConvert.DeserializeObject(response);
+                    var responseJson = await dataResponse.Content.ReadAsStringAsync();
+                    dynamic tokenResponse = JsonConvert.DeserializeObject(responseJson);
 
                     var newToken = new TokenInfo
                     {
