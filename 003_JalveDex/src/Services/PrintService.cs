@@ -1127,7 +1127,7 @@ namespace JalveDex.Services
             
             // Handle multi-line text with wrapping using letter spacing
             var lines = obj.Content.Split(new[] { '\n', '\r' }, StringSplitOptions.None);
-            var lineHeight = paint.FontMetrics;
+            var fontMetrics = paint.FontMetrics;
             var lineSpacing = (float)obj.FontSize * 1.2f;
             var totalLines = 0;
             var wrappedLines = new List<string>();
@@ -1152,10 +1152,10 @@ namespace JalveDex.Services
             
             float startY = obj.VerticalAlignment switch
             {
-                VerticalAlignmentOption.Top => boxY + textPadding - lineHeight.Ascent,
-                VerticalAlignmentOption.Middle => boxY + (boxHeight - totalHeight) / 2 - lineHeight.Ascent,
-                VerticalAlignmentOption.Bottom => boxY + boxHeight - totalHeight - textPadding - lineHeight.Ascent,
-                _ => boxY + (boxHeight - totalHeight) / 2 - lineHeight.Ascent
+                VerticalAlignmentOption.Top => boxY + textPadding - fontMetrics.Ascent,
+                VerticalAlignmentOption.Middle => boxY + (boxHeight - totalHeight) / 2 - fontMetrics.Ascent,
+                VerticalAlignmentOption.Bottom => boxY + boxHeight - totalHeight - textPadding - fontMetrics.Ascent,
+                _ => boxY + (boxHeight - totalHeight) / 2 - fontMetrics.Ascent
             };
 
             // Draw wrapped lines that fit within the text box bounds
@@ -1163,8 +1163,8 @@ namespace JalveDex.Services
             foreach (var wrappedLine in wrappedLines)
             {
                 // Check if this line fits within the vertical bounds of the text box
-                if (currentY - lineHeight.Ascent >= boxY + textPadding &&
-                    currentY - lineHeight.Descent <= boxY + boxHeight - textPadding)
+                if (currentY - fontMetrics.Ascent >= boxY + textPadding &&
+                    currentY - fontMetrics.Descent <= boxY + boxHeight - textPadding)
                 {
                     if (obj.LetterSpacing > 0)
                     {
@@ -1182,7 +1182,7 @@ namespace JalveDex.Services
                         float lineWidth = obj.LetterSpacing > 0 
                             ? MeasureTextWithSpacing(wrappedLine, paint, (float)obj.LetterSpacing)
                             : paint.MeasureText(wrappedLine);
-                        float underlineY = currentY - (float)lineHeight.Descent + 2f;
+                        float underlineY = currentY - (float)fontMetrics.Descent + 2f;
                         float startX = paint.TextAlign switch
                         {
                             SkiaSharp.SKTextAlign.Center => xPos - (lineWidth / 2),
