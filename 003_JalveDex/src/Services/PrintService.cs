@@ -1673,7 +1673,7 @@ namespace JalveDex.Services
             // Bar patterns: A=top half, D=bottom half, F=full, T=tracker (center small)
             float barHeight = barTotalHeight * 0.8f;
             float shortBarHeight = barHeight / 3f;  // T bars are 1/3 height, centered
-            float halfBarHeight = barHeight * 2f / 3f;  // A and D bars are 2/3 height
+            float twoThirdsBarHeight = barHeight * 2f / 3f;  // A and D bars are 2/3 height
             float yOffset = (float)obj.Y + barTotalHeight * 0.1f;
             
             float centerY = yOffset + barHeight / 2;
@@ -1700,10 +1700,10 @@ namespace JalveDex.Services
                         break;
                     case 'A': // Ascender (top half)
                         topY = yOffset;
-                        bottomYForBar = yOffset + halfBarHeight;
+                        bottomYForBar = yOffset + twoThirdsBarHeight;
                         break;
                     case 'D': // Descender (bottom half)
-                        topY = bottomY - halfBarHeight;
+                        topY = bottomY - twoThirdsBarHeight;
                         bottomYForBar = bottomY;
                         break;
                     case 'T': // Tracker (center, shorter - 1/3 of full height, centered)
@@ -2115,7 +2115,7 @@ namespace JalveDex.Services
             // Bar patterns: A=top half, D=bottom half, F=full, T=tracker (center small)
             float barHeight = height * 0.8f;
             float shortBarHeight = barHeight / 3f;  // T bars are 1/3 height, centered
-            float halfBarHeight = barHeight * 2f / 3f;  // A and D bars are 2/3 height
+            float twoThirdsBarHeight = barHeight * 2f / 3f;  // A and D bars are 2/3 height
             float yOffset = height * 0.1f;
             
             float centerY = yOffset + barHeight / 2;
@@ -2143,10 +2143,10 @@ namespace JalveDex.Services
                         break;
                     case 'A': // Ascender (top half)
                         topY = yOffset;
-                        bottomYForBar = yOffset + halfBarHeight;
+                        bottomYForBar = yOffset + twoThirdsBarHeight;
                         break;
                     case 'D': // Descender (bottom half)
-                        topY = bottomY - halfBarHeight;
+                        topY = bottomY - twoThirdsBarHeight;
                         bottomYForBar = bottomY;
                         break;
                     case 'T': // Tracker (center, shorter - 1/3 of full height, centered)
