@@ -239,7 +239,7 @@ namespace JalveDex.Services
                 }
                 
                 // Calculate aspect ratio from the rendered label image
-                float aspectRatio = (float)labelImage.Width / (float)labelImage.Height;
+                float aspectRatio = (float)labelImage.Width / labelImage.Height;
                 
                 // Calculate dimensions in centimeters for the label
                 int printWidthCM = ConvertPixelsToCM(labelImage.Width, 300); // Using 300 DPI for print
@@ -327,7 +327,7 @@ namespace JalveDex.Services
                     if (bitmap != null)
                     {
                         bitmaps.Add(bitmap);
-                        aspectRatios.Add((float)bitmap.Width / (float)bitmap.Height);
+                        aspectRatios.Add((float)bitmap.Width / bitmap.Height);
                         sizes.Add((
                             ConvertPixelsToCM(bitmap.Width, 300),
                             ConvertPixelsToCM(bitmap.Height, 300)
@@ -395,7 +395,7 @@ namespace JalveDex.Services
         
         private int ConvertPixelsToCM(int pixels, int dpi)
         {
-            return (int)((float)pixels / (float)dpi * 2.54f);
+            return (int)((float)pixels / dpi * 2.54f);
         }
         
         private SkiaSharp.SKBitmap RenderLabelToBitmap(LabelDocument label, float dpi = 300f)
@@ -861,7 +861,7 @@ namespace JalveDex.Services
                 }
                 
                 // Calculate aspect ratio for orientation
-                float aspectRatio = (float)labelImage.Width / (float)labelImage.Height;
+                float aspectRatio = (float)labelImage.Width / labelImage.Height;
                 
                 // Convert page dimensions to centimeters for print rendering
                 int printWidthCM = ConvertPixelsToCM(labelImage.Width, (int)PrintDPI);
@@ -911,7 +911,7 @@ namespace JalveDex.Services
                         if (renderedLabel != null)
                         {
                             bitmaps.Add(renderedLabel);
-                            aspectRatios.Add((float)renderedLabel.Width / (float)renderedLabel.Height);
+                            aspectRatios.Add((float)renderedLabel.Width / renderedLabel.Height);
                             sizes.Add((
                                 ConvertPixelsToCM(renderedLabel.Width, (int)PrintDPI),
                                 ConvertPixelsToCM(renderedLabel.Height, (int)PrintDPI)
@@ -1182,7 +1182,7 @@ namespace JalveDex.Services
                         float lineWidth = obj.LetterSpacing > 0 
                             ? MeasureTextWithSpacing(wrappedLine, paint, (float)obj.LetterSpacing)
                             : paint.MeasureText(wrappedLine);
-                        float underlineY = currentY - (float)fontMetrics.Descent + 2f;
+                        float underlineY = currentY - fontMetrics.Descent + 2f;
                         float startX = paint.TextAlign switch
                         {
                             SkiaSharp.SKTextAlign.Center => xPos - (lineWidth / 2),
@@ -2109,7 +2109,7 @@ namespace JalveDex.Services
             
             // Calculate bar dimensions
             // IMB uses 65 bars across the width
-            float barWidth = (float)width / 65f;
+            float barWidth = width / 65f;
             float thinBarWidth = Math.Max(1, barWidth * 0.6f);
             
             // Bar patterns: A=top half, D=bottom half, F=full, T=tracker (center small)
