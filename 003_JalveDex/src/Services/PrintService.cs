@@ -242,8 +242,8 @@ namespace JalveDex.Services
                 float aspectRatio = (float)labelImage.Width / labelImage.Height;
                 
                 // Calculate dimensions in centimeters for the label
-                int printWidthCM = ConvertPixelsToCM(labelImage.Width, 300); // Using 300 DPI for print
-                int printHeightCM = ConvertPixelsToCM(labelImage.Height, 300);
+                int printWidthCM = ConvertPixelsToCM(labelImage.Width, (int)PrintDPI); // Using 300 DPI for print
+                int printHeightCM = ConvertPixelsToCM(labelImage.Height, (int)PrintDPI);
                 
                 // Use the rendered label image directly for proper print scaling
                 #if MACCATALYST
@@ -329,8 +329,8 @@ namespace JalveDex.Services
                         bitmaps.Add(bitmap);
                         aspectRatios.Add((float)bitmap.Width / bitmap.Height);
                         sizes.Add((
-                            ConvertPixelsToCM(bitmap.Width, 300),
-                            ConvertPixelsToCM(bitmap.Height, 300)
+                            ConvertPixelsToCM(bitmap.Width, (int)PrintDPI),
+                            ConvertPixelsToCM(bitmap.Height, (int)PrintDPI)
                         ));
                     }
                 }
@@ -398,7 +398,7 @@ namespace JalveDex.Services
             return (int)((float)pixels / dpi * 2.54f);
         }
         
-        private SkiaSharp.SKBitmap RenderLabelToBitmap(LabelDocument label, float dpi = 300f)
+        private SkiaSharp.SKBitmap RenderLabelToBitmap(LabelDocument label, float dpi = PrintDPI)
         {
             try
             {
@@ -568,7 +568,7 @@ namespace JalveDex.Services
         }
         
         
-        private byte[] RenderLabelToImage(LabelDocument label, float dpi = 300f)
+        private byte[] RenderLabelToImage(LabelDocument label, float dpi = PrintDPI)
         {
             return RenderLabelToImageWithScale(label, dpi, 1.0f);
         }
@@ -649,7 +649,7 @@ namespace JalveDex.Services
                 : (width, height);
         }
 
-        private byte[] RenderLabelToPageWithSettings(LabelDocument label, PrintSettings settings, float dpi = 300f)
+        private byte[] RenderLabelToPageWithSettings(LabelDocument label, PrintSettings settings, float dpi = PrintDPI)
         {
             try
             {
