@@ -2178,8 +2178,7 @@ namespace JalveDex.Services
             try
             {
                 // Track feature usage for analytics
-                var services = MauiProgram.Services;
-                var analyticsService = services?.GetService<ZohoAnalyticsService>();
+                var analyticsService = MauiProgram.Services?.GetService<ZohoAnalyticsService>();
                 analyticsService?.IncrementFeatureUsage(FeatureUsageType.BatchPrinting, labels.Count);
 
                 return await PrintBatchLabelsMacAsync(labels);
