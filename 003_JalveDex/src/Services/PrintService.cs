@@ -215,9 +215,7 @@ namespace JalveDex.Services
 
             try
             {
-                {
-                    return await PrintLabelMacAsync(label, copies);
-                }
+                return await PrintLabelMacAsync(label, copies);
             }
             catch (Exception ex)
             {
@@ -585,9 +583,7 @@ namespace JalveDex.Services
 
             try
             {
-                {
-                    return await PrintLabelWithSettingsMacAsync(label, settings);
-                }
+                return await PrintLabelWithSettingsMacAsync(label, settings);
             }
             catch (Exception ex)
             {
@@ -603,9 +599,7 @@ namespace JalveDex.Services
 
             try
             {
-                {
-                    return await PrintBatchLabelsWithSettingsMacAsync(labels, settings);
-                }
+                return await PrintBatchLabelsWithSettingsMacAsync(labels, settings);
             }
             catch (Exception ex)
             {
