@@ -6,7 +6,6 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using JalveDex.Models;
-using CommunityToolkit.Mvvm.ComponentModel;
 #if MACCATALYST
 using UIKit;
 using Foundation;
@@ -15,7 +14,6 @@ using JalveDex.Stubs;
 #endif
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Maui.ApplicationModel;
-using Microsoft.Maui.Storage;
 
 namespace JalveDex.Services
 {
