@@ -92,21 +92,21 @@ namespace JalveDex.Services
 
                 using (var _targetBitmap = new SKBitmap((int)_outRect.Width, (int)_outRect.Height))
                 {
-                    float _scaleX = Math.Max((float)_targetBitmap.Width / _sourceBitmap.Width, (float)_targetBitmap.Height / _sourceBitmap.Height);
+                    float _scale = Math.Max((float)_targetBitmap.Width / _sourceBitmap.Width, (float)_targetBitmap.Height / _sourceBitmap.Height);
 
-                    float _doubleBitmapWidth = _sourceBitmap.Width * _scaleX;
-                    float _doubleBitmapHeight = _sourceBitmap.Height * _scaleX;
+                    float _scaledBitmapWidth = _sourceBitmap.Width * _scale;
+                    float _scaledBitmapHeight = _sourceBitmap.Height * _scale;
 
-                    float _left = (_targetBitmap.Width - _doubleBitmapWidth) / 2;
-                    float _top = (_targetBitmap.Height - _doubleBitmapHeight) / 2;
+                    float _left = (_targetBitmap.Width - _scaledBitmapWidth) / 2;
+                    float _top = (_targetBitmap.Height - _scaledBitmapHeight) / 2;
 
-                    var _offstBitmapRect = new SKRect(_left, _top, _left + _doubleBitmapWidth, _top + _doubleBitmapHeight);
+                    var _scaledBitmapRect = new SKRect(_left, _top, _left + _scaledBitmapWidth, _top + _scaledBitmapHeight);
 
                     using (var _canvas = new SKCanvas(_targetBitmap))
                     {
 
                         _canvas.Clear(SKColors.White);
-                        _canvas.DrawBitmap(_sourceBitmap, _offstBitmapRect, null);
+                        _canvas.DrawBitmap(_sourceBitmap, _scaledBitmapRect, null);
                     }
 
                     // Get image from page Area
