@@ -52,8 +52,7 @@ namespace JalveDex.Services
             int _heightInCM,
             CoreGraphics.CGRect printableRect)
         {
-            var _printableRect = printableRect;
-            var _isLandscape = _printableRect.Width > _printableRect.Height;
+            var _isLandscape = printableRect.Width > printableRect.Height;
             var _pageWidthInCm = _widthInCM;
             var _pageHeightInCm = _heightInCM;
 
@@ -69,8 +68,8 @@ namespace JalveDex.Services
 
             if (_wantSmaller)
             {
-                var _offsetX = ((nfloat)_printableRect.Width - _sourceBitmap.Width) / 2 + printableRect.X;
-                var _offsetY = ((nfloat)_printableRect.Height - _sourceBitmap.Height) / 2 + printableRect.Y;
+                var _offsetX = ((nfloat)printableRect.Width - _sourceBitmap.Width) / 2 + printableRect.X;
+                var _offsetY = ((nfloat)printableRect.Height - _sourceBitmap.Height) / 2 + printableRect.Y;
 
                 UIImage _uiImage;
                 using (var _skImage = SKImage.FromBitmap(_sourceBitmap))
@@ -112,7 +111,7 @@ namespace JalveDex.Services
                         _canvas.DrawBitmap(_sourceBitmap, _scaledBitmapRect);
                     }
 
-                    using (var _sizedPageBitmap = new SKBitmap((int)(_printableRect.Width * 10), (int)(_printableRect.Height * 10)))
+                    using (var _sizedPageBitmap = new SKBitmap((int)(printableRect.Width * 10), (int)(printableRect.Height * 10)))
                     using (var _sizedPageCanvas = new SKCanvas(_sizedPageBitmap))
                     {
                         _sizedPageCanvas.Clear(SKColors.White);
@@ -122,7 +121,7 @@ namespace JalveDex.Services
                         using (var _skImage = SKImage.FromBitmap(_sizedPageBitmap))
                             _uiImage = ToUIImage(_skImage);
 
-                        _uiImage.Draw(_printableRect);
+                        _uiImage.Draw(printableRect);
                         _uiImage.Dispose();
                     }
                 }

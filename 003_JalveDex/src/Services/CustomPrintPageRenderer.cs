@@ -36,9 +36,7 @@ namespace JalveDex.Services
 
         public override void DrawPage(nint pageIndex, CoreGraphics.CGRect printableRect)
         {
-            var _printableRect = printableRect;
-
-            var _isLandscape = _printableRect.Width > _printableRect.Height;
+            var _isLandscape = printableRect.Width > printableRect.Height;
             var _pageWidthInCm = _widthInCM;
             var _pageHeightInCm = _heightInCM;
 
@@ -57,8 +55,8 @@ namespace JalveDex.Services
 
             if (_wantSmaller)
             {
-                var _offsetX = ((nfloat)_printableRect.Width - _sourceBitmap.Width) / 2 + printableRect.X;
-                var _offsetY = ((nfloat)_printableRect.Height - _sourceBitmap.Height) / 2 + printableRect.Y;
+                var _offsetX = ((nfloat)printableRect.Width - _sourceBitmap.Width) / 2 + printableRect.X;
+                var _offsetY = ((nfloat)printableRect.Height - _sourceBitmap.Height) / 2 + printableRect.Y;
 
                 _uIImage?.Dispose();
                 using (var _skImage = SKImage.FromBitmap(_sourceBitmap))
@@ -110,7 +108,7 @@ namespace JalveDex.Services
                     }
 
                     // Get image from page Area
-                    using (var _sizedPageBitmap = new SKBitmap((int)(_printableRect.Width * 10), (int)(_printableRect.Height * 10)))
+                    using (var _sizedPageBitmap = new SKBitmap((int)(printableRect.Width * 10), (int)(printableRect.Height * 10)))
                     {
                         using (var _sizedPageCanvas = new SKCanvas(_sizedPageBitmap))
                         {
