@@ -374,8 +374,8 @@ public partial class MainViewModel : ObservableObject
         StatusMessage = "Undo";
         if (CurrentLabel != null)
         {
-            var hasAddressOrNumberObject = CurrentLabel.Objects.Any(o => o.ObjectType == LabelObjectType.Address || o.ObjectType == LabelObjectType.Barcode);
-            ActionSingleton.Instance?.UpdatePrintCopiesEntryDisabilityAction?.Invoke(hasAddressOrNumberObject);
+            var hasAddressOrBarcodeObject = CurrentLabel.Objects.Any(o => o.ObjectType == LabelObjectType.Address || o.ObjectType == LabelObjectType.Barcode);
+            ActionSingleton.Instance?.UpdatePrintCopiesEntryDisabilityAction?.Invoke(hasAddressOrBarcodeObject);
         }
     }
     
@@ -393,8 +393,8 @@ public partial class MainViewModel : ObservableObject
         StatusMessage = "Redo";
         if (CurrentLabel != null)
         {
-            var hasAddressOrNumberObject = CurrentLabel.Objects.Any(o => o.ObjectType == LabelObjectType.Address || o.ObjectType == LabelObjectType.Barcode);
-            ActionSingleton.Instance?.UpdatePrintCopiesEntryDisabilityAction?.Invoke(hasAddressOrNumberObject);
+            var hasAddressOrBarcodeObject = CurrentLabel.Objects.Any(o => o.ObjectType == LabelObjectType.Address || o.ObjectType == LabelObjectType.Barcode);
+            ActionSingleton.Instance?.UpdatePrintCopiesEntryDisabilityAction?.Invoke(hasAddressOrBarcodeObject);
         }
     }
     
@@ -453,8 +453,8 @@ public partial class MainViewModel : ObservableObject
         StatusMessage = "Deleted object";
         if (CurrentLabel != null)
         {
-            var hasAddressOrNumberObject = CurrentLabel.Objects.Any(o => o.ObjectType == LabelObjectType.Address || o.ObjectType == LabelObjectType.Barcode);
-            ActionSingleton.Instance?.UpdatePrintCopiesEntryDisabilityAction?.Invoke(hasAddressOrNumberObject);
+            var hasAddressOrBarcodeObject = CurrentLabel.Objects.Any(o => o.ObjectType == LabelObjectType.Address || o.ObjectType == LabelObjectType.Barcode);
+            ActionSingleton.Instance?.UpdatePrintCopiesEntryDisabilityAction?.Invoke(hasAddressOrBarcodeObject);
         }
     }
     

@@ -359,10 +359,10 @@ namespace JalveDex.ViewModels
                 // Notify AddLabelView to update button state and copies after state is synced
                 if (CurrentLabel != null)
                 {
-                    bool hasAwBoItems = CurrentLabel.Objects.Any(o => 
+                    bool hasAddressOrBarcodeObject = CurrentLabel.Objects.Any(o => 
                         o.ObjectType == LabelObjectType.Address || 
                         o.ObjectType == LabelObjectType.Barcode);
-                    ActionSingleton.Instance?.UpdatePrintCopiesEntryDisabilityAction?.Invoke(hasAwBoItems);
+                    ActionSingleton.Instance?.UpdatePrintCopiesEntryDisabilityAction?.Invoke(hasAddressOrBarcodeObject);
                     UpdatePrintCopies();
                 }
             }
