@@ -139,13 +139,13 @@ public partial class MainViewModel : ObservableObject
                     return -1;
                 }
 
-                int ni = FindColumn("name", "fullname", "full name", "company", "contact");
-                int i1 = FindColumn("address1", "address 1", "addr1", "street", "address");
-                int i2 = FindColumn("address2", "address 2", "addr2");
-                int ci = FindColumn("city", "town");
-                int si = FindColumn("state", "province", "region");
-                int zi = FindColumn("zip", "postal", "zipcode");
-                int ii = FindColumn("country");
+                int nameColumn = FindColumn("name", "fullname", "full name", "company", "contact");
+                int address1Column = FindColumn("address1", "address 1", "addr1", "street", "address");
+                int address2Column = FindColumn("address2", "address 2", "addr2");
+                int cityColumn = FindColumn("city", "town");
+                int stateColumn = FindColumn("state", "province", "region");
+                int zipColumn = FindColumn("zip", "postal", "zipcode");
+                int countryColumn = FindColumn("country");
                 for (int i = 1; i < lines.Count; i++)
                 {
                     if (string.IsNullOrWhiteSpace(string.Join(",", lines[i]))) continue;
@@ -155,8 +155,8 @@ public partial class MainViewModel : ObservableObject
 
                     addresses.Add(new Models.AddressData {
                         Index = i - 1,
-                        Name = GetCol(ni), Address1 = GetCol(i1), Address2 = GetCol(i2),
-                        City = GetCol(ci), State = GetCol(si), ZipCode = GetCol(zi), Country = GetCol(ii)
+                        Name = GetCol(nameColumn), Address1 = GetCol(address1Column), Address2 = GetCol(address2Column),
+                        City = GetCol(cityColumn), State = GetCol(stateColumn), ZipCode = GetCol(zipColumn), Country = GetCol(countryColumn)
                     });
                 }
             }
