@@ -13,7 +13,7 @@ public partial class MainViewModel : ObservableObject
     /// Reloads the address and barcode data sources of the objects on the current label.
     /// onAddressesLoaded callback allows the view to populate the picker.
     /// </summary>
-    public async Task RestoreDataSourcesAsync(Action<List<Models.AddressData>>? onAddressesLoaded = null)
+    public async Task RestoreDataSourcesAsync(Action<List<AddressData>>? onAddressesLoaded = null)
     {
         if (CurrentLabel == null) return;
         foreach (var obj in CurrentLabel.Objects)
@@ -21,9 +21,9 @@ public partial class MainViewModel : ObservableObject
             // Restore address data sources
             if (obj is AddressLabelObject addressObj && !string.IsNullOrEmpty(addressObj.DataSourcePath))
             {
-                List<Models.AddressData> addresses;
+                List<AddressData> addresses;
                 if (addressObj.DataSourcePath == "sample")
-                    addresses = new List<Models.AddressData>
+                    addresses = new List<AddressData>
                     {
                         new() { Index = 0, Name = "Acme Corp",  Address1 = "456 Oak Avenue", City = "Los Angeles", State = "CA", ZipCode = "90001" },
                         new() { Index = 1, Name = "John Smith", Address1 = "123 Main Street", City = "New York", State = "NY", ZipCode = "10001" },
@@ -51,7 +51,7 @@ public partial class MainViewModel : ObservableObject
 
                 var savedRows = addressObj.DataSourceRows ?? new List<int>();
                 var savedIndices = new HashSet<int>(savedRows);
-                var selected = addresses.Select((a, i) => new Models.AddressData {
+                var selected = addresses.Select((a, i) => new AddressData {
                     Index = i, Name = a.Name, Address1 = a.Address1, Address2 = a.Address2,
                     City = a.City, State = a.State, ZipCode = a.ZipCode, Country = a.Country,
                     IsSelected = savedIndices.Contains(i),
@@ -118,11 +118,11 @@ public partial class MainViewModel : ObservableObject
         UpdatePrintCopies();
     }
 
-    private Task<List<Models.AddressData>> LoadAddressesFromCsvAsync(string filePath)
+    private Task<List<AddressData>> LoadAddressesFromCsvAsync(string filePath)
     {
-        return Task.Run<List<Models.AddressData>>(() =>
+        return Task.Run<List<AddressData>>(() =>
         {
-            var addresses = new List<Models.AddressData>();
+            var addresses = new List<AddressData>();
             try
             {
                 var lines = ReadDataFileRows(filePath);
@@ -153,7 +153,7 @@ public partial class MainViewModel : ObservableObject
 
                     string GetCol(int index) => index >= 0 && index < cols.Length ? cols[index].Trim() : string.Empty;
 
-                    addresses.Add(new Models.AddressData {
+                    addresses.Add(new AddressData {
                         Index = i - 1,
                         Name = GetCol(nameColumn), Address1 = GetCol(address1Column), Address2 = GetCol(address2Column),
                         City = GetCol(cityColumn), State = GetCol(stateColumn), ZipCode = GetCol(zipColumn), Country = GetCol(countryColumn)
@@ -197,7 +197,7 @@ public partial class MainViewModel : ObservableObject
     private static List<string[]> ReadDataFileRows(string filePath)
     {
         using var stream = File.OpenRead(filePath);
-        return FileService.ReadExcelRows(stream, filePath) ?? System.IO.File.ReadAllLines(filePath).Select(l => l.Split(',')).ToList();
+        return FileService.ReadExcelRows(stream, filePath) ?? File.ReadAllLines(filePath).Select(l => l.Split(',')).ToList();
     }
 
     private void OnObjectSelected(object? sender, LabelObject obj)

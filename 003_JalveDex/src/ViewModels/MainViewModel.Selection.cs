@@ -315,7 +315,7 @@ namespace JalveDex.ViewModels
             try
             {
                 // Proactively unfocus any barcode manual editor before switching objects
-                JalveDex.Core.ActionSingleton.Instance.UnfocusBarcodeManualEditorAction?.Invoke();
+                ActionSingleton.Instance.UnfocusBarcodeManualEditorAction?.Invoke();
 
                 // CRITICAL: Save selection state from old object BEFORE swapping objects
                 // This ensures we don't lose _isSelected values when user switches objects
@@ -456,7 +456,7 @@ namespace JalveDex.ViewModels
             try
             {
                 // Generate new barcode bytes with the selected value
-                var barcodeService = JalveDex.MauiProgram.Services?.GetService<JalveDex.Services.IBarcodeGeneratorService>(); ;
+                var barcodeService = MauiProgram.Services?.GetService<IBarcodeGeneratorService>();
                 var barcodeBytes = barcodeService.GenerateBarcode(dataValue, barcodeObj.BarcodeTypeDisplay,(int)barcodeObj.Width,(int)barcodeObj.Height, true);
                 barcodeObj.BarcodeImageSource = ImageSource.FromStream(() => new MemoryStream(barcodeBytes));
             }
@@ -504,7 +504,7 @@ namespace JalveDex.ViewModels
                 addressLabelObject.Country = addressData.Country;
 
                 // Track analytics
-                var analyticsService = JalveDex.MauiProgram.Services?.GetService<ZohoAnalyticsService>();
+                var analyticsService = MauiProgram.Services?.GetService<ZohoAnalyticsService>();
                 analyticsService?.IncrementBatchAddressLabels(1);
             }
             catch (Exception e)

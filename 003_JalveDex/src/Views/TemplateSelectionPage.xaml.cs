@@ -12,7 +12,7 @@ public partial class TemplateSelectionPage : ContentPage
     {
         InitializeComponent();
         _viewModel = MauiProgram.Services?.GetService<TemplateSelectionViewModel>()
-                   ?? throw new System.InvalidOperationException("TemplateSelectionViewModel not registered");
+                   ?? throw new InvalidOperationException("TemplateSelectionViewModel not registered");
         BindingContext = _viewModel;
     }
     

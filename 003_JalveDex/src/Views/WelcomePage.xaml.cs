@@ -26,7 +26,7 @@ public partial class WelcomePage : ContentPage
     {
         InitializeComponent();
         _viewModel = MauiProgram.Services?.GetService<WelcomeViewModel>()
-                   ?? throw new System.InvalidOperationException("WelcomeViewModel not registered");
+                   ?? throw new InvalidOperationException("WelcomeViewModel not registered");
         BindingContext = _viewModel;
         _zohoAnalyticsService = MauiProgram.Services?.GetService<ZohoAnalyticsService>()!;
         _settingService = MauiProgram.Services?.GetService<SettingService>()!;

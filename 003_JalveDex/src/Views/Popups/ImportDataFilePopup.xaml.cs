@@ -269,13 +269,13 @@ public partial class ImportDataFilePopup : Popup
         }
     }
 
-    private JalveDex.Models.DataImportType GetImportTypeFromExtension(string extension)
+    private DataImportType GetImportTypeFromExtension(string extension)
     {
         return extension switch
         {
-            ".csv" => JalveDex.Models.DataImportType.CsvImported,
-            ".xls" or ".xlsx" => JalveDex.Models.DataImportType.ExcelImported,
-            _ => JalveDex.Models.DataImportType.CsvImported
+            ".csv" => DataImportType.CsvImported,
+            ".xls" or ".xlsx" => DataImportType.ExcelImported,
+            _ => DataImportType.CsvImported
         };
     }
 

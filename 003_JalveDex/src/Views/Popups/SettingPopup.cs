@@ -295,7 +295,7 @@ namespace JalveDex.Views.Popups
         {
             if (_settingService.Language != selectedOption.Value)
             {
-                bool confirmation = await Microsoft.Maui.Controls.Application.Current.MainPage
+                bool confirmation = await Application.Current.MainPage
                                     .DisplayAlert(LanguageResourceManager.LBL_LANGUAGE,
                                     LanguageResourceManager.MSG_LANGUAGE_UPDATE, LanguageResourceManager.LBL_RESTART, LanguageResourceManager.LBL_CANCEL);
                 if (confirmation)
