@@ -1,10 +1,8 @@
 using JalveDex.Core;
 using JalveDex.Services;
-using JalveDex.Views.Popups;
 using Microsoft.Extensions.DependencyInjection;
 using SkiaSharp;
 using LanreviaLogHandler;
-using ZXing;
 using ZXing.Common;
 
 namespace JalveDex.Views.Popups;

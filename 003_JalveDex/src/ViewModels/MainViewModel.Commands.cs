@@ -1,13 +1,10 @@
 using System.Collections.ObjectModel;
-using System.Windows.Input;
 using JalveDex.Core;
 using JalveDex.Models;
-using JalveDex.Services;
 using CommunityToolkit.Maui.Core;
 using CommunityToolkit.Maui.Views;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using Microsoft.Maui.Graphics;
 using System.Text.Json;
 using BriveRen.Client;
 using BriveRen.Client.Services;

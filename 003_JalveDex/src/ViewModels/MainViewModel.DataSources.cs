@@ -1,7 +1,6 @@
 using System.Collections.ObjectModel;
 using JalveDex.Models;
 using JalveDex.Services;
-using BriveRen.Client;
 using LanreviaLogHandler;
 using CommunityToolkit.Mvvm.ComponentModel;
 

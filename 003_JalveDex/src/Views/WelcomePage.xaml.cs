@@ -1,4 +1,3 @@
-using JalveDex.CustomViews;
 using JalveDex.Models;
 using JalveDex.Services;
 using JalveDex.ViewModels;
@@ -6,9 +5,7 @@ using JalveDex.Core;
 using JalveDex.Views.Popups;
 using BriveRen.Client.Models;
 using LanreviaLogHandler;
-using Microsoft.Extensions.DependencyInjection;
 using CommunityToolkit.Maui.Extensions;
-using CommunityToolkit.Maui.Views;
 using System.Linq;
 using System.Threading.Tasks;
 

@@ -1,5 +1,3 @@
-using Microsoft.Maui.Controls;
-
 namespace JalveDex.Views.Popups;
 
 public partial class MenuPopup : ContentView

@@ -2,7 +2,6 @@ using JalveDex.Core;
 using JalveDex.Models;
 using JalveDex.Services;
 using BriveRen.Client.Models;
-using CommunityToolkit.Maui;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Maui.Controls;
 using System;

@@ -1,4 +1,3 @@
-using JalveDex.Models;
 using JalveDex.ViewModels;
 
 namespace JalveDex.Views;
