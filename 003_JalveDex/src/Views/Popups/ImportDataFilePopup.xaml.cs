@@ -115,7 +115,7 @@ public partial class ImportDataFilePopup : Popup
         for (int i = 1; i < split.Count; i++)
         {
             var rawValues = split[i];
-            _allRowsData.Add(ParseCsvLineToDictionary(rawValues));
+            _allRowsData.Add(CreateRowDictionary(rawValues));
         }
 
         await CompleteImportAsync(fileName);
@@ -153,7 +153,7 @@ public partial class ImportDataFilePopup : Popup
         return values;
     }
 
-    private Dictionary<string, string> ParseCsvLineToDictionary(List<string> values)
+    private Dictionary<string, string> CreateRowDictionary(List<string> values)
     {
         var rowDict = new Dictionary<string, string>(_csvHeaders!.Count);
 
