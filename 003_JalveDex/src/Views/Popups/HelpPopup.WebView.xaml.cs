@@ -74,7 +74,7 @@ namespace JalveDex.Views.Popups
                             // For Windows and macOS, use shell execute to open in default browser
                             try
                             {
-                                System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo
+                                Process.Start(new ProcessStartInfo
                                 {
                                     FileName = url,
                                     UseShellExecute = true

@@ -59,14 +59,14 @@ public partial class ImportAddressPopup : Popup
         #endif
 
         // Register drop events for the drop zone
-        var dropGestureRecognizer = new Microsoft.Maui.Controls.DropGestureRecognizer
+        var dropGestureRecognizer = new DropGestureRecognizer
         {
             AllowDrop = true
         };
 
         dropGestureRecognizer.DragOver += (s, e) =>
         {
-            e.AcceptedOperation = Microsoft.Maui.Controls.DataPackageOperation.Copy;
+            e.AcceptedOperation = DataPackageOperation.Copy;
         };
 
         dropGestureRecognizer.Drop += async (s, e) =>
@@ -118,7 +118,7 @@ public partial class ImportAddressPopup : Popup
         DropZoneContent.GestureRecognizers.Add(dropGestureRecognizer);
     }
 
-    private void OnFilesDroppedWindows(System.Collections.Generic.List<string> filePaths)
+    private void OnFilesDroppedWindows(List<string> filePaths)
     {
         try
         {
@@ -367,7 +367,7 @@ public partial class ImportAddressPopup : Popup
             // ポップアップを閉じる
             Close();
         }
-        catch (JalveDex.Models.CsvParser.ColumnMappingException ex)
+        catch (CsvParser.ColumnMappingException ex)
         {
             Toast.Make(
                 $"標準列がマスターと一致しません:\n{string.Join(", ", ex.MissingColumns)}\nファイル: {ex.FileName}",
@@ -407,8 +407,8 @@ public partial class ImportAddressPopup : Popup
         {
             // ポップアップを閉じる前にサンプルデータを取得
             var currentFileName = Path.GetFileName(_currentFilePath);
-            var SampleData = CsvParser.ImportSampleAddressCsv();
-            _onImportComplete(SampleData, currentFileName);
+            var sampleData = CsvParser.ImportSampleAddressCsv();
+            _onImportComplete(sampleData, currentFileName);
 
             // MappingViewを非アクティブにし、shareボタンを表示して元のレイアウトに戻る
             MappingView.IsVisible = false;
@@ -430,7 +430,7 @@ public partial class ImportAddressPopup : Popup
         try
         {
             var customFileType = new FilePickerFileType(
-                new Dictionary<DevicePlatform, System.Collections.Generic.IEnumerable<string>>
+                new Dictionary<DevicePlatform, IEnumerable<string>>
             {
                 { DevicePlatform.WinUI, new[] { ".csv" } },
                 { DevicePlatform.MacCatalyst, new[] { ".csv" } }

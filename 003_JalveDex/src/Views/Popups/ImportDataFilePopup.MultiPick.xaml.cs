@@ -102,8 +102,8 @@ public partial class ImportDataFilePopup : Popup
     {
         try
         {
-            FilePickerFileType CustomFileType = new FilePickerFileType(
-                new Dictionary<DevicePlatform, System.Collections.Generic.IEnumerable<string>>
+            FilePickerFileType customFileType = new FilePickerFileType(
+                new Dictionary<DevicePlatform, IEnumerable<string>>
             {
                 { DevicePlatform.WinUI, new[] { ".xlsx", ".xls", ".csv" } },
                 { DevicePlatform.MacCatalyst, new[] { ".xlsx", ".xls", ".csv" } }
@@ -112,7 +112,7 @@ public partial class ImportDataFilePopup : Popup
             var result = await FilePicker.PickMultipleAsync(new PickOptions
             {
                 PickerTitle = "データファイルを選択してください (複数選択可)",
-                FileTypes = CustomFileType
+                FileTypes = customFileType
             });
 
             if (result == null) return;

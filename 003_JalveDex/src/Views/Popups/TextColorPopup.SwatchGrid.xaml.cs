@@ -56,25 +56,25 @@ public partial class TextColorPopup : ContentView
                 int idx = r * cols + c;
                 if (idx >= colors.Count) break;
 
-                var col = colors[idx];
-                var cfg = new Border
+                var color = colors[idx];
+                var swatch = new Border
                 {
                     StrokeThickness = 0,
                     BackgroundColor = Colors.Transparent,
                     WidthRequest = 50,
                     HeightRequest = 50,
                     VerticalOptions = LayoutOptions.Center,
-                    HorizontalOptions = Microsoft.Maui.Controls.LayoutOptions.Center,
+                    HorizontalOptions = LayoutOptions.Center,
                     StrokeShape = new RoundRectangle { CornerRadius = 4 },
-                    Content = new BoxView { Color = col },
+                    Content = new BoxView { Color = color },
                     Stroke = Colors.Black.WithAlpha(0.1f)
                 };
 
                 var tap = new TapGestureRecognizer();
-                tap.Tapped += (_, _) => OnColorSelected(col);
-                cfg.GestureRecognizers.Add(tap);
+                tap.Tapped += (_, _) => OnColorSelected(color);
+                swatch.GestureRecognizers.Add(tap);
 
-                hbox.Children.Add(cfg);
+                hbox.Children.Add(swatch);
             }
 
             ColorListContainer.Children.Add(hbox);
