@@ -1,9 +1,7 @@
 using JalveDex.Core;
 using JalveDex.Services;
 using Microsoft.Extensions.DependencyInjection;
-using SkiaSharp;
 using LanreviaLogHandler;
-using ZXing.Common;
 
 namespace JalveDex.Views.Popups;
 

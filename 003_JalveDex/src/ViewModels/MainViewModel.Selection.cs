@@ -3,8 +3,6 @@ using CommunityToolkit.Mvvm.Input;
 using JalveDex.Models;
 using JalveDex.Services;
 using System.Collections.ObjectModel;
-using System.Text.Json.Serialization;
-using System.Text.Unicode;
 using LanreviaLogHandler;
 using Microsoft.Maui.Graphics;
 using JalveDex.Core;
@@ -13,9 +11,6 @@ using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using Microsoft.Extensions.DependencyInjection;
-
-using System.Runtime.CompilerServices;
-using System.Diagnostics.CodeAnalysis;
 
 namespace JalveDex.ViewModels
 {

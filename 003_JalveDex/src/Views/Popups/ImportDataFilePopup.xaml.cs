@@ -1,7 +1,6 @@
 using JalveDex.Models;
 using JalveDex.Services;
 using CommunityToolkit.Maui.Views;
-using Microsoft.Maui.Controls.Shapes;
 using Microsoft.Maui.Graphics;
 using Microsoft.Maui.Storage;
 using System.Text;
