@@ -1,15 +1,5 @@
-using System;
-using System.Collections.Generic;
-using System.IO;
-using System.Linq;
-using Microsoft.Maui.Controls;
-using Microsoft.Maui.Graphics;
-using Microsoft.Maui.Storage;
-using System.Threading.Tasks;
 using JalveDex.Models;
-using JalveDex.Views;
 using CommunityToolkit.Maui.Extensions;
-using Microsoft.Extensions.DependencyInjection;
 
 namespace JalveDex.Views;
 

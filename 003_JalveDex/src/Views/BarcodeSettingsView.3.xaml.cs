@@ -1,4 +1,3 @@
-using JalveDex.ViewModels;
 using JalveDex.Core;
 
 namespace JalveDex.Views;

@@ -1,11 +1,8 @@
 using JalveDex.Core;
-using JalveDex.CustomViews;
 using JalveDex.Models;
 using JalveDex.Services;
 using JalveDex.ViewModels;
 using System.Runtime.Versioning;
-using ZXing;
-using View = Microsoft.Maui.Controls.View;
 
 
 namespace JalveDex.Views;

@@ -1,6 +1,4 @@
-using JalveDex.CustomViews;
 using JalveDex.Models;
-using JalveDex.ViewModels;
 
 
 namespace JalveDex.Views;
