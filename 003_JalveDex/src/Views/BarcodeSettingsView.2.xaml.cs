@@ -33,7 +33,7 @@ public partial class BarcodeSettingsView : ContentView
             _selectedColumn = barcodeObj.DataSourceColumn;
             if (barcodeObj.UseDataSource)
             {
-                Microsoft.Maui.ApplicationModel.MainThread.BeginInvokeOnMainThread(async () =>
+                MainThread.BeginInvokeOnMainThread(async () =>
                 {
                     ShowColumnSelector();
                     if (!string.IsNullOrEmpty(_selectedColumn) && _availableColumns != null)
@@ -56,7 +56,7 @@ public partial class BarcodeSettingsView : ContentView
         }
         else
         {
-            Microsoft.Maui.ApplicationModel.MainThread.BeginInvokeOnMainThread(async () =>
+            MainThread.BeginInvokeOnMainThread(async () =>
             {
                 ShowColumnSelector();
                 if (_availableColumns != null && _availableColumns.Count > 0)
@@ -225,9 +225,9 @@ public partial class BarcodeSettingsView : ContentView
             ShowColumnSelector();
             await RegenerateBarcodeAsync();
         });
-        if (Microsoft.Maui.Controls.Application.Current?.MainPage != null)
+        if (Application.Current?.MainPage != null)
         {
-            await Microsoft.Maui.Controls.Application.Current.MainPage.ShowPopupAsync(popup);
+            await Application.Current.MainPage.ShowPopupAsync(popup);
         }
     }
 
@@ -292,15 +292,15 @@ public partial class BarcodeSettingsView : ContentView
             {
                 // Active style
                 button.BackgroundColor = Color.FromArgb("#D97D4E");
-                button.TextColor = Microsoft.Maui.Graphics.Colors.White;
-                button.BorderColor = Microsoft.Maui.Graphics.Colors.Transparent;
+                button.TextColor = Colors.White;
+                button.BorderColor = Colors.Transparent;
                 button.BorderWidth = 0;
                 button.FontAttributes = FontAttributes.Bold;
             }
             else
             {
                 // Inactive style
-                button.BackgroundColor = Microsoft.Maui.Graphics.Colors.White;
+                button.BackgroundColor = Colors.White;
                 button.TextColor = Color.FromArgb("#333333");
                 button.BorderColor = Color.FromArgb("#DDDDDD");
                 button.BorderWidth = 1;
@@ -343,11 +343,11 @@ public partial class BarcodeSettingsView : ContentView
         if (button != null)
         {
             if (button == BarcodeAlignLeftButton)
-                _selectedBarcodeAlignment = Models.TextAlignmentOption.Left;
+                _selectedBarcodeAlignment = TextAlignmentOption.Left;
             else if (button == BarcodeAlignCenterButton)
-                _selectedBarcodeAlignment = Models.TextAlignmentOption.Center;
+                _selectedBarcodeAlignment = TextAlignmentOption.Center;
             else if (button == BarcodeAlignRightButton)
-                _selectedBarcodeAlignment = Models.TextAlignmentOption.Right;
+                _selectedBarcodeAlignment = TextAlignmentOption.Right;
 
             ApplyBarcodeAlignment();
             UpdateBarcodeAlignmentButtons();
@@ -365,9 +365,9 @@ public partial class BarcodeSettingsView : ContentView
 
     private void UpdateBarcodeAlignmentButtons()
     {
-        UpdateAlignmentButton(BarcodeAlignLeftButton, _selectedBarcodeAlignment == Models.TextAlignmentOption.Left);
-        UpdateAlignmentButton(BarcodeAlignCenterButton, _selectedBarcodeAlignment == Models.TextAlignmentOption.Center);
-        UpdateAlignmentButton(BarcodeAlignRightButton, _selectedBarcodeAlignment == Models.TextAlignmentOption.Right);
+        UpdateAlignmentButton(BarcodeAlignLeftButton, _selectedBarcodeAlignment == TextAlignmentOption.Left);
+        UpdateAlignmentButton(BarcodeAlignCenterButton, _selectedBarcodeAlignment == TextAlignmentOption.Center);
+        UpdateAlignmentButton(BarcodeAlignRightButton, _selectedBarcodeAlignment == TextAlignmentOption.Right);
     }
 
     private void UpdateAlignmentButton(Button button, bool isActive)
@@ -375,14 +375,14 @@ public partial class BarcodeSettingsView : ContentView
         if (isActive)
         {
             button.BackgroundColor = Color.FromArgb("#D97D4E");
-            button.TextColor = Microsoft.Maui.Graphics.Colors.White;
-            button.BorderColor = Microsoft.Maui.Graphics.Colors.Transparent;
+            button.TextColor = Colors.White;
+            button.BorderColor = Colors.Transparent;
             button.BorderWidth = 0;
             button.FontAttributes = FontAttributes.Bold;
         }
         else
         {
-            button.BackgroundColor = Microsoft.Maui.Graphics.Colors.White;
+            button.BackgroundColor = Colors.White;
             button.TextColor = Color.FromArgb("#333333");
             button.BorderColor = Color.FromArgb("#DDDDDD");
             button.BorderWidth = 1;
@@ -430,7 +430,7 @@ public partial class BarcodeSettingsView : ContentView
 
     private void SetInactiveTextPositionButton(Button button)
     {
-        button.BackgroundColor = Microsoft.Maui.Graphics.Colors.White;
+        button.BackgroundColor = Colors.White;
         button.TextColor = Color.FromArgb("#333333");
         button.FontAttributes = FontAttributes.None;
         button.BorderColor = Color.FromArgb("#DDDDDD");
@@ -484,13 +484,13 @@ public partial class BarcodeSettingsView : ContentView
         if (isActive)
         {
             button.BackgroundColor = Color.FromArgb("#D97D4E");
-            button.TextColor = Microsoft.Maui.Graphics.Colors.White;
+            button.TextColor = Colors.White;
             button.BorderWidth = 0;
-            button.BorderColor = Microsoft.Maui.Graphics.Colors.Transparent;
+            button.BorderColor = Colors.Transparent;
         }
         else
         {
-            button.BackgroundColor = Microsoft.Maui.Graphics.Colors.White;
+            button.BackgroundColor = Colors.White;
             button.TextColor = Color.FromArgb("#333333");
             button.BorderColor = Color.FromArgb("#DDDDDD");
             button.BorderWidth = 1;
@@ -536,7 +536,7 @@ public partial class BarcodeSettingsView : ContentView
         if (button == null) return;
         ResetTextAlignmentButtons();
         button.BackgroundColor = Color.FromArgb("#D97D4E");
-        button.TextColor = Microsoft.Maui.Graphics.Colors.White;
+        button.TextColor = Colors.White;
         button.FontAttributes = FontAttributes.Bold;
 
         if (button == BarcodeTextAlignLeftButton)
@@ -567,7 +567,7 @@ public partial class BarcodeSettingsView : ContentView
 
     private void SetInactiveTextAlignmentButton(Button button)
     {
-        button.BackgroundColor = Microsoft.Maui.Graphics.Colors.White;
+        button.BackgroundColor = Colors.White;
         button.TextColor = Color.FromArgb("#333333");
         button.FontAttributes = FontAttributes.None;
     }
@@ -665,7 +665,7 @@ public partial class BarcodeSettingsView : ContentView
         if (button == null) return;
         ResetRotationButtons();
         button.BackgroundColor = Color.FromArgb("#D97D4E");
-        button.TextColor = Microsoft.Maui.Graphics.Colors.White;
+        button.TextColor = Colors.White;
         button.FontAttributes = FontAttributes.Bold;
         button.BorderWidth = 0;
         if (button == BarcodeRotation0Button)
