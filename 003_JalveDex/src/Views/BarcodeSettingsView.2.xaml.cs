@@ -311,7 +311,7 @@ public partial class BarcodeSettingsView : ContentView
 
     private void ApplyBarcodeSize()
     {
-        if (_mainPage == null || (_viewModel?.SelectedObject as BarcodeLabelObject) is not BarcodeLabelObject barcodeSelected)
+        if (_mainPage == null || _viewModel?.SelectedObject is not BarcodeLabelObject barcodeSelected)
             return;
 
         switch (_selectedSize)
@@ -356,7 +356,7 @@ public partial class BarcodeSettingsView : ContentView
 
     private void ApplyBarcodeAlignment()
     {
-        if (_mainPage == null || (_viewModel?.SelectedObject as BarcodeLabelObject) is not BarcodeLabelObject barcodeObj)
+        if (_mainPage == null || _viewModel?.SelectedObject is not BarcodeLabelObject barcodeObj)
             return;
 
         barcodeObj.Alignment = _selectedBarcodeAlignment;
@@ -682,7 +682,7 @@ public partial class BarcodeSettingsView : ContentView
 
     private void ApplyBarcodeRotation()
     {
-        if (_mainPage == null || (_viewModel?.SelectedObject as BarcodeLabelObject) is not BarcodeLabelObject barcodeObj)
+        if (_mainPage == null || _viewModel?.SelectedObject is not BarcodeLabelObject barcodeObj)
             return;
 
         barcodeObj.Rotation = _selectedRotation;
