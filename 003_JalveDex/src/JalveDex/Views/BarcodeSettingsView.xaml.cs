@@ -1,9 +1,3 @@
-using JalveDex.Managers;
-using JalveDex.Models;
-using JalveDex.Services;
-using Microsoft.Maui.Graphics;
-using System.CodeDom.Compiler;
-
 namespace JalveDex.Views;
 
 public partial class BarcodeSettingsView : ContentView

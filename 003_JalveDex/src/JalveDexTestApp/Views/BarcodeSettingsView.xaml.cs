@@ -8,7 +8,6 @@ using JalveDex.Models;
 using JalveDex.Services;
 using JalveDex.ViewModels;
 using Microsoft.Maui.Storage;
-using System.IO;
 
 namespace JalveDex.Views
 {
