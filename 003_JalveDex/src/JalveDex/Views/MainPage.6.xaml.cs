@@ -16,7 +16,7 @@ using SkiaSharp.Views.Maui.Controls;
 using IImage = Microsoft.Maui.Graphics.IImage;
 using Polygon = Microsoft.Maui.Controls.Shapes.Polygon;
 using Microsoft.Maui.Graphics;
-using Rectangle = Microsoft.Maui.Controls.Shapes.Rectangle;
+using Rectangle = Rectangle;
 using System.Runtime.CompilerServices;
 
 namespace JalveDex.Views;
@@ -510,7 +510,7 @@ public partial class MainPage : ContentPage
         int height = (int)Math.Floor(size.GetHeightInMM() * 3.7795275591 * zoom / ViewModel.ZoomBase);
         
         // DEBUG: Log canvas sizes
-        System.Diagnostics.Debug.WriteLine($"Canvas Sizes: LabelCanvas={LabelCanvas.WidthRequest}x{LabelCanvas.HeightRequest}, ");
+        Debug.WriteLine($"Canvas Sizes: LabelCanvas={LabelCanvas.WidthRequest}x{LabelCanvas.HeightRequest}, ");
 
         int renderWidth = ViewModel.LabelRenderWidth;
         int renderHeight = ViewModel.LabelRenderHeight;
@@ -538,7 +538,7 @@ public partial class MainPage : ContentPage
             );
         }
 
-        var marginGuide = new Microsoft.Maui.Controls.Shapes.Rectangle
+        var marginGuide = new Rectangle
         {
             WidthRequest = renderWidth,
             HeightRequest = renderHeight,
@@ -802,11 +802,11 @@ public partial class MainPage : ContentPage
                     bool isObjectSelected = ViewModel.SelectedLabelObject == obj;
 
                     // Access the visual shape from the container
-                    var visualShape = (container as Layout)?.Children.FirstOrDefault(c => c is Microsoft.Maui.Controls.Shapes.Rectangle);
+                    var visualShape = (container as Layout)?.Children.FirstOrDefault(c => c is Rectangle);
                 
-                    if (visualShape != null && visualShape is Microsoft.Maui.Controls.Shapes.Rectangle)
+                    if (visualShape != null && visualShape is Rectangle)
                     {
-                        UpdateRectangleStroke(visualShape as Microsoft.Maui.Controls.Shapes.Rectangle, obj, isObjectSelected);
+                        UpdateRectangleStroke(visualShape as Rectangle, obj, isObjectSelected);
                     }
 
                     UpdateResizeHandlePositions(container as AbsoluteLayout, obj.Width * zoom, obj.Height * zoom);
