@@ -1662,7 +1662,7 @@ public partial class MainPage : ContentPage
                 ViewModel.HistoryManager.CaptureObjectPropertyState(ViewModel.SelectedLabelObject);
             }
             
-            dateTimeObj.Alignment = (TextAlignmentOption)alignment;
+            dateTimeObj.Alignment = alignment;
             
             UpdateDateTimeAlignmentButtons(alignment);
             ViewModel.HistoryManager.IsCapturingState = true;
