@@ -1824,7 +1824,7 @@ public partial class MainPage : ContentPage
 
         // Tapped outside any label, closing lable's edit mode and so hide
         // inline editor
-        if (sender is SKCanvasView canvas1 && canvas1.BindingContext is LabelObject obj)
+        if (sender is SKCanvasView canvas && canvas.BindingContext is LabelObject obj)
         {
             if (ViewModel.CurrentInlineEditorObject != null && !ReferenceEquals(ViewModel.CurrentInlineEditorObject, obj))
             {
