@@ -423,7 +423,7 @@ public partial class MainPage : ContentPage
         {
             case GestureStatus.Started:
                 // If this is a barcode object, set original size on resize start
-                if (obj is JalveDex.Models.BarcodeLabelObject barcodeObjStart)
+                if (obj is BarcodeLabelObject barcodeObjStart)
                 {
                     barcodeObjStart.SetOriginalSizeCommand.Execute(null);
                 }
@@ -501,7 +501,7 @@ public partial class MainPage : ContentPage
                 }
 
                 // See if we need to update an associated barcode
-                if (obj is JalveDex.Models.BarcodeLabelObject barcodeObj && barcodeObj.Content != null)
+                if (obj is BarcodeLabelObject barcodeObj && barcodeObj.Content != null)
                 {
                     // Calculate target size
                     double targetWidth = newWidth / zoom;
@@ -538,7 +538,7 @@ public partial class MainPage : ContentPage
                     // Update PropertyPanel entries with current object values
                     UpdatePositionSizePanel(obj);
                 }
-                else if (obj is JalveDex.Models.CounterLabelObject counterObj)
+                else if (obj is CounterLabelObject counterObj)
                 {
                     // Calculate target size and update CounterLabelObject Width/Height
                     double targetWidth = newWidth / zoom;
@@ -557,7 +557,7 @@ public partial class MainPage : ContentPage
 
             case GestureStatus.Completed:
                 // If this is an image object, apply the resize to create compressed bitmap
-                if (obj is JalveDex.Models.ImageLabelObject imageObj)
+                if (obj is ImageLabelObject imageObj)
                 {
                     // Get current container size and calculate target dimensions
                     var currentContainer = (AbsoluteLayout)imageObj.Container!;
@@ -587,19 +587,19 @@ public partial class MainPage : ContentPage
             viewModel.SelectedLabelObject = obj;
             viewModel.SelectedScreen = obj switch
             {
-                JalveDex.Models.BarcodeLabelObject _ => "Barcode",
-                JalveDex.Models.AddressLabelObject _ => "Address",
-                JalveDex.Models.ImageLabelObject _ => "Image",
-                JalveDex.Models.ShapeLabelObject _ => "Shape",
-                JalveDex.Models.CounterLabelObject _ => "Counter",
-                JalveDex.Models.DateTimeLabelObject _ => "DateTime",
-                JalveDex.Models.TextLabelObject _ => "Text",
+                BarcodeLabelObject _ => "Barcode",
+                AddressLabelObject _ => "Address",
+                ImageLabelObject _ => "Image",
+                ShapeLabelObject _ => "Shape",
+                CounterLabelObject _ => "Counter",
+                DateTimeLabelObject _ => "DateTime",
+                TextLabelObject _ => "Text",
                 _ => "None"
             };
         }
 
         // Handle different object types
-        if (viewModel.SelectedLabelObject is JalveDex.Models.ImageLabelObject imageObj)
+        if (viewModel.SelectedLabelObject is ImageLabelObject imageObj)
         {
             // Get the last fitted dimensions from the image object
             double lastFittedWidth = imageObj.LastFittedWidth;
@@ -729,7 +729,7 @@ public partial class MainPage : ContentPage
 
             case GestureStatus.Completed:
                 // Update barcode's conveyProps.ImbValue if IMB object's position or size changes
-                if (obj is JalveDex.Models.BarcodeLabelObject barcodeObj && barcodeObj.AddressData?.IMB != null)
+                if (obj is BarcodeLabelObject barcodeObj && barcodeObj.AddressData?.IMB != null)
                 {
                     barcodeObj.AddressData.PropertyChanged += (s, e) =>
                     {
@@ -747,7 +747,7 @@ public partial class MainPage : ContentPage
                     };
                 }
                 // If it's an image, remove offset, leaving top/bottom spacing
-                if (obj is JalveDex.Models.ImageLabelObject imageObj)
+                if (obj is ImageLabelObject imageObj)
                 {
                     var imgRSObject = imageObj.Container?.Parent as VerticalStackLayout;
                     imageObj.TopOffset = 0;
@@ -836,7 +836,7 @@ public partial class MainPage : ContentPage
             DrawHorizontalSnapline(viewModel.LabelHeight, ObjectsContainer.WidthRequest, zoom, snaplineColor);
     }
 
-    private void DrawVerticalSnapline(double x, double canvasHeight, double zoom, Microsoft.Maui.Graphics.Color color)
+    private void DrawVerticalSnapline(double x, double canvasHeight, double zoom, Color color)
     {
         // Draw vertical snapline from 0 to canvasHeight
         LabelCanvas.Add(new BoxView
@@ -852,7 +852,7 @@ public partial class MainPage : ContentPage
         AbsoluteLayout.SetLayoutFlags((View)LabelCanvas.Children.Last(), AbsoluteLayoutFlags.None);
     }
 
-    private void DrawHorizontalSnapline(double y, double canvasWidth, double zoom, Microsoft.Maui.Graphics.Color color)
+    private void DrawHorizontalSnapline(double y, double canvasWidth, double zoom, Color color)
     {
         // Draw horizontal snapline from 0 to canvasWidth
         LabelCanvas.Add(new BoxView
@@ -1706,7 +1706,7 @@ public partial class MainPage : ContentPage
                 UpdateAddressListPicker(isExisting: true);
             }
         };
-        JalveDex.ViewModels.MainViewModel.BarcodeAddressesChanged += updateAddressPickers;
+        MainViewModel.BarcodeAddressesChanged += updateAddressPickers;
     }
 
     private void SetAutoUpdate(bool autoUpdate)
