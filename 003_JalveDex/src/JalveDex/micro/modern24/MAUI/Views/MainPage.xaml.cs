@@ -580,9 +580,9 @@ public partial class MainPage : ContentPage
             return;
 
         _selectedObject = obj;
-        var srPosition = obj?.Container?.Parent as VerticalStackLayout;
+        var parentStack = obj?.Container?.Parent as VerticalStackLayout;
         // Do not select barcode on label while ZOrder (being moved)
-        if (srPosition?.ZIndex == 0)
+        if (parentStack?.ZIndex == 0)
         {
             viewModel.SelectedLabelObject = obj;
             viewModel.SelectedScreen = obj switch
@@ -749,11 +749,11 @@ public partial class MainPage : ContentPage
                 // If it's an image, remove offset, leaving top/bottom spacing
                 if (obj is ImageLabelObject imageObj)
                 {
-                    var imgRSObject = imageObj.Container?.Parent as VerticalStackLayout;
+                    var imageParentStack = imageObj.Container?.Parent as VerticalStackLayout;
                     imageObj.TopOffset = 0;
                     imageObj.LeftOffset = 0;
-                    imageObj.TopSpacing = imgRSObject?.Margin.Top ?? 0;
-                    imageObj.BottomSpacing = imgRSObject?.Margin.Bottom ?? 0;
+                    imageObj.TopSpacing = imageParentStack?.Margin.Top ?? 0;
+                    imageObj.BottomSpacing = imageParentStack?.Margin.Bottom ?? 0;
 
                     // Draw the image inside the container
                     var image = (container as Layout)?.Children.OfType<Image>().FirstOrDefault();
@@ -1453,9 +1453,9 @@ public partial class MainPage : ContentPage
         // Reset layout to re-evaluate bounds
         AbsoluteLayout.SetLayoutBounds(addressObj.Container, new Rect(0, 0, 1, 1));
         addressObj.UpdateTextVisuals();
-        foreach(var chid in addressObj.Container?.Children)
+        foreach(var child in addressObj.Container?.Children)
         {
-            if (chid is VerticalStackLayout vs && vs.Children.Count > 0)
+            if (child is VerticalStackLayout vs && vs.Children.Count > 0)
             {
                 string sv = "";
                 foreach(var v in  vs.Children)
@@ -1532,12 +1532,12 @@ public partial class MainPage : ContentPage
         if (counterObj?.Container == null)
             return;
 
-        var ss = counterObj.Container as VerticalStackLayout;
-        if (ss == null)
+        var counterStack = counterObj.Container as VerticalStackLayout;
+        if (counterStack == null)
             return;
 
         // Update bar (index 0)
-        var bar = ss.Children.Count > 0 ? ss.Children[0] as Label : null;
+        var bar = counterStack.Children.Count > 0 ? counterStack.Children[0] as Label : null;
 
         if (bar != null)
         {
@@ -1557,7 +1557,7 @@ public partial class MainPage : ContentPage
         }
 
         // Update label (index 1)
-        var label = ss.Children.Count > 1 ? ss.Children[1] as Label : null;
+        var label = counterStack.Children.Count > 1 ? counterStack.Children[1] as Label : null;
         if (label != null)
         {
             label.Text = counterObj.Text;
