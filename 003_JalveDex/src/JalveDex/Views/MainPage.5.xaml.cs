@@ -1,12 +1,7 @@
 using JalveDex.Models;
 using JalveDex.ViewModels;
-using Microsoft.Maui.Controls.Shapes;
 using Microsoft.Maui.Graphics;
 using MauiColor = Microsoft.Maui.Graphics.Color;
-using MauiApplication = Microsoft.Maui.Controls.Application;
-using MauiSize = Microsoft.Maui.Graphics.Size;
-using SkiaSharp;
-using Microsoft.Maui.Storage;
 namespace JalveDex.Views;
 
 public partial class MainPage : ContentPage
