@@ -130,7 +130,7 @@ public partial class MainPage : ContentPage
 
     void UpdatePickerStatus()
     {
-        System.Diagnostics.Debug.WriteLine($"🔍 DEBUG: Picker muestra {((IList<JalveDex.Models.SenderProfile>)SenderPicker.ItemsSource)?.Count ?? 0} items");
+        System.Diagnostics.Debug.WriteLine($"🔍 DEBUG: Picker muestra {((IList<SenderProfile>)SenderPicker.ItemsSource)?.Count ?? 0} items");
     }
 
     private async void OnScannerTapped(object sender, TappedEventArgs e)
