@@ -294,16 +294,16 @@ public partial class MainPage : ContentPage
                 }
                 else
                 {
-                    var viewmodel = BindingContext as TextLabelObject ?? new TextLabelObject();
-                    UpdateOrientationButtons(viewmodel.IsVertical);
-                    UpdateRotationButtons(viewmodel.Rotation);
-                    UpdateTextStyleButton(BoldButton, viewmodel.IsBold);
-                    UpdateTextStyleButton(ItalicButton, viewmodel.IsItalic);
-                    UpdateTextStyleButton(UnderlineButton, viewmodel.IsUnderlined);
-                    UpdateTextAlignmentButtons(viewmodel.Alignment);
+                    var boundTextObj = BindingContext as TextLabelObject ?? new TextLabelObject();
+                    UpdateOrientationButtons(boundTextObj.IsVertical);
+                    UpdateRotationButtons(boundTextObj.Rotation);
+                    UpdateTextStyleButton(BoldButton, boundTextObj.IsBold);
+                    UpdateTextStyleButton(ItalicButton, boundTextObj.IsItalic);
+                    UpdateTextStyleButton(UnderlineButton, boundTextObj.IsUnderlined);
+                    UpdateTextAlignmentButtons(boundTextObj.Alignment);
                         
                     if (ShowTextBorderSwitch != null)
-                        ShowTextBorderSwitch.IsToggled = viewmodel.ShowBorder;
+                        ShowTextBorderSwitch.IsToggled = boundTextObj.ShowBorder;
                 }
                 break;
             case LabelObjectType.Image:
