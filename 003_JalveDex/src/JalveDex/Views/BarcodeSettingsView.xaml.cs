@@ -1,9 +1,0 @@
-namespace JalveDex.Views;
-
-public partial class BarcodeSettingsView : ContentView
-{
-    public BarcodeSettingsView()
-    {
-        InitializeComponent();
-    }
-}
