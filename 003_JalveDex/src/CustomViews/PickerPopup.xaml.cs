@@ -15,7 +15,7 @@ namespace JalveDex.CustomViews;
 public class PickerPopup : Border
 {
     public static readonly BindableProperty ItemsSourceProperty = BindableProperty.Create(nameof(ItemsSource), typeof(IEnumerable), typeof(PickerPopup), propertyChanged: (obj, o, n) => ((PickerPopup)obj).UpdateLabelFromItem(((PickerPopup)obj).SelectedItem));
-    public static readonly BindableProperty LabelTextProperty = BindableProperty.Create(nameof(LabelText), typeof(string), typeof(PickerPopup), "", propertyChanged: (obj, o, n) => ((PickerPopup)obj).lbl_Name_ty.Text = (string)n);
+    public static readonly BindableProperty LabelTextProperty = BindableProperty.Create(nameof(LabelText), typeof(string), typeof(PickerPopup), "", propertyChanged: (obj, o, n) => ((PickerPopup)obj).mSelectedLabel.Text = (string)n);
     public static readonly BindableProperty SelectedItemProperty = BindableProperty.Create(nameof(SelectedItem), typeof(object), typeof(PickerPopup), defaultBindingMode: BindingMode.TwoWay, propertyChanged: OnSelectedItemChanged);
     public static readonly BindableProperty ItemTappedCommandProperty = BindableProperty.Create(nameof(ItemTappedCommand), typeof(ICommand), typeof(PickerPopup));
     public static readonly BindableProperty SelectedIndexProperty = BindableProperty.Create(nameof(SelectedIndex), typeof(int), typeof(PickerPopup), -1, BindingMode.TwoWay, propertyChanged: (obj, o, n) =>
@@ -24,19 +24,19 @@ public class PickerPopup : Border
         var option = popup.ItemsSource?.Cast<object>().ElementAtOrDefault((int)n);
         if (option != null && !popup.IsMultiSelect)
         {
-            popup.lbl_Name_ty.Text = KeyOf(option);
+            popup.mSelectedLabel.Text = KeyOf(option);
         }
     });
     public static readonly BindableProperty IsCenterProperty = BindableProperty.Create(nameof(IsCenter), typeof(bool), typeof(PickerPopup), false);
     public static readonly BindableProperty IsTopProperty = BindableProperty.Create(nameof(IsTop), typeof(bool), typeof(PickerPopup), false);
-    public static readonly BindableProperty FontSizeProperty = BindableProperty.Create(nameof(FontSize), typeof(double), typeof(PickerPopup), 15.0, propertyChanged: (obj, o, n) => ((PickerPopup)obj).lbl_Name_ty.FontSize = (double)n);
+    public static readonly BindableProperty FontSizeProperty = BindableProperty.Create(nameof(FontSize), typeof(double), typeof(PickerPopup), 15.0, propertyChanged: (obj, o, n) => ((PickerPopup)obj).mSelectedLabel.FontSize = (double)n);
     public static readonly BindableProperty IsMultiSelectProperty = BindableProperty.Create(nameof(IsMultiSelect), typeof(bool), typeof(PickerPopup), false);
     public static readonly BindableProperty SelectedIndexesProperty = BindableProperty.Create(nameof(SelectedIndexes), typeof(ObservableCollection<int>), typeof(PickerPopup), defaultBindingMode: BindingMode.TwoWay, defaultValueCreator: _ => new ObservableCollection<int>());
     public static readonly BindableProperty LabelObjectTypeProperty = BindableProperty.Create(nameof(LabelObjectType), typeof(JalveDex.Models.LabelObjectType?), typeof(PickerPopup), null);
     public static readonly BindableProperty ContentBackgroundColorProperty = BindableProperty.Create(nameof(ContentBackgroundColor), typeof(Color), typeof(PickerPopup), null, propertyChanged: OnContentBackgroundColorChanged);
 
     private Entry? entryPicker;
-    private readonly Label lbl_Name_ty = new Label { FontSize = 15, VerticalOptions = LayoutOptions.Center, LineBreakMode = LineBreakMode.TailTruncation };
+    private readonly Label mSelectedLabel = new Label { FontSize = 15, VerticalOptions = LayoutOptions.Center, LineBreakMode = LineBreakMode.TailTruncation };
     private readonly Grid mPickerLabel;
     private readonly VerticalStackLayout mPickerContainer;
     private readonly Border PopupContentBorder;
@@ -154,7 +154,7 @@ public class PickerPopup : Border
             ColumnSpacing = 6,
             ColumnDefinitions = { new ColumnDefinition(GridLength.Star), new ColumnDefinition(GridLength.Auto) }
         };
-        mPickerLabel.Add(lbl_Name_ty, 0, 0);
+        mPickerLabel.Add(mSelectedLabel, 0, 0);
         mPickerLabel.Add(arrow, 1, 0);
         var pickerTap = new TapGestureRecognizer();
         pickerTap.Tapped += PickerClicked;
@@ -217,9 +217,9 @@ public class PickerPopup : Border
                     _ => $"{selected.Count} items",
                 };
 
-                lbl_Name_ty.Text = LocalizedString;
+                mSelectedLabel.Text = LocalizedString;
 
-                lbl_Name_ty.FontSize = selected.Count switch
+                mSelectedLabel.FontSize = selected.Count switch
                  {
                     <= 4 => 15,
                     >= 5 => 13
@@ -233,15 +233,15 @@ public class PickerPopup : Border
                     if (Equals(value, item))
                     {
                         SelectedIndex = i;
-                        lbl_Name_ty.Text = KeyOf(items[i]);
+                        mSelectedLabel.Text = KeyOf(items[i]);
                         break;
                     }
                 }
             }
         }
-        if(string.IsNullOrEmpty(lbl_Name_ty.Text) && items != null && items.Count > 0)
+        if(string.IsNullOrEmpty(mSelectedLabel.Text) && items != null && items.Count > 0)
         {
-            lbl_Name_ty.Text = KeyOf(items[0]);
+            mSelectedLabel.Text = KeyOf(items[0]);
             if (!IsMultiSelect)
             {
                 SelectedIndex = 0;
@@ -368,7 +368,7 @@ public class PickerPopup : Border
                 if (Equals(value, data))
                 {
                     SelectedIndex = i;
-                    lbl_Name_ty.Text = KeyOf(items[i]);
+                    mSelectedLabel.Text = KeyOf(items[i]);
                     break;
                 }
             }
@@ -407,7 +407,7 @@ public class PickerPopup : Border
     {
         SelectedIndexes?.Clear();
         SelectedIndex = -1;
-        lbl_Name_ty.Text = defaultLabelText;
+        mSelectedLabel.Text = defaultLabelText;
         // As the Mac version: start again from the first item
         if (ItemsSource?.Cast<object>().Any() == true)
         {
