@@ -211,13 +211,11 @@ public class PickerPopup : Border
             if (IsMultiSelect)
             {
                 var selected = SelectedIndexes ?? new ObservableCollection<int>();
-                string LocalizedString = selected.Count switch
+                mSelectedLabel.Text = selected.Count switch
                 {
                     <= 2 => string.Join(", ", selected.Where(i => i >= 0 && i < items.Count).Select(i => KeyOf(items[i]))),
                     _ => $"{selected.Count} items",
                 };
-
-                mSelectedLabel.Text = LocalizedString;
 
                 mSelectedLabel.FontSize = selected.Count switch
                  {
@@ -377,16 +375,15 @@ public class PickerPopup : Border
 
     private void PickerItemClicked(object? sender, EventArgs e)
     {
-        if (sender is Button b && b.BindingContext is { } p && ItemsSource != null)
+        if (sender is Button b && b.BindingContext is { } item && ItemsSource != null)
         {
             var items = ItemsSource.Cast<object>().ToList();
-            object value = p;
-            SelectedItem = value;
-            SelectedIndex = items.IndexOf(p);
+            SelectedItem = item;
+            SelectedIndex = items.IndexOf(item);
 
-            if (ItemTappedCommand?.CanExecute(value) == true)
+            if (ItemTappedCommand?.CanExecute(item) == true)
             {
-                ItemTappedCommand.Execute(value);
+                ItemTappedCommand.Execute(item);
             }
 
             ClosePopup();
