@@ -67,15 +67,15 @@ public class ColorPickerPopup : ContentView
         _hexEntry.TextChanged += OnHexEntryChanged;
 
         // RGB Sliders
-        _redSlider = new Slider(0, 255, (double)(_selectedColor.Red * 255))
+        _redSlider = new Slider(0, 255, _selectedColor.Red * 255)
         {
             MinimumTrackColor = Colors.Red
         };
-        _greenSlider = new Slider(0, 255, (double)(_selectedColor.Green * 255))
+        _greenSlider = new Slider(0, 255, _selectedColor.Green * 255)
         {
             MinimumTrackColor = Colors.Green
         };
-        _blueSlider = new Slider(0, 255, (double)(_selectedColor.Blue * 255))
+        _blueSlider = new Slider(0, 255, _selectedColor.Blue * 255)
         {
             MinimumTrackColor = Colors.Blue
         };

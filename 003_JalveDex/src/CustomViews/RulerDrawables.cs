@@ -102,12 +102,12 @@ public class HorizontalRulerDrawable : IDrawable
             // Major tick (cm)
             if (x <= totalWidth)
             {
-                canvas.DrawLine((float)x, dirtyRect.Height, (float)x, dirtyRect.Height - 12);
+                canvas.DrawLine(x, dirtyRect.Height, x, dirtyRect.Height - 12);
 
                 // Cm label
                 if (cm > 0)
                 {
-                    canvas.DrawString(cm.ToString(), (float)x - 6, 2, 12, 10,
+                    canvas.DrawString(cm.ToString(), x - 6, 2, 12, 10,
                         Microsoft.Maui.Graphics.HorizontalAlignment.Center,
                         VerticalAlignment.Top);
                 }
