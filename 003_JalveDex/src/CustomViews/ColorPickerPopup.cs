@@ -123,8 +123,7 @@ public class ColorPickerPopup : ContentView
             }
 
             var tapGesture = new TapGestureRecognizer();
-            var capturedColor = color;
-            tapGesture.Tapped += (s, e) => SelectColor(capturedColor);
+            tapGesture.Tapped += (s, e) => SelectColor(color);
             colorButton.GestureRecognizers.Add(tapGesture);
             colorsGrid.Add(colorButton);
         }

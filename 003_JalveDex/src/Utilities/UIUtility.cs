@@ -129,8 +129,7 @@ namespace JalveDex.Utilities
                 {
                     var result = await mainPage.ShowPopupAsync<object>(popupView, new PopupOptions { Shape = null });
                     
-                    var resultValue = result.Result;
-                    if (resultValue is int i)
+                    if (result.Result is int i)
                     {
                         return i;
                     }
@@ -156,8 +155,7 @@ namespace JalveDex.Utilities
                 {
                     var result = await mainPage.ShowPopupAsync<object>(popupView, new PopupOptions { Shape = null });
                     
-                    var resultValue = result.Result;
-                    if (resultValue is int i)
+                    if (result.Result is int i)
                     {
                         return i;
                     }
