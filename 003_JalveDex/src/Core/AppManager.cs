@@ -241,7 +241,7 @@ public class AppManager
 
             if (Directory.Exists(appFolder))
             {
-                var uninstallTask = await Task.Run(() =>
+                var uninstalled = await Task.Run(() =>
                 {
                     using var process = new Process();
                     process.StartInfo.FileName = "/bin/bash";
@@ -280,7 +280,7 @@ public class AppManager
                     return false;
                 });
 
-                if (uninstallTask)
+                if (uninstalled)
                 {
                     await Task.Delay(1000);
 
