@@ -122,7 +122,7 @@ public class AppManager
                             await Task.Delay(1000);
                             await UIUtility.ShowMessage(LanguageResourceManager.MSG_APP_UPDATE_SUCCESS);
 
-                            Microsoft.Maui.Controls.Application.Current.Quit();
+                            Application.Current.Quit();
                         });
                     }
                 });
@@ -284,7 +284,7 @@ public class AppManager
                 {
                     await Task.Delay(1000);
 
-                    System.Environment.Exit(0);
+                    Environment.Exit(0);
                 }
             }
             else

@@ -11,11 +11,11 @@ namespace JalveDex.CustomViews;
 public class HorizontalRulerDrawable : IDrawable
 {
     private readonly double _widthInPixels;
-    private readonly Views.RulerUnit _unit;
+    private readonly RulerUnit _unit;
     private readonly double _zoomLevel;
     private const double DPI = 96.0;
 
-    public HorizontalRulerDrawable(double widthInPixels, Views.RulerUnit unit, double zoomLevel = 1.0)
+    public HorizontalRulerDrawable(double widthInPixels, RulerUnit unit, double zoomLevel = 1.0)
     {
         _widthInPixels = widthInPixels;
         _unit = unit;
@@ -25,13 +25,13 @@ public class HorizontalRulerDrawable : IDrawable
     public void Draw(ICanvas canvas, RectF dirtyRect)
     {
         // Background
-        canvas.FillColor = Microsoft.Maui.Graphics.Color.FromArgb("#F5F5F5");
+        canvas.FillColor = Color.FromArgb("#F5F5F5");
         canvas.FillRectangle(dirtyRect);
 
         // Ruler styling
-        canvas.StrokeColor = Microsoft.Maui.Graphics.Color.FromArgb("#666666");
+        canvas.StrokeColor = Color.FromArgb("#666666");
         canvas.StrokeSize = 1;
-        canvas.FontColor = Microsoft.Maui.Graphics.Color.FromArgb("#333333");
+        canvas.FontColor = Color.FromArgb("#333333");
         canvas.FontSize = 9;
 
         if (_unit == RulerUnit.Inches)
@@ -64,7 +64,7 @@ public class HorizontalRulerDrawable : IDrawable
                 if (inch > 0)
                 {
                     canvas.DrawString(inch.ToString(), x - 6, 2, 12, 10,
-                        Microsoft.Maui.Graphics.HorizontalAlignment.Center,
+                        HorizontalAlignment.Center,
                         VerticalAlignment.Top);
                 }
             }
@@ -108,7 +108,7 @@ public class HorizontalRulerDrawable : IDrawable
                 if (cm > 0)
                 {
                     canvas.DrawString(cm.ToString(), x - 6, 2, 12, 10,
-                        Microsoft.Maui.Graphics.HorizontalAlignment.Center,
+                        HorizontalAlignment.Center,
                         VerticalAlignment.Top);
                 }
             }
@@ -130,11 +130,11 @@ public class HorizontalRulerDrawable : IDrawable
 public class VerticalRulerDrawable : IDrawable
 {
     private readonly double _heightInPixels;
-    private readonly Views.RulerUnit _unit;
+    private readonly RulerUnit _unit;
     private readonly double _zoomLevel;
     private const double DPI = 96.0;
 
-    public VerticalRulerDrawable(double heightInPixels, Views.RulerUnit unit, double zoomLevel = 1.0)
+    public VerticalRulerDrawable(double heightInPixels, RulerUnit unit, double zoomLevel = 1.0)
     {
         _heightInPixels = heightInPixels;
         _unit = unit;
@@ -144,13 +144,13 @@ public class VerticalRulerDrawable : IDrawable
     public void Draw(ICanvas canvas, RectF dirtyRect)
     {
         // Background
-        canvas.FillColor = Microsoft.Maui.Graphics.Color.FromArgb("#F5F5F5");
+        canvas.FillColor = Color.FromArgb("#F5F5F5");
         canvas.FillRectangle(dirtyRect);
 
         // Ruler styling
-        canvas.StrokeColor = Microsoft.Maui.Graphics.Color.FromArgb("#666666");
+        canvas.StrokeColor = Color.FromArgb("#666666");
         canvas.StrokeSize = 1;
-        canvas.FontColor = Microsoft.Maui.Graphics.Color.FromArgb("#333333");
+        canvas.FontColor = Color.FromArgb("#333333");
         canvas.FontSize = 9;
 
         if (_unit == RulerUnit.Inches)
@@ -185,7 +185,7 @@ public class VerticalRulerDrawable : IDrawable
                     canvas.Translate(10, y + 4);
                     canvas.Rotate(-90);
                     canvas.DrawString(inch.ToString(), 0, 0, 12, 10,
-                        Microsoft.Maui.Graphics.HorizontalAlignment.Center,
+                        HorizontalAlignment.Center,
                         VerticalAlignment.Center);
                     canvas.RestoreState();
                 }
@@ -233,7 +233,7 @@ public class VerticalRulerDrawable : IDrawable
                     canvas.Translate(10, y + 4);
                     canvas.Rotate(-90);
                     canvas.DrawString(cm.ToString(), 0, 0, 12, 10,
-                        Microsoft.Maui.Graphics.HorizontalAlignment.Center,
+                        HorizontalAlignment.Center,
                         VerticalAlignment.Center);
                     canvas.RestoreState();
                 }

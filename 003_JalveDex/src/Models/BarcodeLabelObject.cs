@@ -84,7 +84,7 @@ public partial class BarcodeLabelObject : LabelObject
     public string BarcodeTypeDisplay
     {
         get => BarcodeType.ToDisplayString();
-        set => BarcodeType = JalveDex.Models.BarcodeTypeExtensions.FromDisplayString(value);
+        set => BarcodeType = BarcodeTypeExtensions.FromDisplayString(value);
     }
 
     public override LabelObject Clone()
