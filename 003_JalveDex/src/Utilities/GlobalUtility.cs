@@ -13,10 +13,10 @@ namespace JalveDex.Utilities
                 string[] lines = File.ReadAllLines(filePath);
                 foreach (string line in lines)
                 {
-                    string temp = line.Replace(" ", "");
-                    string[] arr = temp.Split('=');
+                    string setting = line.Replace(" ", "");
+                    string[] parts = setting.Split('=');
 
-                    if (arr.Length == 2 && arr[0].Equals(key)) return arr[1];
+                    if (parts.Length == 2 && parts[0].Equals(key)) return parts[1];
                 }
             }
 
@@ -70,13 +70,13 @@ namespace JalveDex.Utilities
 
             foreach (string line in lines)
             {
-                string temp = line.Replace(" ", "");
+                string setting = line.Replace(" ", "");
 
-                if (temp.StartsWith(settingKey + "=", StringComparison.OrdinalIgnoreCase))
+                if (setting.StartsWith(settingKey + "=", StringComparison.OrdinalIgnoreCase))
                 {
-                    string[] arr = temp.Split('=');
+                    string[] parts = setting.Split('=');
 
-                    if (arr.Length == 2 && int.TryParse(arr[1], out int value))
+                    if (parts.Length == 2 && int.TryParse(parts[1], out int value))
                     {
                         return value;
                     }
