@@ -278,9 +278,9 @@ namespace JalveDex.CustomViews
 			_contentView.Content = _selectedLabel;
 			_containerBorder.Content = _contentView;
 
-			var _selectedLabelgesture = new TapGestureRecognizer();
-			_selectedLabelgesture.Tapped += PickerClicked;
-			_containerBorder.GestureRecognizers.Add(_selectedLabelgesture);
+			var selectedLabelGesture = new TapGestureRecognizer();
+			selectedLabelGesture.Tapped += PickerClicked;
+			_containerBorder.GestureRecognizers.Add(selectedLabelGesture);
 
 			Content = _containerBorder;
 			Loaded += PickerPopup_Loaded;
@@ -325,7 +325,7 @@ namespace JalveDex.CustomViews
 				_contentView.BackgroundColor = ContentBackgroundColor;
 			}
 
-			var headerItemHeghtRequest = 50;
+			var headerItemHeightRequest = 50;
 
 			var selectAllCheckBox = new CheckBox
 			{
@@ -353,7 +353,7 @@ namespace JalveDex.CustomViews
 				Padding = new Thickness(12, 10),
 				BackgroundColor = Colors.White,
 				Children = { selectAllCheckBox, selectAllText },
-				HeightRequest = headerItemHeghtRequest
+				HeightRequest = headerItemHeightRequest
 			};
 
 			_listView = new ListView
@@ -512,7 +512,7 @@ namespace JalveDex.CustomViews
 				VerticalOptions = LayoutOptions.Fill,
 				HorizontalOptions = LayoutOptions.Fill,
 				VerticalScrollBarVisibility = ScrollBarVisibility.Always,
-				RowHeight = headerItemHeghtRequest,
+				RowHeight = headerItemHeightRequest,
 			};
 
 			_listView.SetBinding(
@@ -678,16 +678,16 @@ namespace JalveDex.CustomViews
 				_absoluteLayoutMain.InputTransparent = false;
 				_pickerViewContent.InputTransparent = false;
 
-				int itemHeghtRequest = 50;
+				int itemHeightRequest = 50;
 				int maxHeight = 200;
 
-				int multiSelectHeaderheight = IsMultiSelect ? itemHeghtRequest : 0;
+				int multiSelectHeaderHeight = IsMultiSelect ? itemHeightRequest : 0;
 
 				int listViewItemHeight = ItemsSource is System.Collections.ICollection collection
-					? Math.Min(collection.Count * itemHeghtRequest, maxHeight)
+					? Math.Min(collection.Count * itemHeightRequest, maxHeight)
 					: maxHeight;
 
-				var pickerHeight = listViewItemHeight + multiSelectHeaderheight;
+				var pickerHeight = listViewItemHeight + multiSelectHeaderHeight;
 
 				Microsoft.Maui.IElement? parent = this;
 				View? foundView = null;
@@ -730,8 +730,8 @@ namespace JalveDex.CustomViews
 				var position = CalculatePositions((View)sender, foundView);
 
 				double y = (IsTop)
-					? position.Y - (itemHeghtRequest + 20)
-					: position.Y - (itemHeghtRequest + 10);
+					? position.Y - (itemHeightRequest + 20)
+					: position.Y - (itemHeightRequest + 10);
 
 				double x = (IsCenter)
 					? (position.X + (position.Width / 2)) - (PopupWidth / 2)
@@ -828,19 +828,19 @@ namespace JalveDex.CustomViews
 		{
 			if (sender is not ContentView contentView || _listView is null)
 				return;
-			var mydata = contentView.BindingContext;
-			if (mydata is null) return;
+			var tappedItem = contentView.BindingContext;
+			if (tappedItem is null) return;
 
-			var index = GetItemIndex(mydata);
+			var index = GetItemIndex(tappedItem);
 
 			foreach (var cell in _listView.TemplatedItems.OfType<CustomViewCell>())
 			{
-				var isSame = ReferenceEquals(cell.BindingContext, mydata);
+				var isSame = ReferenceEquals(cell.BindingContext, tappedItem);
 				cell.UpdateBackground(isSame);
 			}
 
 			SelectedIndex = index;
-			UpdateLabelFromItem(mydata);
+			UpdateLabelFromItem(tappedItem);
 
 			if (IsMultiSelect)
 			{
@@ -850,7 +850,7 @@ namespace JalveDex.CustomViews
 				int i = 0;
 				while (i < cellsCount)
 				{
-					if (cells[i].BindingContext.Equals(mydata))
+					if (cells[i].BindingContext.Equals(tappedItem))
 					{
 						cells[i].UpdateBackground(true);
 
@@ -877,10 +877,10 @@ namespace JalveDex.CustomViews
 				UpdateSelectAllCheckboxState();
 			}
 
-			SelectedItem = mydata;
-			if (ItemTappedCommand?.CanExecute(mydata) ?? false)
+			SelectedItem = tappedItem;
+			if (ItemTappedCommand?.CanExecute(tappedItem) ?? false)
 			{
-				ItemTappedCommand.Execute(mydata);
+				ItemTappedCommand.Execute(tappedItem);
 			}
 			ClosePopup();
 		}
