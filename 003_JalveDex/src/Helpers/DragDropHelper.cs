@@ -15,7 +15,7 @@ namespace JalveDex
         /// 注册拖拽事件：拖入的内容包含 CSV 文件时允许复制，
         /// 放下时把所有 CSV 文件路径传给 onCsvDropped 回调。
         /// </summary>
-        public static void RegisterDrop(UIElement element, Action<List<string>> onCsvDropped, Action<object> contentOnInetrnalDrop = null, string key = null)
+        public static void RegisterDrop(UIElement element, Action<List<string>> onCsvDropped, Action<object> contentOnInternalDrop = null, string key = null)
         {
             // 允许接收拖拽
             element.AllowDrop = true;
