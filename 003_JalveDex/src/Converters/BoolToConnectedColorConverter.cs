@@ -1,6 +1,4 @@
 using System.Globalization;
-using Microsoft.Maui.Controls;
-using Microsoft.Maui.Graphics;
 
 namespace JalveDex.Converters;
 

@@ -1,5 +1,4 @@
 using System.Globalization;
-using Microsoft.Maui.Controls;
 using JalveDex.Models;
 
 namespace JalveDex.Converters;

@@ -1,5 +1,3 @@
-using Microsoft.Maui.Storage;
-
 namespace JalveDex.Core
 {
     public sealed class ActionSingleton

@@ -1,7 +1,6 @@
 using JalveDex.Utilities;
 using LanreviaLogHandler;
 using System.Diagnostics;
-using System.Threading.Tasks;
 
 namespace JalveDex.Core;
 

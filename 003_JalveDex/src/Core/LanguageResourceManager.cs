@@ -1,7 +1,6 @@
 using System.Runtime.CompilerServices;
 using JalveDex.Models;
 using JalveDex.Services;
-using Microsoft.Extensions.DependencyInjection;
 
 namespace JalveDex.Core;
 

@@ -1,6 +1,3 @@
-using System;
-using Microsoft.Maui.Controls;
-using Microsoft.Maui.Graphics;
 using Microsoft.Maui.Layouts;
 using JalveDex.Core;
 

@@ -1,5 +1,3 @@
-using Microsoft.Maui.Graphics;
-
 namespace JalveDex.CustomViews;
 
 public class GridDrawable : IDrawable

@@ -1,7 +1,4 @@
-using JalveDex.Core;
-using JalveDex.Models;
 using JalveDex.Views;
-using Microsoft.Maui.Graphics;
 
 namespace JalveDex.CustomViews;
 

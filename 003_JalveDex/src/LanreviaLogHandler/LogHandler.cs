@@ -1,5 +1,3 @@
-using Microsoft.Maui.Storage;
-
 namespace LanreviaLogHandler;
 
 /// <summary>

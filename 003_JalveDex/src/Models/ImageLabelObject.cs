@@ -1,5 +1,3 @@
-using System;
-using Microsoft.Maui.Controls;
 using CommunityToolkit.Mvvm.ComponentModel;
 using System.Text.Json.Serialization;
 

@@ -1,5 +1,4 @@
 using System.Collections.ObjectModel;
-using Microsoft.Maui.Graphics;
 
 namespace JalveDex.Models;
 

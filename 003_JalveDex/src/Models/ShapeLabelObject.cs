@@ -1,5 +1,3 @@
-using System;
-using Microsoft.Maui.Graphics;
 using CommunityToolkit.Mvvm.ComponentModel;
 
 namespace JalveDex.Models

@@ -3,15 +3,7 @@ using JalveDex.Views.Popups;
 using LanreviaLogHandler;
 using CommunityToolkit.Maui;
 using CommunityToolkit.Maui.Views;
-using Microsoft.Maui;
-using Microsoft.Maui.ApplicationModel;
-using Microsoft.Maui.Controls;
-using Microsoft.Maui.Graphics;
 using Microsoft.Maui.Layouts;
-using System;
-using System.Collections.Generic;
-using System.Linq;
-using System.Threading.Tasks;
 using CommunityToolkit.Maui.Extensions;
 
 namespace JalveDex.Utilities

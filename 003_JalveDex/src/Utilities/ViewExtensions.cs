@@ -1,7 +1,3 @@
-using Microsoft.Maui;
-using Microsoft.Maui.Controls;
-using Microsoft.Maui.Graphics;
-
 namespace JalveDex.Utilities
 {
     public static class ViewExtensions
