@@ -121,7 +121,7 @@ namespace JalveDex.Views
                 BackgroundColor = Colors.White,
                 Stroke = color,
                 StrokeThickness = 2,
-                StrokeShape = new Microsoft.Maui.Controls.Shapes.RoundRectangle
+                StrokeShape = new RoundRectangle
                 {
                     CornerRadius = 2
                 },

@@ -19,18 +19,18 @@ public partial class MainPage : ContentPage
     {
         var alignment = obj.Alignment switch
         {
-            TextAlignmentOption.Left => Microsoft.Maui.Controls.LayoutOptions.Start,
-            TextAlignmentOption.Right => Microsoft.Maui.Controls.LayoutOptions.End,
-            _ => Microsoft.Maui.Controls.LayoutOptions.Center
+            TextAlignmentOption.Left => LayoutOptions.Start,
+            TextAlignmentOption.Right => LayoutOptions.End,
+            _ => LayoutOptions.Center
         };
 
         var stack = new VerticalStackLayout
         {
-            Padding = new Microsoft.Maui.Thickness(8 * zoom),
+            Padding = new Thickness(8 * zoom),
             Spacing = 4 * zoom,
             HorizontalOptions = alignment,
-            VerticalOptions = Microsoft.Maui.Controls.LayoutOptions.Center,
-            BackgroundColor = Microsoft.Maui.Graphics.Color.FromArgb("#FFF8E1")
+            VerticalOptions = LayoutOptions.Center,
+            BackgroundColor = Color.FromArgb("#FFF8E1")
         };
 
         // Barcode type label
@@ -39,14 +39,14 @@ public partial class MainPage : ContentPage
             Text = $"📊 {obj.BarcodeTypeDisplay}",
             FontSize = 10 * zoom,
             FontAttributes = FontAttributes.Bold,
-            HorizontalTextAlignment = Microsoft.Maui.TextAlignment.Center,
-            TextColor = Microsoft.Maui.Graphics.Color.FromArgb("#FF8F00")
+            HorizontalTextAlignment = TextAlignment.Center,
+            TextColor = Color.FromArgb("#FF8F00")
         });
 
         // Draw a simple barcode representation (alternating bars)
         var barsContainer = new HorizontalStackLayout
         {
-            HorizontalOptions = Microsoft.Maui.Controls.LayoutOptions.Center,
+            HorizontalOptions = LayoutOptions.Center,
             Spacing = 1
         };
 
@@ -71,7 +71,7 @@ public partial class MainPage : ContentPage
                 Text = errorMessage,
                 FontSize = 8 * zoom,
                 TextColor = Colors.Red,
-                HorizontalTextAlignment = Microsoft.Maui.TextAlignment.Center
+                HorizontalTextAlignment = TextAlignment.Center
             });
         }
         else if (obj.ShowHumanReadableText && !string.IsNullOrEmpty(obj.BarcodeData))
@@ -81,7 +81,7 @@ public partial class MainPage : ContentPage
                 Text = obj.BarcodeData,
                 FontSize = 10 * zoom,
                 FontFamily = "Courier New",
-                HorizontalTextAlignment = Microsoft.Maui.TextAlignment.Center,
+                HorizontalTextAlignment = TextAlignment.Center,
                 CharacterSpacing = obj.TextLetterSpacing * zoom,
             });
         }
@@ -91,11 +91,11 @@ public partial class MainPage : ContentPage
 
     private View CreateImageObjectView(ImageLabelObject obj, double zoom)
     {
-        var containerGrid = new Microsoft.Maui.Controls.Grid
+        var containerGrid = new Grid
         {
-            HorizontalOptions = Microsoft.Maui.Controls.LayoutOptions.Fill,
-            VerticalOptions = Microsoft.Maui.Controls.LayoutOptions.Fill,
-            BackgroundColor = Microsoft.Maui.Graphics.Color.FromArgb("#F8F8F8")
+            HorizontalOptions = LayoutOptions.Fill,
+            VerticalOptions = LayoutOptions.Fill,
+            BackgroundColor = Color.FromArgb("#F8F8F8")
         };
 
         // Display the actual image if available
@@ -103,7 +103,7 @@ public partial class MainPage : ContentPage
         if (imageSource == null && obj.ImageBytes is { Length: > 0 })
         {
             // Reconstruct ImageSource from persisted bytes (e.g. after document reload)
-            imageSource = Microsoft.Maui.Controls.ImageSource.FromStream(() => new MemoryStream(obj.ImageBytes));
+            imageSource = ImageSource.FromStream(() => new MemoryStream(obj.ImageBytes));
             obj.ImageSource = imageSource;
         }
 
@@ -113,26 +113,26 @@ public partial class MainPage : ContentPage
             {
                 Source = imageSource,
                 Aspect = obj.MaintainAspectRatio ? Aspect.AspectFit : Aspect.Fill,
-                HorizontalOptions = Microsoft.Maui.Controls.LayoutOptions.Fill,
-                VerticalOptions = Microsoft.Maui.Controls.LayoutOptions.Fill
+                HorizontalOptions = LayoutOptions.Fill,
+                VerticalOptions = LayoutOptions.Fill
             };
             containerGrid.Add(image);
         }
         else
         {
-            var placeholderBorder = new Microsoft.Maui.Controls.Border
+            var placeholderBorder = new Border
             {
-                Stroke = Microsoft.Maui.Graphics.Color.FromArgb("#CCCCCC"),
+                Stroke = Color.FromArgb("#CCCCCC"),
                 StrokeThickness = 2,
                 StrokeDashArray = new DoubleCollection { 4, 2 },
-                BackgroundColor = Microsoft.Maui.Graphics.Color.FromArgb("#F0F0F0"),
-                HorizontalOptions = Microsoft.Maui.Controls.LayoutOptions.Fill,
-                VerticalOptions = Microsoft.Maui.Controls.LayoutOptions.Fill
+                BackgroundColor = Color.FromArgb("#F0F0F0"),
+                HorizontalOptions = LayoutOptions.Fill,
+                VerticalOptions = LayoutOptions.Fill
             };
             var placeholderStack = new VerticalStackLayout
             {
-                HorizontalOptions = Microsoft.Maui.Controls.LayoutOptions.Center,
-                VerticalOptions = Microsoft.Maui.Controls.LayoutOptions.Center,
+                HorizontalOptions = LayoutOptions.Center,
+                VerticalOptions = LayoutOptions.Center,
                 Spacing = 4
             };
 
@@ -140,8 +140,8 @@ public partial class MainPage : ContentPage
             {
                 Text = "Click 'Select Image'",
                 FontSize = 10 * zoom,
-                TextColor = Microsoft.Maui.Graphics.Color.FromArgb("#666666"),
-                HorizontalTextAlignment = Microsoft.Maui.TextAlignment.Center
+                TextColor = Color.FromArgb("#666666"),
+                HorizontalTextAlignment = TextAlignment.Center
             });
 
             placeholderBorder.Content = placeholderStack;
@@ -155,7 +155,7 @@ public partial class MainPage : ContentPage
     {
         View shapeView = obj.ShapeType switch
         {
-            "Rectangle" => new Microsoft.Maui.Controls.Border
+            "Rectangle" => new Border
             {
                 BackgroundColor = obj.FillColor,
                 Stroke = new SolidColorBrush(obj.StrokeColor),
@@ -171,7 +171,7 @@ public partial class MainPage : ContentPage
                 Stroke = new SolidColorBrush(obj.StrokeColor),
                 StrokeThickness = obj.StrokeWidth * zoom
             },
-            "Line" => new Microsoft.Maui.Controls.Shapes.Line
+            "Line" => new Line
             {
                 Stroke = new SolidColorBrush(obj.StrokeColor),
                 StrokeThickness = obj.StrokeWidth * zoom,
@@ -180,7 +180,7 @@ public partial class MainPage : ContentPage
                 X2 = obj.Width * zoom,
                 Y2 = obj.Height * zoom
             },
-            _ => new Microsoft.Maui.Controls.Border
+            _ => new Border
             {
                 BackgroundColor = obj.FillColor,
                 Stroke = new SolidColorBrush(obj.StrokeColor),
@@ -189,11 +189,11 @@ public partial class MainPage : ContentPage
         };
 
         // Wrap in a grid to ensure the Fill background color renders even when BackgroundColor is transparent
-        var grid = new Microsoft.Maui.Controls.Grid
+        var grid = new Grid
         {
-            BackgroundColor = obj.FillColor == Microsoft.Maui.Graphics.Colors.Transparent ? Microsoft.Maui.Graphics.Colors.Transparent : Microsoft.Maui.Graphics.Colors.White,
-            HorizontalOptions = Microsoft.Maui.Controls.LayoutOptions.Fill,
-            VerticalOptions = Microsoft.Maui.Controls.LayoutOptions.Fill
+            BackgroundColor = obj.FillColor == Colors.Transparent ? Colors.Transparent : Colors.White,
+            HorizontalOptions = LayoutOptions.Fill,
+            VerticalOptions = LayoutOptions.Fill
         };
         grid.Add(shapeView);
 
@@ -212,19 +212,19 @@ public partial class MainPage : ContentPage
 
         label.HorizontalTextAlignment = obj.TextAlignment switch
         {
-            TextAlignmentOption.Left => Microsoft.Maui.TextAlignment.Start,
-            TextAlignmentOption.Right => Microsoft.Maui.TextAlignment.End,
-            _ => Microsoft.Maui.TextAlignment.Center
+            TextAlignmentOption.Left => TextAlignment.Start,
+            TextAlignmentOption.Right => TextAlignment.End,
+            _ => TextAlignment.Center
         };
-        label.VerticalTextAlignment = Microsoft.Maui.TextAlignment.Center;
-        label.Padding = new Microsoft.Maui.Thickness(8 * zoom);
+        label.VerticalTextAlignment = TextAlignment.Center;
+        label.Padding = new Thickness(8 * zoom);
 
         // Wrap in a grid to ensure the BackgroundColor is rendered
-        var grid = new Microsoft.Maui.Controls.Grid
+        var grid = new Grid
         {
-            BackgroundColor = Microsoft.Maui.Graphics.Colors.White,
-            HorizontalOptions = Microsoft.Maui.Controls.LayoutOptions.Fill,
-            VerticalOptions = Microsoft.Maui.Controls.LayoutOptions.Fill
+            BackgroundColor = Colors.White,
+            HorizontalOptions = LayoutOptions.Fill,
+            VerticalOptions = LayoutOptions.Fill
         };
         grid.Add(label);
 
@@ -242,19 +242,19 @@ public partial class MainPage : ContentPage
 
         label.HorizontalTextAlignment = obj.TextAlignment switch
         {
-            TextAlignmentOption.Left => Microsoft.Maui.TextAlignment.Start,
-            TextAlignmentOption.Right => Microsoft.Maui.TextAlignment.End,
-            _ => Microsoft.Maui.TextAlignment.Center
+            TextAlignmentOption.Left => TextAlignment.Start,
+            TextAlignmentOption.Right => TextAlignment.End,
+            _ => TextAlignment.Center
         };
-        label.VerticalTextAlignment = Microsoft.Maui.TextAlignment.Center;
-        label.Padding = new Microsoft.Maui.Thickness(8 * zoom);
+        label.VerticalTextAlignment = TextAlignment.Center;
+        label.Padding = new Thickness(8 * zoom);
 
         // Wrap in a grid to ensure the BackgroundColor is rendered
-        var grid = new Microsoft.Maui.Controls.Grid
+        var grid = new Grid
         {
-            BackgroundColor = Microsoft.Maui.Graphics.Colors.White,
-            HorizontalOptions = Microsoft.Maui.Controls.LayoutOptions.Fill,
-            VerticalOptions = Microsoft.Maui.Controls.LayoutOptions.Fill
+            BackgroundColor = Colors.White,
+            HorizontalOptions = LayoutOptions.Fill,
+            VerticalOptions = LayoutOptions.Fill
         };
         grid.Add(label);
 
@@ -273,30 +273,30 @@ public partial class MainPage : ContentPage
             FontSize = obj.FontSize * zoom,
             FontFamily = obj.FontFamily,
             LineHeight = obj.LineSpacing,
-            Padding = new Microsoft.Maui.Thickness(10 * zoom)
+            Padding = new Thickness(10 * zoom)
         };
 
         label.HorizontalTextAlignment = obj.TextAlignment switch
         {
-            TextAlignmentOption.Left => Microsoft.Maui.TextAlignment.Start,
-            TextAlignmentOption.Right => Microsoft.Maui.TextAlignment.End,
-            _ => Microsoft.Maui.TextAlignment.Center
+            TextAlignmentOption.Left => TextAlignment.Start,
+            TextAlignmentOption.Right => TextAlignment.End,
+            _ => TextAlignment.Center
         };
 
-        var fontStyle = Microsoft.Maui.Controls.FontAttributes.None;
+        var fontStyle = FontAttributes.None;
         if (obj.IsBold) fontStyle |= FontAttributes.Bold;
         if (obj.IsItalic) fontStyle |= FontAttributes.Italic;
         label.FontAttributes = fontStyle;
 
         if (obj.IsUnderline)
-            label.TextDecorations = Microsoft.Maui.TextDecorations.Underline;
+            label.TextDecorations = TextDecorations.Underline;
 
         // Wrap in a grid to ensure the BackgroundColor is rendered
-        var grid = new Microsoft.Maui.Controls.Grid
+        var grid = new Grid
         {
-            BackgroundColor = Microsoft.Maui.Graphics.Colors.White,
-            HorizontalOptions = Microsoft.Maui.Controls.LayoutOptions.Fill,
-            VerticalOptions = Microsoft.Maui.Controls.LayoutOptions.Fill
+            BackgroundColor = Colors.White,
+            HorizontalOptions = LayoutOptions.Fill,
+            VerticalOptions = LayoutOptions.Fill
         };
 
         // Generate Intelligent Mail barcode strip if enabled
@@ -328,30 +328,30 @@ public partial class MainPage : ContentPage
             {
                 Source = imbImageSource,
                 Aspect = Aspect.AspectFit,
-                HorizontalOptions = Microsoft.Maui.Controls.LayoutOptions.Fill,
+                HorizontalOptions = LayoutOptions.Fill,
                 HeightRequest = 12 * zoom,
-                BackgroundColor = Microsoft.Maui.Graphics.Colors.White
+                BackgroundColor = Colors.White
             };
 
             if (obj.BarcodeAbove)
             {
                 // IMb barcode at top, address text at bottom
-                grid.RowDefinitions.Add(new Microsoft.Maui.Controls.RowDefinition { Height = Microsoft.Maui.GridLength.Auto });
-                grid.RowDefinitions.Add(new Microsoft.Maui.Controls.RowDefinition { Height = Microsoft.Maui.GridLength.Star });
+                grid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
+                grid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Star });
                 grid.Add(imbImage);
-                Microsoft.Maui.Controls.Grid.SetRow(imbImage, 0);
+                Grid.SetRow(imbImage, 0);
                 grid.Add(label);
-                Microsoft.Maui.Controls.Grid.SetRow(label, 1);
+                Grid.SetRow(label, 1);
             }
             else
             {
                 // Address text at top, IMb barcode at bottom
-                grid.RowDefinitions.Add(new Microsoft.Maui.Controls.RowDefinition { Height = Microsoft.Maui.GridLength.Star });
-                grid.RowDefinitions.Add(new Microsoft.Maui.Controls.RowDefinition { Height = Microsoft.Maui.GridLength.Auto });
+                grid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Star });
+                grid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
                 grid.Add(label);
-                Microsoft.Maui.Controls.Grid.SetRow(label, 0);
+                Grid.SetRow(label, 0);
                 grid.Add(imbImage);
-                Microsoft.Maui.Controls.Grid.SetRow(imbImage, 1);
+                Grid.SetRow(imbImage, 1);
             }
         }
         else
@@ -439,15 +439,15 @@ public partial class MainPage : ContentPage
 
             switch (e.StatusType)
             {
-                case Microsoft.Maui.GestureStatus.Started:
+                case GestureStatus.Started:
                     _draggedObject = obj;
-                    _objectStartPosition = new Microsoft.Maui.Graphics.Point(obj.X, obj.Y);
+                    _objectStartPosition = new Point(obj.X, obj.Y);
                     _snapX = null;
                     _snapY = null;
                     _viewModel.SelectObject(obj);
                     break;
 
-                case Microsoft.Maui.GestureStatus.Running:
+                case GestureStatus.Running:
                     if (_draggedObject != null)
                     {
                         var pixelToScreen = zoom;
@@ -492,8 +492,8 @@ public partial class MainPage : ContentPage
                     }
                     break;
 
-                case Microsoft.Maui.GestureStatus.Completed:
-                case Microsoft.Maui.GestureStatus.Canceled:
+                case GestureStatus.Completed:
+                case GestureStatus.Canceled:
                     if (_draggedObject != null)
                     {
                         // Apply final snapped position

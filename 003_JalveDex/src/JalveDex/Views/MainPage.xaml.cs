@@ -127,8 +127,8 @@ public partial class MainPage : ContentPage
 
             ShapeTypePicker.SelectedItem = shapeObj.ShapeType;
             StrokeWidthEntry.Text = shapeObj.StrokeWidth.ToString();
-            FillColorEntry.Text = CustomViews.ColorPickerPopup.ColorToHex(shapeObj.FillColor);
-            StrokeColorEntry.Text = CustomViews.ColorPickerPopup.ColorToHex(shapeObj.StrokeColor);
+            FillColorEntry.Text = ColorPickerPopup.ColorToHex(shapeObj.FillColor);
+            StrokeColorEntry.Text = ColorPickerPopup.ColorToHex(shapeObj.StrokeColor);
             FillColorPreview.BackgroundColor = shapeObj.FillColor;
             StrokeColorPreview.BackgroundColor = shapeObj.StrokeColor;
 

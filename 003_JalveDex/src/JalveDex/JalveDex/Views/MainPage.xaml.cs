@@ -598,9 +598,9 @@ public partial class MainPage : ContentPage
                 return;
 
             var picker = new ColorPickerPopup(shapeObj.FillColor);
-            Microsoft.Maui.Controls.Grid.SetRowSpan(picker, 3);
+            Grid.SetRowSpan(picker, 3);
             MainGrid.Children.Add(picker);
-            picker.OnClosed += (Microsoft.Maui.Graphics.Color color) =>
+            picker.OnClosed += (Color color) =>
             {
                 MainGrid.Children.Remove(picker);
                 if (color is not null)
@@ -621,9 +621,9 @@ public partial class MainPage : ContentPage
                 return;
 
             var picker = new ColorPickerPopup(shapeObj.StrokeColor);
-            Microsoft.Maui.Controls.Grid.SetRowSpan(picker, 3);
+            Grid.SetRowSpan(picker, 3);
             MainGrid.Children.Add(picker);
-            picker.OnClosed += (Microsoft.Maui.Graphics.Color color) =>
+            picker.OnClosed += (Color color) =>
             {
                 MainGrid.Children.Remove(picker);
                 if (color is not null)

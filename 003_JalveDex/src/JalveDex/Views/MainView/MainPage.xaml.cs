@@ -73,7 +73,7 @@ namespace JalveDex.Views
             try
             {
                 // When tapped outside any label object, deselect all
-                if (sender is Microsoft.Maui.Controls.ScrollView scrollView)
+                if (sender is ScrollView scrollView)
                 {
                     var position = e.GetPosition(scrollView);
 
