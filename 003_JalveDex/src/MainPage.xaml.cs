@@ -1,4 +1,3 @@
-using Microsoft.Maui.Controls;
 using JalveDex.Core;
 using JalveDex.Models;
 using JalveDex.Services;

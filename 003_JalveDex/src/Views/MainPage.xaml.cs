@@ -1,14 +1,7 @@
-using JalveDex.ViewModels;
 using JalveDex.CustomViews;
 using CommunityToolkit.Maui.Extensions;
-using CommunityToolkit.Maui.Views;
 using JalveDex.Models;
 using JalveDex.Core;
-using static JalveDex.Core.LanguageResourceManager;
-using System;
-using System.Collections.Generic;
-using System.Linq;
-using JalveDex.Services;
 using JalveDex.Views.Popups;
 using LanreviaLogHandler;
 

@@ -1,12 +1,8 @@
-using System.ComponentModel;
 using Microsoft.Maui.Layouts;
-using JalveDex.ViewModels;
 using JalveDex.Models;
-using JalveDex.Services;
 using Color = Microsoft.Maui.Graphics.Color;
 using Colors = Microsoft.Maui.Graphics.Colors;
 using LanreviaLogHandler;
-using Microsoft.Maui.Dispatching;
 using Microsoft.Maui.Controls.Shapes;
 
 namespace JalveDex.Views

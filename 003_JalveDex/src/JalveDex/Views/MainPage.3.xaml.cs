@@ -1,15 +1,8 @@
 using JalveDex.Models;
 using JalveDex.Services;
-using JalveDex.ViewModels;
-using BriveRen.Client;
 using Microsoft.Maui.Controls.Shapes;
-using Microsoft.Maui.Graphics;
-using System.Linq;
-using JalveDex.CustomViews;
 using JalveDex.Core;
 using LanreviaLogHandler;
-using CommunityToolkit.Maui.Views;
-using Newtonsoft.Json;
 
 namespace JalveDex.Views;
 

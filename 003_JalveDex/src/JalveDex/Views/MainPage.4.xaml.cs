@@ -2,13 +2,8 @@ using JalveDex.Core;
 using JalveDex.Models;
 using JalveDex.Services;
 using JalveDex.Utilities;
-using JalveDex.ViewModels;
-using BriveRen.Client;
 using CommunityToolkit.Maui.Extensions;
-using Microsoft.Maui.Graphics;
-using System.IO;
 using JalveDex.Views.Popups;
-using System.Text.Json;
 using Line = Microsoft.Maui.Controls.Shapes.Line;
 
 namespace JalveDex.Views;

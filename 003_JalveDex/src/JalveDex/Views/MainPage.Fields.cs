@@ -1,7 +1,6 @@
 using JalveDex.Models;
 using JalveDex.Services;
 using JalveDex.ViewModels;
-using Microsoft.Maui.Graphics;
 
 namespace JalveDex.Views;
 

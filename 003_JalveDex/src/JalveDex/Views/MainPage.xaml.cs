@@ -1,13 +1,7 @@
 using JalveDex.Models;
 using JalveDex.CustomViews;
 using JalveDex.Services;
-using JalveDex.Views;
-using Microsoft.Maui.Controls;
 using Microsoft.Maui.Controls.Shapes;
-using Microsoft.Maui.Graphics;
-using System.Linq;
-using System.Text.Json;
-using System;
 
 namespace JalveDex.Views;
 

@@ -1,10 +1,6 @@
 using JalveDex.CustomViews;
 using JalveDex.Models;
 using JalveDex.Services;
-using JalveDex.ViewModels;
-using Microsoft.Extensions.DependencyInjection;
-using Microsoft.Maui.Controls;
-using Microsoft.Maui.Graphics;
 
 namespace JalveDex.Views;
 

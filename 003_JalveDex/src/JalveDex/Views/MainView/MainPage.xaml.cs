@@ -1,12 +1,4 @@
-using System;
-using System.IO;
-using System.Linq;
-using System.Threading.Tasks;
-using CommunityToolkit.Mvvm.Input;
-using Microsoft.Maui.Controls;
-using Microsoft.Maui.Graphics;
 using JalveDex.Models;
-using JalveDex.ViewModels;
 using JalveDex.Core;
 
 namespace JalveDex.Views
