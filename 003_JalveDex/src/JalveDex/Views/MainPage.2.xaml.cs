@@ -56,8 +56,8 @@ namespace JalveDex.Views
             var bottomRight = CreateResizeHandle(handleSize, handleColor, "SE");
             var topMiddle = CreateResizeHandle(handleSize, handleColor, "N");
             var bottomMiddle = CreateResizeHandle(handleSize, handleColor, "S");
-            var leftMiddle = CreateResizeHandle(handleSize, handleColor, "E");
-            var rightMiddle = CreateResizeHandle(handleSize, handleColor, "W");
+            var rightMiddle = CreateResizeHandle(handleSize, handleColor, "E");
+            var leftMiddle = CreateResizeHandle(handleSize, handleColor, "W");
 
             // Position handles
             PositionResizeHandle(topLeft, "NW", width, height, handleSize);
@@ -66,8 +66,8 @@ namespace JalveDex.Views
             PositionResizeHandle(bottomRight, "SE", width, height, handleSize);
             PositionResizeHandle(topMiddle, "N", width, height, handleSize);
             PositionResizeHandle(bottomMiddle, "S", width, height, handleSize);
-            PositionResizeHandle(leftMiddle, "E", width, height, handleSize);
-            PositionResizeHandle(rightMiddle, "W", width, height, handleSize);
+            PositionResizeHandle(rightMiddle, "E", width, height, handleSize);
+            PositionResizeHandle(leftMiddle, "W", width, height, handleSize);
 
             // Add resize gestures
             AddResizeGesture(topLeft, obj, "NW");
@@ -76,8 +76,8 @@ namespace JalveDex.Views
             AddResizeGesture(bottomRight, obj, "SE");
             AddResizeGesture(topMiddle, obj, "N");
             AddResizeGesture(bottomMiddle, obj, "S");
-            AddResizeGesture(leftMiddle, obj, "E");
-            AddResizeGesture(rightMiddle, obj, "W");
+            AddResizeGesture(rightMiddle, obj, "E");
+            AddResizeGesture(leftMiddle, obj, "W");
 
             // Add handles to container
             container.Children.Add(topLeft);
@@ -86,8 +86,8 @@ namespace JalveDex.Views
             container.Children.Add(bottomRight);
             container.Children.Add(topMiddle);
             container.Children.Add(bottomMiddle);
-            container.Children.Add(leftMiddle);
             container.Children.Add(rightMiddle);
+            container.Children.Add(leftMiddle);
 
             // Show handles only if selected
             UpdateResizeHandlesVisibility(container, obj.IsSelected);
@@ -337,12 +337,12 @@ namespace JalveDex.Views
                     var labelSize = _viewModel.CurrentLabel.Size;
                     double minX = labelSize.MarginLeftPixels;
                     double minY = labelSize.MarginTopPixels;
-                    double maxX = labelSize.WidthPixels - labelSize.MarginRightPixels - minX;
-                    double maxY = labelSize.HeightPixels - labelSize.MarginBottomPixels - minY;
+                    double usableWidth = labelSize.WidthPixels - labelSize.MarginRightPixels - minX;
+                    double usableHeight = labelSize.HeightPixels - labelSize.MarginBottomPixels - minY;
 
                     // The dragged edges stop at the margins; the opposite edges stay where they are
-                    newWidth = Math.Min(newX + newWidth, minX + maxX) - Math.Max(minX, newX);
-                    newHeight = Math.Min(newY + newHeight, minY + maxY) - Math.Max(minY, newY);
+                    newWidth = Math.Min(newX + newWidth, minX + usableWidth) - Math.Max(minX, newX);
+                    newHeight = Math.Min(newY + newHeight, minY + usableHeight) - Math.Max(minY, newY);
                     newX = Math.Max(minX, newX);
                     newY = Math.Max(minY, newY);
 
