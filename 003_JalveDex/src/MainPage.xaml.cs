@@ -246,21 +246,21 @@ public partial class MainPage : ContentPage
             LabelSize.OnUnitChanged -= OnUnitChanged;
             LabelSize.OnUnitChanged += OnUnitChanged;
 
-            LabelSizePicker.ItemTappedCommand = new Command((paramanak) =>
+            LabelSizePicker.ItemTappedCommand = new Command((param) =>
             {
-                if (LabelSizePicker.SelectedItem is not PickerOption<string, LabelSize> sve)
+                if (LabelSizePicker.SelectedItem is not PickerOption<string, LabelSize> option)
                 {
                     return;
                 }
 
-                _viewModel.SelectedAvailableLabelSizeOption = sve;
-                _viewModel.CurrentLabel.Size = sve.Value;
-                _viewModel.LoadLabelSizeToEdit(sve.Value);
+                _viewModel.SelectedAvailableLabelSizeOption = option;
+                _viewModel.CurrentLabel.Size = option.Value;
+                _viewModel.LoadLabelSizeToEdit(option.Value);
                 RefreshCanvas();
                 UpdateRulers();
             });
 
-            UnitsPicker.ItemTappedCommand = new Command(async (paramanak) =>
+            UnitsPicker.ItemTappedCommand = new Command(async (param) =>
             {
                 var useMetric = _viewModel.EditUseMetric;
 

@@ -70,9 +70,9 @@ public partial class MainPage : ContentPage
                     {
                         value[pickerItemSelectedIndex].IsCurrentSelectedPickerItem = true;
                     }
-                    if (_viewModel.SelectedObject is AddressLabelObject addressLabelObject1)
+                    if (_viewModel.SelectedObject is AddressLabelObject addressLabelObject)
                     {
-                        addressLabelObject1.DataSourceRows = Enumerable.Range(0, value.Count).ToList();
+                        addressLabelObject.DataSourceRows = Enumerable.Range(0, value.Count).ToList();
                     }
                 }
                 else
@@ -81,9 +81,9 @@ public partial class MainPage : ContentPage
                     if (addressIndex >= 0 && addressIndex < value.Count)
                     {
                         value[addressIndex].IsSelected = isAdd;
-                        if (_viewModel.SelectedObject is AddressLabelObject addressLabelObject2)
+                        if (_viewModel.SelectedObject is AddressLabelObject addressLabelObject)
                         {
-                            addressLabelObject2.DataSourceRows = value.Where(a => a.IsSelected).Select(a => a.Index).ToList();
+                            addressLabelObject.DataSourceRows = value.Where(a => a.IsSelected).Select(a => a.Index).ToList();
                         }
                     }
                     
@@ -170,10 +170,10 @@ public partial class MainPage : ContentPage
         
         ResetAddresses(isExisting);
 
-        var DNames = _importedAddresses.Select(a => a.DisplayName).ToList();
-        for (int i = 0; i < DNames.Count; i++)
+        var displayNames = _importedAddresses.Select(a => a.DisplayName).ToList();
+        for (int i = 0; i < displayNames.Count; i++)
         {
-            _viewModel.AddressList.Add(DNames[i]);
+            _viewModel.AddressList.Add(displayNames[i]);
         }
         AddressesLoadedLabel.Text = $"{_importedAddresses.Count} addresses loaded";
 

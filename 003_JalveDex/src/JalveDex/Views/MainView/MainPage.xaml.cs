@@ -164,9 +164,9 @@ namespace JalveDex.Views
             }
         }
 
-        private void UpdatePrintCopiesEntryDisability(bool isEnable)
+        private void UpdatePrintCopiesEntryDisability(bool isDisabled)
         {
-            entryPrintCopies.IsEnabled = !isEnable;
+            entryPrintCopies.IsEnabled = !isDisabled;
         }
 
         private bool HasObjectsOutsideLabelBounds()
