@@ -133,7 +133,7 @@ public partial class MainPage : ContentPage
             // Clear address map for this object
             if (_viewModel.SelectedObject != null && !isExisting)
             {
-                var temp = _viewModel.SelectedAddressMap.TryGetValue(_viewModel.SelectedObject.Id,
+                _viewModel.SelectedAddressMap.TryGetValue(_viewModel.SelectedObject.Id,
                 out var value);
 
                 if (value == null)
@@ -212,7 +212,7 @@ public partial class MainPage : ContentPage
                 // Initialize address map for this object with all imported addresses
                 if (_viewModel.SelectedObject != null && _viewModel.SelectedObject is AddressLabelObject)
                 {
-                    var temp = _viewModel.SelectedAddressMap.TryGetValue(_viewModel.SelectedObject.Id,
+                    _viewModel.SelectedAddressMap.TryGetValue(_viewModel.SelectedObject.Id,
                     out var value);
 
                     if (value != null)

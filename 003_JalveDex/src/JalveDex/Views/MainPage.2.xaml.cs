@@ -110,7 +110,7 @@ namespace JalveDex.Views
 
         private Border CreateResizeHandle(double size, Color color, string position)
         {
-            var handle = new Border
+            return new Border
             {
                 WidthRequest = size,
                 HeightRequest = size,
@@ -123,7 +123,6 @@ namespace JalveDex.Views
                 },
                 ClassId = $"ResizeHandle_{position}" // For later identification
             };
-            return handle;
         }
 
         private void PositionResizeHandle(Border handle, string position,

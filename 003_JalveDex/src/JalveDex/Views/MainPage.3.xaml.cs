@@ -390,10 +390,9 @@ public partial class MainPage : ContentPage
             UpdateAddressListPicker(true);
 
             // Find the pre-selected item
-            var selectedFromList = addressList.FirstOrDefault(a => a.IsCurrentSelectedPickerItem) 
+            var selectedAddress = addressList.FirstOrDefault(a => a.IsCurrentSelectedPickerItem) 
                                    ?? addressList.FirstOrDefault(a => a.IsSelected);
             
-            var selectedAddress = selectedFromList;
             if (selectedAddress != null)
             {
               // Fill label with selected data
@@ -443,9 +442,8 @@ public partial class MainPage : ContentPage
                 case GestureStatus.Running:
                     if (_draggedObject != null)
                     {
-                        var pixelToScreen = zoom;
-                        double newPixelX = _objectStartPosition.X + e.TotalX / pixelToScreen;
-                        double newPixelY = _objectStartPosition.Y + e.TotalY / pixelToScreen;
+                        double newPixelX = _objectStartPosition.X + e.TotalX / zoom;
+                        double newPixelY = _objectStartPosition.Y + e.TotalY / zoom;
 
                         // Clamp position within print margins
                         var marginLeftPx = labelSize.MarginLeftPixels;

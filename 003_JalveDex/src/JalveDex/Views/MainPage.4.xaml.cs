@@ -692,8 +692,7 @@ public partial class MainPage : ContentPage
 
     private void OnTextColorTapped(object sender, TappedEventArgs e)
     {
-        var obj = _viewModel.SelectedObject;
-        if (obj is not TextLabelObject textObj)
+        if (_viewModel.SelectedObject is not TextLabelObject textObj)
             return;
 
         // Create the color picker popup
@@ -727,8 +726,7 @@ public partial class MainPage : ContentPage
 
     private void OnTextBackgroundTapped(object sender, TappedEventArgs e)
     {
-        var obj = _viewModel.SelectedObject;
-        if (obj is not TextLabelObject textObj)
+        if (_viewModel.SelectedObject is not TextLabelObject textObj)
             return;
 
         // Create the color picker popup

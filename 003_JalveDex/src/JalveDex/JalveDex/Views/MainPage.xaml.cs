@@ -437,8 +437,7 @@ public partial class MainPage : ContentPage
 
             if (result != null)
             {
-                var selectedObject = _viewModel.SelectedObject;
-                if (selectedObject is ImageLabelObject imageObj)
+                if (_viewModel.SelectedObject is ImageLabelObject imageObj)
                 {
                     try
                     {
@@ -589,8 +588,7 @@ public partial class MainPage : ContentPage
         // Fill color picker button
         FillColorPickerButton.Clicked += (s, e) =>
         {
-            var selectedObject = _viewModel.SelectedObject;
-            if (selectedObject is not ShapeLabelObject shapeObj)
+            if (_viewModel.SelectedObject is not ShapeLabelObject shapeObj)
                 return;
 
             var picker = new ColorPickerPopup(shapeObj.FillColor);
@@ -612,8 +610,7 @@ public partial class MainPage : ContentPage
         // Stroke color picker button
         StrokeColorPickerButton.Clicked += (s, e) =>
         {
-            var selectedObject = _viewModel.SelectedObject;
-            if (selectedObject is not ShapeLabelObject shapeObj)
+            if (_viewModel.SelectedObject is not ShapeLabelObject shapeObj)
                 return;
 
             var picker = new ColorPickerPopup(shapeObj.StrokeColor);
@@ -732,7 +729,7 @@ public partial class MainPage : ContentPage
         {
             if (AvailablePrinterListPicker.SelectedItem is PickerOption<string, PrinterInfo> option)
             {
-                _viewModel.SelectedPrinter = (PrinterInfo)option.Value;
+                _viewModel.SelectedPrinter = option.Value;
             }
         });
 
