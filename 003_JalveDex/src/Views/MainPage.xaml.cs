@@ -454,8 +454,8 @@ public partial class MainPage : ContentPage
             CanvasContainerWrapper.WidthRequest = outerW;
             CanvasContainerWrapper.HeightRequest = outerH;
 
-            CanvasContainerGrid.WidthRequest = outerW;
-            CanvasContainerGrid.HeightRequest = outerH;
+            CanvasContainerLayout.WidthRequest = outerW;
+            CanvasContainerLayout.HeightRequest = outerH;
 
              CanvasSubParentContainer.WidthRequest = outerW + 80;
             CanvasSubParentContainer.HeightRequest = outerH + 80;
@@ -479,7 +479,7 @@ public partial class MainPage : ContentPage
             VerticalRulerBorder.HeightRequest = scaledPixelsH;
             VerticalRuler.Invalidate();
 
-            CanvasContainerGrid.InvalidateMeasure();
+            CanvasContainerLayout.InvalidateMeasure();
             CanvasContainerWrapper.InvalidateMeasure();
             CanvasSubParentContainer.InvalidateMeasure();
             CanvasRootContainer.InvalidateMeasure();

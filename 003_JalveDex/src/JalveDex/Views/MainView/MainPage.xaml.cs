@@ -75,8 +75,8 @@ namespace JalveDex.Views
                     var containerBounds = LabelCanvas.Bounds;
 
                     var containerRect = new Rect(
-                        x: CanvasSubParentContainer.X + CanvasContainerGrid.X + 24d,
-                        y: CanvasSubParentContainer.Y + CanvasContainerGrid.Y + 24d,
+                        x: CanvasSubParentContainer.X + CanvasContainerLayout.X + 24d,
+                        y: CanvasSubParentContainer.Y + CanvasContainerLayout.Y + 24d,
                         width: LabelCanvas.Width,
                         height: LabelCanvas.Height
                     );
