@@ -1,268 +1,311 @@
-using JalveDex.CustomViews;
-using CommunityToolkit.Maui.Extensions;
-using JalveDex.Models;
 using JalveDex.Core;
-using JalveDex.Views.Popups;
+using JalveDex.Models;
+using JalveDex.Services;
+using JalveDex.ViewModels;
 using LanreviaLogHandler;
 
 namespace JalveDex.Views;
 
 public partial class MainPage : ContentPage
 {
-	#region Address helpers
+    private bool UseMillimeters => _rulerUnit == RulerUnit.Centimeters;
+    private List<AddressData> _importedAddresses = new List<AddressData>();
+    private List<Microsoft.Maui.Controls.Shapes.Line> _activeSnaplines = new List<Microsoft.Maui.Controls.Shapes.Line>();
 
-    private void MapSelectedAddressesToAddressData(int addressIndex, int pickerItemSelectedIndex, bool isAdd, bool deselectAll, bool selectAll)
+    public MainPage(
+        MainViewModel viewModel,
+        IBarcodeGeneratorService barcodeService,
+        ILabelService labelService)
     {
-        var addressCount = _importedAddresses.Count;
-        
-        var label = _viewModel.CurrentLabel;
+        InitializeComponent();
+        _viewModel = viewModel;
+        _barcodeService = barcodeService;
+        _labelService = labelService;
 
-        if ((addressIndex < 0 || addressIndex >= addressCount) ||
-                _viewModel.SelectedAddressMap == null ||
-                _importedAddresses == null ||
-                label == null)
+        BindingContext = _viewModel;
+
+        LoadContent();
+
+        HideAllPropertyPanels();
+
+        SetupPropertyPanelHandlers();
+
+        _importedAddresses = new List<AddressData>();
+        ResetAddresses(false);
+
+        SizeChanged += OnPageSizeChanged;
+
+        ActionSingleton.Instance.UpdateSelectedAddressAction += UpdateSelectedAddress;
+        ActionSingleton.Instance.MapSelectedAddressesToAddressDataAction += MapSelectedAddressesToAddressData;
+        ActionSingleton.Instance.UpdatePickerListAction += UpdateAddressListPicker;
+        ActionSingleton.Instance.DeleteLabelObjectAction += DeleteLabelObject;
+        ActionSingleton.Instance.DeselectAllObjectsWhileUndoRedoAction += DeselectAllObjectsWhileUndoRedo;
+        ActionSingleton.Instance.UpdatePrintCopiesEntryDisabilityAction += UpdatePrintCopiesEntryDisability;
+    }
+
+    private void LoadContent()
+    {
+        // Menu
+        btnFile.Text = LanguageResourceManager.LBL_FILE;
+        btnEdit.Text = LanguageResourceManager.LBL_EDIT;
+        btnInsert.Text = LanguageResourceManager.LBL_INSERT;
+        btnLayout.Text = LanguageResourceManager.LBL_LAYOUT;
+        btnView.Text = LanguageResourceManager.LBL_VIEW;
+        btnHelp.Text = LanguageResourceManager.LBL_HELP;
+
+        // Insert toolbar tooltips
+        ToolTipProperties.SetText(btnAddText, LanguageResourceManager.LBL_ADD_TEXT);
+        ToolTipProperties.SetText(btnAddBarcode, LanguageResourceManager.LBL_ADD_BARCODE);
+        ToolTipProperties.SetText(btnAddAddress, LanguageResourceManager.LBL_ADD_ADDRESS);
+        ToolTipProperties.SetText(btnAddImage, LanguageResourceManager.LBL_ADD_IMAGE);
+        ToolTipProperties.SetText(btnAddShape, LanguageResourceManager.LBL_ADD_SHAPE);
+        ToolTipProperties.SetText(btnAddCounter, LanguageResourceManager.LBL_ADD_COUNTER);
+        ToolTipProperties.SetText(btnAddDateTime, LanguageResourceManager.LBL_ADD_DATE_TIME);
+
+        // Label Size panel
+        lblLabelSize.Text = LanguageResourceManager.LBL_LABEL_SIZE;
+        lblDimensions.Text = LanguageResourceManager.LBL_DIMENSIONS;
+        lblMargins.Text = LanguageResourceManager.LBL_MARGINS;
+        lblCornerRadius.Text = LanguageResourceManager.LBL_CORNER_RADIUS;
+        lblLabelWidth.Text = LanguageResourceManager.LBL_WIDTH;
+        lblLabelHeight.Text = LanguageResourceManager.LBL_HEIGHT;
+        lblTop.Text = LanguageResourceManager.LBL_TOP;
+        lblBottom.Text = LanguageResourceManager.LBL_BOTTOM;
+        lblLeft.Text = LanguageResourceManager.LBL_LEFT;
+        lblRight.Text = LanguageResourceManager.LBL_RIGHT;
+        btnReset.Text = LanguageResourceManager.LBL_RESET;
+        btnApply.Text = LanguageResourceManager.LBL_APPLY;
+
+        // Edit panel
+        lblPositionSize.Text = LanguageResourceManager.LBL_POSITION_SIZE;
+        lblObjectWidth.Text = LanguageResourceManager.LBL_WIDTH;
+        lblObjectHeight.Text = LanguageResourceManager.LBL_HEIGHT;
+
+        // Text Properties Panel
+        lblTextProperties.Text = LanguageResourceManager.LBL_TEXT_PROPERTIES;
+        lblContent.Text = LanguageResourceManager.LBL_CONTENT;
+        lblFont.Text = LanguageResourceManager.LBL_FONT;
+        lblSize.Text = LanguageResourceManager.LBL_SIZE;
+        lblStyle.Text = LanguageResourceManager.LBL_STYLE;
+        lblTextAlignment.Text = LanguageResourceManager.LBL_ALIGNMENT;
+        lblLetterSpacing.Text = LanguageResourceManager.LBL_LETTER_SPACING;
+        lblAdvancedOptions.Text = LanguageResourceManager.LBL_ADVANCED_OPTIONS;
+        lblTextOrientation.Text = LanguageResourceManager.LBL_TEXT_ORIENTATION;
+        btnOrientationHorizontal.Text = LanguageResourceManager.LBL_HORIZONTAL;
+        btnOrientationVertical.Text = LanguageResourceManager.LBL_VERTICAL;
+        lblRotation.Text = LanguageResourceManager.LBL_ROTATION;
+        lblTextColor.Text = LanguageResourceManager.LBL_TEXT_COLOR;
+        lblBackground.Text = LanguageResourceManager.LBL_BACKGROUND;
+        lblShowBorder.Text = LanguageResourceManager.LBL_SHOW_BORDER;
+
+        // Address Properties Panel
+        lblAddressOptions.Text = LanguageResourceManager.LBL_OPTIONS;
+        lblIMBTrackingFields.Text = LanguageResourceManager.LBL_IMB_FIELDS;
+        FixUSAddressButton.Text = LanguageResourceManager.LBL_FIX_ADDRESS;
+        lblIMBBarcodeID.Text = LanguageResourceManager.LBL_BARCODE_ID;
+        lblIMBServiceType.Text = LanguageResourceManager.LBL_SERVICE_TYPE;
+        lblIMBMailerID.Text = LanguageResourceManager.LBL_MAILER_ID;
+        lblIMBSerialNumber.Text = LanguageResourceManager.LBL_SERIAL_NUMBER;
+        lblIMBAutoSerial.Text = LanguageResourceManager.LBL_AUTO_SERIAL;
+        lblIMBBarcodePosition.Text = LanguageResourceManager.LBL_BARCODE_POSITION;
+        AddressBarcodeAboveButton.Text = LanguageResourceManager.LBL_ABOVE;
+        AddressBarcodeBelowButton.Text = LanguageResourceManager.LBL_BELOW;
+        lblAddressFormat.Text = LanguageResourceManager.LBL_FORMAT;
+        lblAddressFontFamily.Text = LanguageResourceManager.LBL_FONT_FAMILY;
+        lblAddressFontSize.Text = LanguageResourceManager.LBL_FONT_SIZE;
+        lblAddressStyle.Text = LanguageResourceManager.LBL_STYLE;
+        lblAddressAlignment.Text = LanguageResourceManager.LBL_ALIGNMENT;
+        lblAddressLayout.Text = LanguageResourceManager.LBL_LAYOUT;
+        lblAddressLineSpacing.Text = LanguageResourceManager.LBL_LINE_SPACING;
+        lblAddressRotation.Text = LanguageResourceManager.LBL_ROTATION;
+        lblAddressContacts.Text = LanguageResourceManager.LBL_CONTACTS;
+        ImportAddressesButton.Text = "📁 " + LanguageResourceManager.LBL_IMPORT_ADDRESSES;
+        lblImportCSVExcel.Text = LanguageResourceManager.LBL_IMPORT_CSV_EXCEL;
+        lblSelectAddress.Text = LanguageResourceManager.LBL_SELECT_ADDRESS;
+        lblMoreAddresses.Text = LanguageResourceManager.MSG_MORE_ADDRESSES;
+
+        // Alignment buttons
+        AlignLeftButton.Text = "◀";
+        AlignCenterButton.Text = "|";
+        AlignRightButton.Text = "▶";
+        AddressAlignLeftButton.Text = "◀";
+        AddressAlignCenterButton.Text = "|";
+        AddressAlignRightButton.Text = "▶";
+
+        // Image Properties Panel
+        lblImageProperties.Text = LanguageResourceManager.LBL_IMAGE_PROPERTIES;
+        SelectImageButton.Text = LanguageResourceManager.LBL_SELECT_IMAGE;
+        ImageFileNameLabel.Text = LanguageResourceManager.LBL_NO_IMAGE;
+        lblMaintainAspectRatio.Text = LanguageResourceManager.LBL_MAINTAIN_ASPECT_RATIO;
+        ResetOriginalSizeButton.Text = LanguageResourceManager.LBL_RESET_ORIGINAL_SIZE;
+
+        // Shape Properties Panel
+        lblShapeProperties.Text = LanguageResourceManager.LBL_SHAPE_PROPERTIES;
+        lblShapeType.Text = LanguageResourceManager.LBL_SHAPE_TYPE;
+        lblFillColor.Text = LanguageResourceManager.LBL_FILL_COLOR;
+        lblStrokeColor.Text = LanguageResourceManager.LBL_STROKE_COLOR;
+        lblStrokeWidth.Text = LanguageResourceManager.LBL_STROKE_WIDTH;
+
+        // Counter Properties Panel
+        lblCounterProperties.Text = LanguageResourceManager.LBL_COUNTER_PROPERTIES;
+        lblStartValue.Text = LanguageResourceManager.LBL_START_VALUE;
+        lblIncrementBy.Text = LanguageResourceManager.LBL_INCREMENT_BY;
+        lblLabelsNumber.Text = LanguageResourceManager.LBL_LABELS_NUMBER;
+        lblCounterPrintMsg.Text = LanguageResourceManager.MSG_COUNTER_PRINT;
+        lblCounterFormat.Text = LanguageResourceManager.LBL_FORMAT;
+        lblPrefix.Text = LanguageResourceManager.LBL_PREFIX;
+        lblSuffix.Text = LanguageResourceManager.LBL_SUFFIX;
+        lblCounterAlignment.Text = LanguageResourceManager.LBL_ALIGNMENT;
+        CounterAlignLeftButton.Text = "◀";
+        CounterAlignCenterButton.Text = "|";
+        CounterAlignRightButton.Text = "▶";
+
+        // DateTime Properties Panel
+        lblDateTimeProperties.Text = LanguageResourceManager.LBL_DATE_TIME_PROPERTIES;
+        lblDateFormat.Text = LanguageResourceManager.LBL_FORMAT;
+        lblDateAutoUpdate.Text = LanguageResourceManager.LBL_DATE_AUTO_UPDATE;
+        lblDateAlignment.Text = LanguageResourceManager.LBL_ALIGNMENT;
+        DateTimeAlignLeftButton.Text = "◀";
+        DateTimeAlignCenterButton.Text = "|";
+        DateTimeAlignRightButton.Text = "▶";
+
+        // Edit Panel
+        lblEditAddObject.Text = LanguageResourceManager.MSG_EDIT_ADD_OBJECT;
+        btnDeleteObject.Text = LanguageResourceManager.LBL_DELETE_OBJECT;
+
+        // Status Bar Labels
+        btnPrint.Text = "🖨 " + LanguageResourceManager.LBL_PRINT;
+    }
+
+    private void OnPageSizeChanged(object sender, EventArgs e)
+    {
+        RefreshCanvas();
+    }
+
+    private async Task RefreshLabelSizePicker()
+    {
+        await Task.Delay(50);
+
+        MainThread.BeginInvokeOnMainThread(() =>
         {
-            return;
-        }
-
-        if (_viewModel.SelectedObject != null &&
-            _viewModel.SelectedObject is AddressLabelObject &&
-            label != null &&
-            label.Objects != null &&
-            _viewModel.SelectedObject != null &&
-            _viewModel.SelectedObject != null)
-        {
-            _viewModel.SaveSelectionStateToDocument();
-            _labelService.SaveUndoState();
-            _viewModel.SelectedAddressMap.TryGetValue(_viewModel.SelectedObject.Id,
-                out var value);
-
-            if (value != null)
+            try
             {
-                if (deselectAll)
+                var currentSize = _viewModel.CurrentLabel?.Size;
+                if (currentSize == null || _viewModel.AvailableLabelSizes == null)
+                    return;
+
+                _viewModel.AvailableLabelSizesOptions.Clear();
+                foreach (var size in _viewModel.AvailableLabelSizes)
                 {
-                    for (int i = 0; i < value.Count; i++)
+                    _viewModel.AvailableLabelSizesOptions.Add(new PickerOption<string, LabelSize>
                     {
-                        if (i != addressIndex)
-                        {
-                            value[i].IsSelected = false;
-                        }
-                    }
-                    if (value.Count > 0)
-                    {
-                        value[0].IsCurrentSelectedPickerItem = true;
-                        value[0].IsSelected = true;
-                    }
-                    if (_viewModel.SelectedObject is AddressLabelObject addressLabelObject)
-                    {
-                        addressLabelObject.DataSourceRows = new List<int> { 0 };
-                    }
+                        Key = size.FullDisplayName,
+                        Value = size
+                    });
                 }
-                else if (selectAll)
+
+                LabelSizePicker.ItemsSource = null;
+                LabelSizePicker.ItemsSource = _viewModel.AvailableLabelSizesOptions;
+
+                var selected = _viewModel.AvailableLabelSizesOptions.FirstOrDefault(o => o.Value.Id == currentSize.Id)
+                ?? _viewModel.AvailableLabelSizesOptions.FirstOrDefault(o => Math.Abs(o.Value.WidthInches - currentSize.WidthInches) < 0.01 && Math.Abs(o.Value.HeightInches - currentSize.HeightInches) < 0.01);
+                if (selected != null)
                 {
-                    for (int i = 0; i < value.Count; i++)
-                    {
-                        value[i].IsSelected = true;
-                        value[i].IsCurrentSelectedPickerItem = false;
-                    }
-                    
-                    if (value.Count > 0 && pickerItemSelectedIndex < value.Count && pickerItemSelectedIndex >= 0)
-                    {
-                        value[pickerItemSelectedIndex].IsCurrentSelectedPickerItem = true;
-                    }
-                    if (_viewModel.SelectedObject is AddressLabelObject addressLabelObject)
-                    {
-                        addressLabelObject.DataSourceRows = Enumerable.Range(0, value.Count).ToList();
-                    }
-                }
-                else
-                {
-                    // Handle individual address selection/deselection
-                    if (addressIndex >= 0 && addressIndex < value.Count)
-                    {
-                        value[addressIndex].IsSelected = isAdd;
-                        if (_viewModel.SelectedObject is AddressLabelObject addressLabelObject)
-                        {
-                            addressLabelObject.DataSourceRows = value.Where(a => a.IsSelected).Select(a => a.Index).ToList();
-                        }
-                    }
-                    
-                    // Handle picker item selection
-                    if (pickerItemSelectedIndex >= 0 && pickerItemSelectedIndex < value.Count)
-                    {
-                        // Clear all current selections
-                        foreach (var address in value)
-                        {
-                            address.IsCurrentSelectedPickerItem = false;
-                        }
-                        // Set the new selection
-                        value[pickerItemSelectedIndex].IsCurrentSelectedPickerItem = true;
-                    }
+                    LabelSizePicker.SelectedItem = selected;
+                    _viewModel.SelectedAvailableLabelSizeOption = selected;
                 }
             }
-        }
-    }
-
-
-    private void UpdateSelectedAddress()
-    {
-        if (_viewModel.SelectedObject is AddressLabelObject addressObj &&
-            _viewModel.AddressSelectedItemIndex >= 0)
-        {
-            var selectedAddress = _importedAddresses[_viewModel.AddressSelectedItemIndex];
-            addressObj.Name = selectedAddress.Name;
-            addressObj.AddressLine1 = selectedAddress.Address1;
-            addressObj.AddressLine2 = selectedAddress.Address2;
-            addressObj.City = selectedAddress.City;
-            addressObj.State = selectedAddress.State;
-            addressObj.ZipCode = selectedAddress.ZipCode;
-            RefreshCanvas();
-            
-            // Update print copies count based on selected addresses
-            ActionSingleton.Instance.UpdatePrintCopiesAction?.Invoke();
-        }
-    }
-
-
-    private void ResetAddresses(bool isExisting = false)
-    {
-        if (_viewModel.SelectedObject is AddressLabelObject)
-        {
-            _viewModel.AddressList.Clear();
-            
-            // Clear address map for this object
-            if (_viewModel.SelectedObject != null && !isExisting)
+            catch (Exception ex)
             {
-                _viewModel.SelectedAddressMap.TryGetValue(_viewModel.SelectedObject.Id,
-                out var value);
-
-                if (value == null)
-                {
-                    _viewModel.SelectedAddressMap[_viewModel.SelectedObject.Id] = new List<AddressData>();
-                }
-                _viewModel.SelectedAddressMap[_viewModel.SelectedObject.Id].Clear();
+                LogHandler.LogError(ex);
             }
-        }
-    }
-
-    private async void OnImportAddressesClicked(object? sender, EventArgs e)
-    {
-        var importAddressPopup = new ImportAddressPopup((List<AddressData> addresses, string filePath) =>
-        {   
-            _currentAddressCsvPath = filePath; 
-            _importedAddresses = addresses;
-            UpdateAddressListPicker();
         });
-        
-       
-        await this.ShowPopupAsync(importAddressPopup);
     }
 
-    private void UpdateAddressListPicker(bool isExisting = false)
-    {
-        if (_importedAddresses.Count == 0)
-        {
-            return;
-        }
-        
-        _viewModel.GlobalImportedAddresses.Clear();
-        _viewModel.GlobalImportedAddresses.AddRange(_importedAddresses);
-        
-        ResetAddresses(isExisting);
-
-        var displayNames = _importedAddresses.Select(a => a.DisplayName).ToList();
-        for (int i = 0; i < displayNames.Count; i++)
-        {
-            _viewModel.AddressList.Add(displayNames[i]);
-        }
-        AddressesLoadedLabel.Text = $"{_importedAddresses.Count} addresses loaded";
-
-        if (_viewModel.AddressList.Count > 0)
-        {
-            if (isExisting == true)
-            {
-                if (_viewModel.SelectedObject != null && _viewModel.SelectedObject is AddressLabelObject)
-                {
-                    _viewModel.SelectedAddressMap.TryGetValue(_viewModel.SelectedObject.Id,
-                out var value);
-
-                    if (value != null && addressListPicker != null)
-                    {
-                        addressListPicker.SelectedIndexes.Clear();
-                        var currentSelectedItemIndex = value.FindIndex(d => d.IsCurrentSelectedPickerItem == true);
-                        
-                        // Populate selected addresses from map
-                        for (int i = 0; i < value.Count; i++)
-                        {
-                            if (value[i].IsSelected && !addressListPicker.SelectedIndexes.Contains(value[i].Index))
-                            {
-                                addressListPicker.SelectedIndexes.Add(value[i].Index);
-                            }
-                        }
-
-                        addressListPicker?.InitializeOldPickerState(currentSelectedItemIndex);
-
-                    }
-                }
-            }
-            else
-            {
-                addressListPicker?.ResetPickerState(null);
-                
-                // Initialize address map for this object with all imported addresses
-                if (_viewModel.SelectedObject != null && _viewModel.SelectedObject is AddressLabelObject)
-                {
-                    _viewModel.SelectedAddressMap.TryGetValue(_viewModel.SelectedObject.Id,
-                    out var value);
-
-                    if (value != null)
-                    {
-                        for (int i = 0; i < _importedAddresses.Count; i++)
-                        {
-                            _viewModel.SelectedAddressMap[_viewModel.SelectedObject.Id].Add(new AddressData
-                            {
-                                Index = i,
-                                IsSelected = false,
-                                Name = _importedAddresses[i].Name,
-                                Address1 = _importedAddresses[i].Address1,
-                                Address2 = _importedAddresses[i].Address2,
-                                City = _importedAddresses[i].City,
-                                State = _importedAddresses[i].State,
-                                ZipCode = _importedAddresses[i].ZipCode,
-                                Country = _importedAddresses[i].Country
-                            });
-                        }
-                        _viewModel.SelectedAddressMap[_viewModel.SelectedObject.Id][0].IsSelected = true;
-                        
-                        // Save CSV path for export
-                        if (_viewModel.SelectedObject is AddressLabelObject addressObj)
-                        {
-                            addressObj.DataSourcePath = _currentAddressCsvPath ?? string.Empty;
-                            addressObj.DataSourceRows = Enumerable.Range(0, _importedAddresses.Count).ToList();
-                        }
-                        
-                        _viewModel.SelectedAddressMap[_viewModel.SelectedObject.Id][0].IsCurrentSelectedPickerItem = true;
-                    }
-                    
-                }
-            }
-            UpdateSelectedAddress();
-        }
-    }
-
-    private void DeleteLabelObject()
+    protected override async void OnAppearing()
     {
         try
         {
-            if (_viewModel.SelectedObject == null) return;
-            
-            switch (_viewModel.SelectedObject.ObjectType)
+            base.OnAppearing();
+            Utilities.UIUtility.CloseMenu();
+
+            await _viewModel.InitializeAsync();
+
+            /// ovde smo ubacili refresh picker jer je problem sto ne moze da se uradi
+            /// na oncurrent modelu tokom inicijalizacije
+            await RefreshLabelSizePicker();
+
+            RefreshCanvas();
+            UpdateRulers();
+
+            ScreenNavigationPicker.SelectedItem = "Main Design Interface";
+
+            _viewModel.PropertyChanged -= OnViewModelPropertyChanged;
+            _viewModel.PropertyChanged += OnViewModelPropertyChanged;
+
+            LabelSize.OnUnitChanged -= OnUnitChanged;
+            LabelSize.OnUnitChanged += OnUnitChanged;
+
+            LabelSizePicker.ItemTappedCommand = new Command((param) =>
             {
-                case LabelObjectType.Address:
-                    addressListPicker.ResetPickerState(LanguageResourceManager.LBL_NONE);
-                    break;
-                default:
-                    break;
+                if (LabelSizePicker.SelectedItem is not PickerOption<string, LabelSize> option)
+                {
+                    return;
+                }
+
+                _viewModel.SelectedAvailableLabelSizeOption = option;
+                _viewModel.CurrentLabel.Size = option.Value;
+                _viewModel.LoadLabelSizeToEdit(option.Value);
+                RefreshCanvas();
+                UpdateRulers();
+            });
+
+            UnitsPicker.ItemTappedCommand = new Command(async (param) =>
+            {
+                var useMetric = _viewModel.EditUseMetric;
+
+                // promeni ruler glavne forme
+                _rulerUnit = useMetric ? RulerUnit.Centimeters : RulerUnit.Inches;
+                _viewModel.SelectedUnit = useMetric ? "Millimeters (mm)" : "Inches (in)";
+
+                // promeni preko model u viewu
+                LabelSize.OnUnitChanged -= OnUnitChanged;
+                LabelSize.UseMetric = useMetric;
+                LabelSize.OnUnitChanged += OnUnitChanged;
+
+                _viewModel.SetDisplayUnit(useMetric);
+                _viewModel.LoadLabelSizeToEdit(_viewModel.CurrentLabel.Size);
+                await RefreshLabelSizePicker();
+                UpdateRulers();
+
+                if (_viewModel.SelectedObject != null)
+                    UpdatePositionSizePanel(_viewModel.SelectedObject);
+            });
+        }
+        catch (Exception ex)
+        {
+            LogHandler.LogError(ex);
+        }
+    }
+
+    protected override void OnDisappearing()
+    {
+        base.OnDisappearing();
+        Utilities.UIUtility.CloseMenu();
+
+        _viewModel.PropertyChanged -= OnViewModelPropertyChanged;
+        LabelSize.OnUnitChanged -= OnUnitChanged;
+    }
+
+    private void OnLabelSizeChanged(object sender, EventArgs e)
+    {
+        try
+        {
+            RefreshCanvas();
+            UpdateRulers();
+            if (_viewModel.CurrentLabel?.Size != null)
+            {
+                _viewModel.LoadLabelSizeToEdit(_viewModel.CurrentLabel.Size);
             }
         }
         catch (Exception ex)
@@ -271,222 +314,108 @@ public partial class MainPage : ContentPage
         }
     }
 
-    private void SetAddressBarcodePosition(bool above)
+    private async Task HandleScreenNavigation(string selected)
     {
-        if (_viewModel.SelectedObject is AddressLabelObject addrObj)
+        if (selected == "Welcome Screen")
         {
-            addrObj.BarcodeAbove = above;
-            UpdateAddressBarcodePositionButtons(above);
-            RefreshCanvas();
+            try
+            {
+                _viewModel.PropertyChanged -= OnViewModelPropertyChanged;
+                LabelSize.OnUnitChanged -= OnUnitChanged;
+
+                await Navigation.PopToRootAsync();
+
+                GC.Collect();
+            }
+            catch (Exception ex)
+            {
+                LogHandler.LogError(ex);
+            }
+        }
+        else if (selected == "Template Selection")
+        {
+            var templateSelectionPage = new TemplateSelectionPage();
+            NavigationPage.SetHasNavigationBar(templateSelectionPage, false);
+            await Navigation.PushAsync(templateSelectionPage);
+        }
+
+        if (selected != "Welcome Screen")
+        {
+            ScreenNavigationPicker.SelectedItem = "Main Design Interface";
         }
     }
 
-    private void UpdateAddressBarcodePositionButtons(bool above)
+    private void OnViewModelPropertyChanged(object sender, System.ComponentModel.PropertyChangedEventArgs e)
     {
-        AddressBarcodeAboveButton.BackgroundColor = above ? Color.FromArgb("#D97D4E") : Colors.Transparent;
-        AddressBarcodeAboveButton.TextColor = above ? Colors.White : Color.FromArgb("#333333");
-        AddressBarcodeBelowButton.BackgroundColor = above ? Colors.Transparent : Color.FromArgb("#D97D4E");
-        AddressBarcodeBelowButton.TextColor = above ? Color.FromArgb("#333333") : Colors.White;
-    }
-
-    private void UpdateAddressStyleButton(Button button, bool isActive)
-    {
-        button.BackgroundColor = isActive ? Color.FromArgb("#D97D4E") : Colors.Transparent;
-        button.TextColor = isActive ? Colors.White : Color.FromArgb("#333333");
-    }
-
-    private void SetAddressAlignment(TextAlignmentOption alignment)
-    {
-        if (_viewModel.SelectedObject is AddressLabelObject addrObj)
+        if (e.PropertyName == nameof(MainViewModel.CurrentLabel))
         {
-            addrObj.TextAlignment = alignment;
-            UpdateAddressAlignmentButtons(alignment);
-            RefreshCanvas();
-        }
-    }
+            MainThread.BeginInvokeOnMainThread(async () =>
+            {
+                await RefreshLabelSizePicker();
+                RefreshCanvas();
+                UpdateRulers();
 
-    private void UpdateAddressAlignmentButtons(TextAlignmentOption alignment)
-    {
-        var buttons = new[] {
-            (AddressAlignLeftButton, TextAlignmentOption.Left),
-            (AddressAlignCenterButton, TextAlignmentOption.Center),
-            (AddressAlignRightButton, TextAlignmentOption.Right)
-        };
-        foreach (var (button, align) in buttons)
-        {
-            bool isActive = align == alignment;
-            button.BackgroundColor = isActive ? Color.FromArgb("#D97D4E") : Colors.Transparent;
-            button.TextColor = isActive ? Colors.White : Color.FromArgb("#333333");
-        }
-    }
-
-    private void SetAddressRotation(double rotation)
-    {
-        if (_viewModel.SelectedObject is AddressLabelObject addrObj)
-        {
-            addrObj.Rotation = rotation;
-            UpdateAddressRotationButtons(rotation);
-            RefreshCanvas();
-        }
-    }
-
-    private void UpdateAddressRotationButtons(double rotation)
-    {
-        var buttons = new[] {
-            (AddressRotation0Button, 0),
-            (AddressRotation90Button, 90),
-            (AddressRotation180Button, 180),
-            (AddressRotation270Button, 270)
-        };
-        foreach (var (button, rot) in buttons)
-        {
-            bool isActive = Math.Abs(rot - rotation) < 0.1;
-            button.BackgroundColor = isActive ? Color.FromArgb("#D97D4E") : Colors.Transparent;
-            button.TextColor = isActive ? Colors.White : Color.FromArgb("#333333");
-        }
-    }
-
-    private void UpdateCounterPreview(CounterLabelObject counterObj)
-    {
-        var startValue = counterObj.StartValue;
-        var increment = counterObj.Increment;
-        var labelsPerNumber = counterObj.LabelsPerNumber;
-        var digits = counterObj.Digits;
-        var prefix = counterObj.Prefix;
-        var suffix = counterObj.Suffix;
-
-        while (CounterPreviewStack.Children.Count > 1) { CounterPreviewStack.Children.RemoveAt(1); }
-        int previewCount = Math.Min(labelsPerNumber + 2, 6);
-    }
-
-    private void SetCounterAlignment(TextAlignmentOption alignment)
-    {
-        if (_viewModel.SelectedObject is CounterLabelObject counterObj)
-        {
-            counterObj.TextAlignment = alignment;
-            UpdateCounterAlignmentButtons(alignment);
-            RefreshCanvas();
-        }
-    }
-
-    private void UpdateCounterAlignmentButtons(TextAlignmentOption alignment)
-    {
-        var buttons = new[] {
-            (CounterAlignLeftButton, TextAlignmentOption.Left),
-            (CounterAlignCenterButton, TextAlignmentOption.Center),
-            (CounterAlignRightButton, TextAlignmentOption.Right)
-        };
-        foreach (var (button, align) in buttons)
-        {
-            bool isActive = align == alignment;
-            button.BackgroundColor = isActive ? Color.FromArgb("#D97D4E") : Colors.Transparent;
-            button.TextColor = isActive ? Colors.White : Color.FromArgb("#333333");
-        }
-    }
-
-    private void SetDateTimeAlignment(TextAlignmentOption alignment)
-    {
-        if (_viewModel.SelectedObject is DateTimeLabelObject dtObj)
-        {
-            dtObj.TextAlignment = alignment;
-            UpdateDateTimeAlignmentButtons(alignment);
-            RefreshCanvas();
-        }
-    }
-
-    private void UpdateDateTimeAlignmentButtons(TextAlignmentOption alignment)
-    {
-        var buttons = new[] {
-            (DateTimeAlignLeftButton, TextAlignmentOption.Left),
-            (DateTimeAlignCenterButton, TextAlignmentOption.Center),
-            (DateTimeAlignRightButton, TextAlignmentOption.Right)
-        };
-        foreach (var (button, align) in buttons)
-        {
-            bool isActive = align == alignment;
-            button.BackgroundColor = isActive ? Color.FromArgb("#D97D4E") : Colors.Transparent;
-            button.TextColor = isActive ? Colors.White : Color.FromArgb("#333333");
-        }
-    }
-
-    private void OnSettingsClicked(object? sender, EventArgs e)
-    {
-        try
-        {
-            SettingPopup? settingPopup = null;
-            settingPopup = new SettingPopup(
-                _rulerUnit,
-                (unit) =>
+                await _viewModel.RestoreDataSourcesAsync(addresses =>
                 {
-                    _rulerUnit = unit;
-                    _viewModel.SetDisplayUnit(unit == RulerUnit.Centimeters);
-                    UpdateRulers();
-                    if (_viewModel.SelectedObject != null) UpdatePositionSizePanel(_viewModel.SelectedObject);
-                },
-                () => RefreshCanvas(),
-                () => { if (settingPopup != null) MainGrid.Children.Remove(settingPopup); }
-            );
-            Grid.SetRowSpan(settingPopup, 3);
-            MainGrid.Children.Add(settingPopup);
-        }catch (Exception ex)
+                    _importedAddresses = addresses;
+                    UpdateAddressListPicker(true);
+                });
+            });
+
+            if (_viewModel.CurrentLabel?.Size != null)
+            {
+                var selected = _viewModel.AvailableLabelSizesOptions.FirstOrDefault(o => o.Value.Id == _viewModel.CurrentLabel.Size.Id);
+
+                if (selected != null)
+                {
+                    LabelSizePicker.SelectedItem = selected;
+                    _viewModel.SelectedAvailableLabelSizeOption = selected;
+                }
+            }
+        }
+        else if (e.PropertyName == nameof(MainViewModel.SelectedObject))
         {
-            LogHandler.LogError(ex);
+            UpdatePropertyPanelVisibility();
+        }
+        else if (e.PropertyName == nameof(MainViewModel.ZoomLevel))
+        {
+            RefreshCanvas();
+            UpdateRulers();
+        }
+        else if (e.PropertyName == nameof(MainViewModel.HasLabelSizeChanges) && !_viewModel.HasLabelSizeChanges)
+        {
+            RefreshCanvas();
+            UpdateRulers();
+        }
+        else if (e.PropertyName == nameof(MainViewModel.AvailableLabelSizes))
+        {
+            MainThread.BeginInvokeOnMainThread(async () =>
+            {
+                await RefreshLabelSizePicker();
+            });
         }
     }
-    #endregion
 
-    public void UpdateRulers()
+    private async void OnUnitChanged()
     {
-        try
-        {
-            if (_viewModel?.CurrentLabel?.Size == null) return;
-            double wPx = _viewModel.CurrentLabel.Size.WidthPixels;
-            double hPx = _viewModel.CurrentLabel.Size.HeightPixels;
-            if (wPx <= 0 || hPx <= 0) return;
-            double zoom = _viewModel.ZoomLevel;
-            if (zoom <= 0) zoom = 1;
-            double scaledPixelsW = wPx * zoom;
-            double scaledPixelsH = hPx * zoom;
-            double outerW = scaledPixelsW + 24;
-            double outerH = scaledPixelsH + 24;
-            
-            
-            CanvasContainerWrapper.WidthRequest = outerW;
-            CanvasContainerWrapper.HeightRequest = outerH;
+        _rulerUnit = LabelSize.UseMetric ? RulerUnit.Centimeters : RulerUnit.Inches;
+        _viewModel.SelectedUnit = LabelSize.UseMetric ? "Millimeters (mm)" : "Inches (in)";
+        _viewModel.SetDisplayUnit(LabelSize.UseMetric);
+        await RefreshLabelSizePicker();
+        UpdateRulers();
 
-            CanvasContainerLayout.WidthRequest = outerW;
-            CanvasContainerLayout.HeightRequest = outerH;
+        if (_viewModel.SelectedObject != null)
+            UpdatePositionSizePanel(_viewModel.SelectedObject);
+    }
 
-             CanvasSubParentContainer.WidthRequest = outerW + 80;
-            CanvasSubParentContainer.HeightRequest = outerH + 80;
-
-
-            AbsoluteLayout.SetLayoutBounds(LabelCanvas, new Rect(24, 24, scaledPixelsW, scaledPixelsH));
-            LabelCanvas.WidthRequest = scaledPixelsW;
-            LabelCanvas.HeightRequest = scaledPixelsH;
-
-
-            AbsoluteLayout.SetLayoutBounds(HorizontalRulerBorder, new Rect(24, 0, scaledPixelsW, 24));
-            HorizontalRuler.Drawable = new HorizontalRulerDrawable(wPx, _rulerUnit, zoom);
-            HorizontalRuler.WidthRequest = scaledPixelsW;
-            HorizontalRulerBorder.WidthRequest = scaledPixelsW;
-            HorizontalRuler.Invalidate();
-
-
-            AbsoluteLayout.SetLayoutBounds(VerticalRulerBorder, new Rect(0, 24, 24, scaledPixelsH));
-            VerticalRuler.Drawable = new VerticalRulerDrawable(hPx, _rulerUnit, zoom);
-            VerticalRuler.HeightRequest = scaledPixelsH;
-            VerticalRulerBorder.HeightRequest = scaledPixelsH;
-            VerticalRuler.Invalidate();
-
-            CanvasContainerLayout.InvalidateMeasure();
-            CanvasContainerWrapper.InvalidateMeasure();
-            CanvasSubParentContainer.InvalidateMeasure();
-            CanvasRootContainer.InvalidateMeasure();
-        }
-        catch (Exception ex)
-        {
-            LogHandler.LogError(ex);
-        }
+    private void HideAllPropertyPanels()
+    {
+        TextPropertiesPanel.IsVisible = false;
+        BarcodeSettingsView.IsVisible = false;
+        AddressPropertiesPanel.IsVisible = false;
+        ImagePropertiesPanel.IsVisible = false;
+        ShapePropertiesPanel.IsVisible = false;
+        CounterPropertiesPanel.IsVisible = false;
+        DateTimePropertiesPanel.IsVisible = false;
     }
 }
