@@ -212,6 +212,28 @@ public class LicenseManagerTests : IDisposable
     }
 
     [Fact]
+    public async Task Checkouts_WithoutSession_FailWithoutOpeningBrowser()
+    {
+        // A server that gives a checkout page but no session to follow the payment by
+        var url = $"http://127.0.0.1:{FreePort()}/";
+        using var server = new HttpListener { Prefixes = { url } };
+        server.Start();
+        _ = Task.Run(async () =>
+        {
+            for (int i = 0; i < 2; i++)
+            {
+                var context = await server.GetContextAsync();
+                await context.Response.OutputStream.WriteAsync("{\"success\":true,\"checkoutUrl\":\"https://pay.example/c1\"}"u8.ToArray());
+                context.Response.Close();
+            }
+        });
+        var manager = Create(url: url);
+        Assert.Equal(SubscriptionMessages.InvalidResponseMissingUrl, (await manager.SubscribeZohoAsync("plan_1", Email, Open)).Message);
+        Assert.Equal("Checkout session missing.", (await manager.SubscribeAsync("price_1", Email, Open)).Message);
+        Assert.Empty(_opened);
+    }
+
+    [Fact]
     public async Task Portals_RefusedWithoutOpeningBrowser()
     {
         var manager = Create();

@@ -64,11 +64,7 @@ public partial class LicenseManager : ILicenseManager, IDisposable
             };
         }
 
-        progress?.Report("Opening Zoho checkout...\n" + checkout.CheckoutUrl);
-
-        if (openBrowserAsync is not null)
-            await openBrowserAsync(checkout.CheckoutUrl);
-
+        // Without a session the payment could not be followed: the page is not opened
         if (string.IsNullOrEmpty(checkout.SessionId))
         {
             return new SubscriptionResult
@@ -77,6 +73,11 @@ public partial class LicenseManager : ILicenseManager, IDisposable
                 Message = "Checkout session missing."
             };
         }
+
+        progress?.Report("Opening Zoho checkout...\n" + checkout.CheckoutUrl);
+
+        if (openBrowserAsync is not null)
+            await openBrowserAsync(checkout.CheckoutUrl);
 
         progress?.Report("Waiting for Zoho payment confirmation...");
 

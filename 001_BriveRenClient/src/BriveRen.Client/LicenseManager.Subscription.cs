@@ -111,11 +111,12 @@ public partial class LicenseManager : ILicenseManager, IDisposable
         if (!createResponse.Success || String.IsNullOrEmpty(createResponse.CheckoutUrl))
             return new SubscriptionResult { Success = false, Message = createResponse.Message ?? SubscriptionMessages.FailedToCreateCheckout };
 
-        progress?.Report(SubscriptionMessages.OpeningCheckoutPage + createResponse.CheckoutUrl);
-        await openCheckoutUrlAsync(createResponse.CheckoutUrl);
-
+        // Without a session the payment could not be followed: the page is not opened
         if (String.IsNullOrEmpty(createResponse.SessionId))
             return new SubscriptionResult { Success = false, Message = SubscriptionMessages.InvalidResponseMissingUrl };
+
+        progress?.Report(SubscriptionMessages.OpeningCheckoutPage + createResponse.CheckoutUrl);
+        await openCheckoutUrlAsync(createResponse.CheckoutUrl);
 
         progress?.Report(SubscriptionMessages.CheckoutWaitingStart);
         CheckoutResultResponse checkoutResult = await WaitForZohoCheckoutAsync(
