@@ -221,6 +221,15 @@ namespace Microsoft.Maui.Controls
         public Color MaximumTrackColor { get => (Color)GetValue(MaximumTrackColorProperty); set => SetValue(MaximumTrackColorProperty, value); }
         public Color ThumbColor { get => (Color)GetValue(ThumbColorProperty); set => SetValue(ThumbColorProperty, value); }
         public event EventHandler<ValueChangedEventArgs>? ValueChanged;
+        public event EventHandler? DragCompleted;
+
+        /// <summary>A user's drag of the thumb through the values given, then its release.</summary>
+        public void SendDrag(params double[] values)
+        {
+            if (!StandInHost.Reaches(this)) return;
+            foreach (var value in values) Value = value;
+            DragCompleted?.Invoke(this, EventArgs.Empty);
+        }
     }
 
     public class ProgressBar : View

@@ -122,11 +122,11 @@ public class DesignerJobTests
     private static string Csv(string name, params string[][] rows)
     {
         var path = Path.Combine(Home, name);
-        File.WriteAllLines(path, rows.Select(r => string.Join(",", r)));
+        File.WriteAllLines(path, rows.Select(r => string.Join(",", r.Select(v => v.Contains('"') ? $"\"{v.Replace("\"", "\"\"")}\"" : v))));
         return path;
     }
 
-    private static readonly string[][] Products = [["Name", "SKU"], ["Bolt", "SKU-1"], ["Nut", "SKU-2"], ["Gear", "10001"]];
+    private static readonly string[][] Products = [["Name", "SKU"], ["Bolt", "SKU-1"], ["Nut \"M6\"", "SKU-2"], ["Gear", "10001"]];
     private static readonly string[][] People = [["Name", "Address", "City", "State", "ZIP"], ["Ann Lee", "1 Elm St", "Austin", "TX", "78701"], ["Bo Ray", "22 Oak Ave", "Salem", "OR", "97301"], ["Cy Day", "3 Pine Rd", "Erie", "PA", "16501"]];
 
     [Fact]
@@ -310,6 +310,11 @@ public class DesignerJobTests
     {
         Open();
         var text = Add<TextLabelObject>("btnAddText");
+        // A drag of a letter spacing slider is one use; showing an object's spacing is none
+        var analytics = _services.GetRequiredService<ZohoAnalyticsService>();
+        var used = analytics.AnalyticsData.FeatureUsage.LetterSpacingUsed;
+        E<Slider>("LetterSpacingSlider").SendDrag(1, 2, 3);
+        Assert.Equal(3, text.LetterSpacing);
         E<Editor>("TextContentEditor").Text = "Hello";
         Click("BoldButton");
         Click("AlignRightButton");
@@ -364,6 +369,13 @@ public class DesignerJobTests
         data.Text = "JDX-1";
         data.Unfocus();
         Until(() => barcode.BarcodeData == "JDX-1");
+        settings.FindByName<Slider>("BarcodeLetterSpacingSlider").SendDrag(1, 2);
+        Add<TextLabelObject>("btnAddText");
+        _vm.SelectObject(text);
+        Assert.Equal(used + 2, analytics.AnalyticsData.FeatureUsage.LetterSpacingUsed);
+        // The strip below the barcode's bars shows its content
+        using var bars = SKBitmap.Decode(_services.GetRequiredService<IBarcodeGeneratorService>().GenerateBarcode("JDX-1", "Code 128", 200, 100, true));
+        Assert.Contains(Enumerable.Range(80, 20).SelectMany(y => Enumerable.Range(0, 200).Select(x => bars.GetPixel(x, y))), p => p.Red < 128);
     }
 
     // Saves the label under a name through File > Save
@@ -520,6 +532,7 @@ public class DesignerJobTests
 
         string[] skus = ["SKU-1", "SKU-2", "10001"];
         Assert.Equal(skus, _vm.SelectedBarcodeMap[barcode.Id].Select(b => b.BarcodeValue));
+        Assert.Equal("Nut \"M6\"", barcode.AllRowsData![1]["Name"]);
         Assert.Equal(3, _vm.PrintCopies);
 
         OpenFile(Save("barcodes-" + file));
@@ -553,11 +566,30 @@ public class DesignerJobTests
         Assert.Equal("Cy Day", address.Name);
         var second = Add<AddressLabelObject>("btnAddAddress");
         Assert.Equal(("Ann Lee", 0), (second.Name, picker.SelectedIndex));
+        // Its row unchecked, the closed list names none
+        Tap((View)((Grid)picker.Content!).Children[0]);
+        foreach (var check in All(picker).OfType<HorizontalStackLayout>().Select(r => r.Children.FirstOrDefault()).OfType<CheckBox>().Skip(1))
+            check.IsChecked = false;
+        Tap(All(picker).OfType<Label>().First(l => l.Text == "▴"));
+        Assert.Equal("", ((Label)((Grid)((Grid)picker.Content!).Children[0]).Children[0]).Text);
 
         OpenFile(Save("addresses-" + file));
         var rows = _vm.SelectedAddressMap[_vm.CurrentLabel!.Objects.First().Id];
         Assert.Equal(["Ann Lee", "Cy Day"], rows.Where(a => a.IsSelected).Select(a => a.Name));
         Assert.Equal(2, _vm.PrintCopies);
+    }
+
+    [Fact]
+    public void AnAddressFileThatCannotBeReadIsReported()
+    {
+        Open();
+        Add<AddressLabelObject>("btnAddAddress");
+        Click("ImportAddressesButton");
+        var popup = StandInHost.OpenPopups.OfType<ImportAddressPopup>().Single();
+        StandInHost.FilePicks.Enqueue(Path.Combine(Home, "missing.csv"));
+        Tap(popup.FindByName<Border>("DropZoneBorder"));
+        Until(() => StandInHost.Dialogs.Any(d => d.StartsWith("alert: Error")));
+        Assert.True(popup.FindByName<View>("InitialView").IsVisible);
     }
 
     [Fact]
@@ -581,5 +613,11 @@ public class DesignerJobTests
         Until(() => Directory.GetFiles(folder).Length > earlier.Length && !_vm.IsLoading);
         using var page = SKBitmap.Decode(Assert.Single(Directory.GetFiles(folder).Except(earlier)));
         Assert.Contains(page.Pixels, p => p.Red < 128);
+
+        // A print that fails says so
+        Add<CounterLabelObject>("btnAddCounter").LabelsPerNumber = 0;
+        Click("btnPrint");
+        Until(() => !_vm.IsLoading);
+        Assert.StartsWith("Print error", _vm.StatusMessage);
     }
 }

@@ -125,11 +125,14 @@ public class LabelJobTests
             Assert.Equivalent(Props(original, "Id", "ImageSource"), Props(copy, "Id", "ImageSource"));
 
         // A second template of the same name is kept beside it; a renamed one is kept once, under its new name
-        var other = await templates.CreateTemplateFromLabelAsync(new LabelDocument { Name = "Other" }, "Shelf tag");
+        var other = (await templates.CreateTemplateFromLabelAsync(new LabelDocument { Name = "Other" }, "Shelf tag"))!;
         Assert.Equal(2, (await templates.GetUserTemplatesAsync()).Count(t => t.Name == "Shelf tag"));
         other.Name = "Bin tag";
         await templates.SaveTemplateAsync(other);
         Assert.Equal("Bin tag", Assert.Single(await templates.GetUserTemplatesAsync(), t => t.Id == other.Id).Name);
+
+        // A template whose file cannot be written is not given back as made
+        Assert.Null(await templates.CreateTemplateFromLabelAsync(label, new string('x', 300)));
 
         var shipping = (await templates.GetBuiltInTemplatesAsync()).Single(t => t.Category == "Shipping");
         Assert.Equal(new[] { LabelObjectType.Address, LabelObjectType.Barcode },

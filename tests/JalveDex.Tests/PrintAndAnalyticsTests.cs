@@ -94,6 +94,25 @@ public class PrintAndAnalyticsTests
     }
 
     [Fact]
+    public async Task PrintingALabelInCopiesGivesAPageEachWithItsLinesBrokenOnce()
+    {
+        var print = MauiProgram.CreateMauiApp().Services.GetRequiredService<IPrintService>();
+        print.SelectedPrinter = new PrinterInfo { Name = "Office", IsConnected = true };
+        var label = new LabelDocument { Size = LabelSize.GetDefaultSizes()[1] };
+        label.AddObject(Place(new TextLabelObject { Content = "AB\r\nCD" }, 8, 10, 100, 100));
+        label.AddObject(Place(new TextLabelObject { Content = "AB\nCD" }, 152, 10, 100, 100));
+        var earlier = Directory.GetFiles(PrintDir);
+
+        Assert.True(await print.PrintLabelAsync(label, 2));
+
+        var pages = Directory.GetFiles(PrintDir).Except(earlier).Select(SKBitmap.Decode).ToList();
+        Assert.Equal(2, pages.Count);
+        uint[] Box(double x) => (from py in Enumerable.Range(31, 312) from px in Enumerable.Range((int)(x * 300 / 96), 312) select (uint)pages[0].GetPixel(px, py)).ToArray();
+        Assert.True(Dark(Box(8)) > 0);
+        Assert.Equal(Box(152), Box(8));
+    }
+
+    [Fact]
     public async Task PrintPreviewWithNoPrinterConnectedFails()
     {
         // CUPS on a closed local port lists no printer
@@ -133,12 +152,19 @@ public class PrintAndAnalyticsTests
         var path = Path.Combine(Directory.CreateTempSubdirectory("jalvedex-update-").FullName, "JalveDex.zip");
         File.WriteAllText(path, "OLD");
 
-        await JalveDex.Core.AppManager.DownloadFile(url, path, new Progress<double>());
+        // The server gives no length: the end of the download is still reported
+        var progress = new ReportedProgress();
+        await JalveDex.Core.AppManager.DownloadFile(url, path, progress);
 
         if (Microsoft.Maui.Networking.Connectivity.Current.NetworkAccess == Microsoft.Maui.Networking.NetworkAccess.Internet)
-            Assert.Equal("NEW INSTALLER", File.ReadAllText(path));
+            Assert.Equal(("NEW INSTALLER", 1.0), (File.ReadAllText(path), progress.Last()));
         else
             Assert.True(JalveDex.Core.AppManager.DownloadFailed);
+    }
+
+    private sealed class ReportedProgress : List<double>, IProgress<double>
+    {
+        public void Report(double value) => Add(value);
     }
 
     [Fact]
@@ -165,5 +191,31 @@ public class PrintAndAnalyticsTests
         await analytics.UploadAnalyticsAsync();
         var row = Assert.Single(Rows.Skip(sent)).Columns;
         Assert.Equal((texts + 2, barcodes + 1, "8"), ((int)row["objectCounts.textObjects"]!, (int)row["objectCounts.barcodeObjects"]!, (string?)row["daysSinceLastUpload"]));
+
+        // A text added while the next upload is under way is kept for the one after
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var url = $"http://{listener.LocalEndpoint}/";
+        listener.Stop();
+        using var slowZoho = new HttpListener { Prefixes = { url } };
+        slowZoho.Start();
+        _ = Task.Run(async () =>
+        {
+            var context = await slowZoho.GetContextAsync();
+            vm.AddTextObjectCommand.Execute(null);
+            context.Response.Close();
+        });
+        Preferences.Default.Set("pref_zoho_analytics_date", DateTime.Now.AddDays(-8).ToString("yyyy-MM-dd HH:mm:ss"));
+        var zohoUrl = Environment.GetEnvironmentVariable("JALVEDEX_ZOHO_ANALYTICS_URL");
+        Environment.SetEnvironmentVariable("JALVEDEX_ZOHO_ANALYTICS_URL", url);
+        try
+        {
+            await analytics.UploadAnalyticsAsync();
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("JALVEDEX_ZOHO_ANALYTICS_URL", zohoUrl);
+        }
+        Assert.Equal((1, 0), (analytics.AnalyticsData.ObjectCounts.TextObjects, analytics.AnalyticsData.ObjectCounts.BarcodeObjects));
     }
 }

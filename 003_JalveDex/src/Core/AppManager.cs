@@ -203,6 +203,10 @@ public class AppManager
                                 countRetry = 0;
                             }
 
+                            // Without a length no progress was reported: the download is complete
+                            if (totalBytesToDownload <= 0)
+                                progress.Report(1.0);
+
                             return;
                         }
                     }

@@ -231,13 +231,11 @@ public class PickerPopup : Border
                 }
             }
         }
-        if(string.IsNullOrEmpty(mSelectedLabel.Text) && items != null && items.Count > 0)
+        // A multi-select picker with nothing checked shows no item
+        if(!IsMultiSelect && string.IsNullOrEmpty(mSelectedLabel.Text) && items != null && items.Count > 0)
         {
             mSelectedLabel.Text = KeyOf(items[0]);
-            if (!IsMultiSelect)
-            {
-                SelectedIndex = 0;
-            }
+            SelectedIndex = 0;
         }
     }
 

@@ -11,6 +11,9 @@ namespace JalveDex
 {
     public static class DragDropHelper
     {
+        // 已注册的 DragOver/Drop 处理程序：取消注册时移除
+        private static readonly Dictionary<UIElement, (DragEventHandler DragOver, DragEventHandler Drop)> RegisteredHandlers = new();
+
         /// <summary>
         /// 注册拖拽事件：拖入的内容包含 CSV 文件时允许复制，
         /// 放下时把所有 CSV 文件路径传给 onCsvDropped 回调。
@@ -21,7 +24,7 @@ namespace JalveDex
             element.AllowDrop = true;
 
             // DragOver 处理：检查是否包含文件并且扩展名是否允许
-            element.DragOver += async (sender, e) =>
+            DragEventHandler dragOver = async (sender, e) =>
                 {
                     if (!e.DataView.Contains(StandardDataFormats.StorageItems))
                     {
@@ -46,7 +49,7 @@ namespace JalveDex
                 };
 
             // Drop 处理：收集所有 CSV，然后调用回调
-            element.Drop += async (sender, e) =>
+            DragEventHandler drop = async (sender, e) =>
             {
                 if (e.DataView.Contains(StandardDataFormats.StorageItems))
                 {
@@ -67,11 +70,20 @@ namespace JalveDex
                     }
                 }
             };
+
+            element.DragOver += dragOver;
+            element.Drop += drop;
+            RegisteredHandlers[element] = (dragOver, drop);
         }
 
         public static void UnRegisterDrop(UIElement element)
         {
             element.AllowDrop = false;
+            if (RegisteredHandlers.Remove(element, out var handlers))
+            {
+                element.DragOver -= handlers.DragOver;
+                element.Drop -= handlers.Drop;
+            }
         }
     }
 }

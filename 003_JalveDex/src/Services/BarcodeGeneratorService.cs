@@ -116,6 +116,15 @@ namespace JalveDex.Services
             ms.Write(BitConverter.GetBytes(0));
             ms.Write(BitConverter.GetBytes(0));
 
+            // The content, written centred in the strip below the barcode
+            using var textStrip = new SkiaSharp.SKBitmap(width, Math.Max(totalHeight - barcodeAreaHeight, 1));
+            using (var stripCanvas = new SkiaSharp.SKCanvas(textStrip))
+            using (var textPaint = new SkiaSharp.SKPaint { Color = SkiaSharp.SKColors.Black, TextSize = 14, IsAntialias = true, TextAlign = SkiaSharp.SKTextAlign.Center })
+            {
+                stripCanvas.Clear(SkiaSharp.SKColors.White);
+                stripCanvas.DrawText(content, width / 2f, 15, textPaint);
+            }
+
             var row = new byte[stride];
             for (int y = rows - 1; y >= 0; y--)
             {
@@ -143,9 +152,10 @@ namespace JalveDex.Services
                 {
                     for (int x = 0; x < width; x++)
                     {
-                        row[x * 3] = 255;
-                        row[x * 3 + 1] = 255;
-                        row[x * 3 + 2] = 255;
+                        var pixel = textStrip.GetPixel(x, y - barcodeAreaHeight);
+                        row[x * 3] = pixel.Blue;
+                        row[x * 3 + 1] = pixel.Green;
+                        row[x * 3 + 2] = pixel.Red;
                     }
                 }
                 ms.Write(row, 0, stride);

@@ -213,7 +213,10 @@ namespace JalveDex.Services
 
             try
             {
-                return await PrintLabelMacAsync(label, copies);
+                // Each copy is a page of its own
+                return copies > 1
+                    ? await PrintBatchLabelsMacAsync(Enumerable.Repeat(label, copies).ToList())
+                    : await PrintLabelMacAsync(label, copies);
             }
             catch (Exception ex)
             {
@@ -1118,7 +1121,7 @@ namespace JalveDex.Services
             };
             
             // Handle multi-line text with wrapping using letter spacing
-            var lines = obj.Content.Split(new[] { '\n', '\r' }, StringSplitOptions.None);
+            var lines = obj.Content.Split(new[] { "\r\n", "\n", "\r" }, StringSplitOptions.None);
             var fontMetrics = paint.FontMetrics;
             var lineSpacing = (float)obj.FontSize * 1.2f;
             var totalLines = 0;

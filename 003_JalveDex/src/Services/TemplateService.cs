@@ -164,7 +164,7 @@ public class TemplateService : ITemplateService
         return label;
     }
     
-    public async Task<LabelTemplate> CreateTemplateFromLabelAsync(LabelDocument label, string name, string? description = null)
+    public async Task<LabelTemplate?> CreateTemplateFromLabelAsync(LabelDocument label, string name, string? description = null)
     {
         var template = new LabelTemplate
         {
@@ -176,8 +176,8 @@ public class TemplateService : ITemplateService
             IsBuiltIn = false
         };
         
-        await SaveTemplateAsync(template);
-        return template;
+        // Null when the template could not be saved
+        return await SaveTemplateAsync(template) ? template : null;
     }
     
     private void CreateDefaultObjectsForTemplate(LabelDocument label, LabelTemplate template)

@@ -3,6 +3,7 @@ using JalveDex.Utilities;
 using LanreviaLogHandler;
 using Microsoft.Maui.Networking;
 using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
 using System.Globalization;
 using System.Security.Cryptography;
 using System.Text;
@@ -515,6 +516,8 @@ namespace JalveDex.Services
                 request.Headers.Add("Authorization", "Zoho-oauthtoken " + _accessToken);
                 request.Headers.Add("ZANALYTICS-ORGID", "YOUR_ORG_ID");
 
+                // The counts this upload sends, so that those made while it is under way are kept
+                var sentData = JObject.FromObject(AnalyticsData);
                 var response = await _httpClient.SendAsync(request);
                 var responseContent = await response.Content.ReadAsStringAsync();
 
@@ -528,7 +531,10 @@ namespace JalveDex.Services
                         Preferences.Default.Set("pref_zoho_first_report", true);
                     }
 
-                    AnalyticsData = new ZohoAnalyticsModel();
+                    var unsentData = JObject.FromObject(AnalyticsData);
+                    foreach (var count in unsentData.Descendants().OfType<JValue>().Where(v => v.Type == JTokenType.Integer))
+                        count.Value = count.Value<int>() - sentData.SelectToken(count.Path)!.Value<int>();
+                    AnalyticsData = unsentData.ToObject<ZohoAnalyticsModel>()!;
                     SyncToStorage();
                 }
                 else

@@ -793,11 +793,14 @@ public partial class MainViewModel : ObservableObject
                 _batchLabels.Add(labelClone);
             }
 
-            await _printService.PrintBatchLabelsWithScaleAsync(_batchLabels, settings);
+            if (!await _printService.PrintBatchLabelsWithScaleAsync(_batchLabels, settings))
+                throw new InvalidOperationException("The labels could not be printed.");
         }
         catch (Exception ex)
         {
             LanreviaLogHandler.LogHandler.LogError(ex);
+            // The caller shows the error
+            throw;
         }
         finally
         {

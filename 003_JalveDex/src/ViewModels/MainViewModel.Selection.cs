@@ -46,7 +46,7 @@ namespace JalveDex.ViewModels
 
             var templates = await _templateService.GetTemplatesAsync();
             Templates = new ObservableCollection<LabelTemplate>(templates);
-            StatusMessage = $"Template created: {template.Name}";
+            StatusMessage = template != null ? $"Template created: {template.Name}" : "Template could not be saved";
         }
 
         [RelayCommand]

@@ -516,7 +516,7 @@ namespace JalveDex.Views
 
         private void OnToggleThumbToggled(object sender, ToggledEventArgs e)
         {
-            ToggleThumb.TranslationX = e.Value ? 24 : 0;
+            ToggleThumb.TranslationX = e.Value ? 20 : 0;
         }
 
         private void OnBarcodeTextPositionButtonClicked(object sender, EventArgs e)

@@ -523,7 +523,14 @@ public partial class BarcodeSettingsView : ContentView
         {
             barcodeObj.TextLetterSpacing = _letterSpacing;
             _mainPage?.RefreshCanvas();
-            // Increment zoho analytics
+        }
+    }
+
+    // Increment zoho analytics once per drag of the slider
+    private void OnBarcodeLetterSpacingDragCompleted(object sender, EventArgs e)
+    {
+        if (_viewModel?.SelectedObject is BarcodeLabelObject)
+        {
             var analyticsService = JalveDex.MauiProgram.Services?.GetService<JalveDex.Services.ZohoAnalyticsService>();
             analyticsService?.IncrementFeatureUsage(FeatureUsageType.LetterSpacing);
         }

@@ -282,7 +282,7 @@ namespace JalveDex.Views
             }
             if (BarcodeLetterSpacingValueLabel != null)
             {
-                BarcodeLetterSpacingValueLabel.Text = "0";
+                BarcodeLetterSpacingValueLabel.Text = barcodeObj.LetterSpacing.ToString();
             }
             
             switch (barcodeObj.BarcodeSize)
@@ -414,6 +414,8 @@ namespace JalveDex.Views
                     {
                         barcodeObj.ImportedHeaders = headers;
                         barcodeObj.ImportedData = data;
+                        // The column of the earlier file is chosen again for the new one
+                        barcodeObj.SelectedColumn = string.Empty;
                     }
 
                     if (ColumnPicker != null)

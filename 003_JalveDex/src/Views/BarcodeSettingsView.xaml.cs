@@ -131,6 +131,7 @@ public partial class BarcodeSettingsView : ContentView
     {
 
         BarcodeLetterSpacingSlider.ValueChanged += OnBarcodeLetterSpacingChanged;
+        BarcodeLetterSpacingSlider.DragCompleted += OnBarcodeLetterSpacingDragCompleted;
         ToggleThumb.Toggled += OnToggleThumbToggled;
         
         BarcodeTypePicker.ItemTappedCommand = new Command((param) =>

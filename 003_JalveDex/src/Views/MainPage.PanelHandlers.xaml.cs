@@ -266,11 +266,17 @@ public partial class MainPage : ContentPage
                 textObj.LetterSpacing = LetterSpacingSlider.Value;
                 LetterSpacingValueLabel.Text = LetterSpacingSlider.Value == 0 ? "Normal (0px)" : $"{LetterSpacingSlider.Value:F1}px";
 
-                // Track feature usage
+                RefreshCanvas();
+            }
+        };
+
+        // Track feature usage once per drag of the slider
+        LetterSpacingSlider.DragCompleted += (s, e) =>
+        {
+            if (_viewModel.SelectedObject is TextLabelObject)
+            {
                 var zohoAnalyticsService = MauiProgram.Services?.GetService<ZohoAnalyticsService>();
                 zohoAnalyticsService?.IncrementFeatureUsage(FeatureUsageType.LetterSpacing, 1);
-
-                RefreshCanvas();
             }
         };
 

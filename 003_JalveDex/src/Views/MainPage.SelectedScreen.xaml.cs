@@ -13,6 +13,8 @@ public partial class MainPage : ContentPage
     private LabelObject? _selectedObject;
     private double _dragStartX;
     private double _dragStartY;
+    // The address data whose IMB changes are already followed, each once however often its object is dragged
+    private readonly System.Runtime.CompilerServices.ConditionalWeakTable<AddressData, object> _imbFollowed = new();
 
     public MainPage(MainViewModel viewModel, IBarcodeGeneratorService barcodeService, ILabelService labelService)
     {
@@ -729,7 +731,7 @@ public partial class MainPage : ContentPage
 
             case GestureStatus.Completed:
                 // Update barcode's conveyProps.ImbValue if IMB object's position or size changes
-                if (obj is BarcodeLabelObject barcodeObj && barcodeObj.AddressData?.IMB != null)
+                if (obj is BarcodeLabelObject barcodeObj && barcodeObj.AddressData?.IMB != null && _imbFollowed.TryAdd(barcodeObj.AddressData, barcodeObj))
                 {
                     barcodeObj.AddressData.PropertyChanged += (s, e) =>
                     {

@@ -48,8 +48,10 @@ public partial class MainPage : ContentPage
         BarcodeSettingsView.IsVisible = false;
         AddressPropertiesPanel.IsVisible = false;
     
-        // Load content when the page appears (Shell will handle checking empty database)
-        Loaded += (s, e) => {
+        // Load content when the page first appears (Shell will handle checking empty database)
+        EventHandler? onFirstLoaded = null;
+        Loaded += onFirstLoaded = (s, e) => {
+            Loaded -= onFirstLoaded;
             LoadContent();
             
             // Check empty database on startup after UI is loaded
@@ -1899,7 +1901,7 @@ public partial class MainPage : ContentPage
         btnPrint.IsEnabled = isEnable;
     }
 
-    private void BtnPrintClicked(object? sender, EventArgs e)
+    private async void BtnPrintClicked(object? sender, EventArgs e)
     {
         // Assume valid printer connected     
         ViewModel.PrintLabelsCountBeforeStop = true;     // Segment to be printed
@@ -1947,6 +1949,7 @@ public partial class MainPage : ContentPage
             Debug.WriteLine($"Error occurred while printing: {ex.Message}");
             // Reset printing state on error to prevent stuck state
             ViewModel.Printing = false;
+            await DisplayAlert("Error", $"Error occurred while printing: {ex.Message}", "OK");
         }
     }
     #endregion
@@ -2020,6 +2023,11 @@ public partial class MainPage : ContentPage
                 5
             );
         }
+        else if (ViewModel.HistoryManager != null)
+        {
+            // Not an address: nothing to capture, capturing goes on as before
+            ViewModel.HistoryManager.IsCapturingState = true;
+        }
 
         UpdatePositionSizePanel(ViewModel.SelectedLabelObject);
     }
@@ -2048,6 +2056,11 @@ public partial class MainPage : ContentPage
                 5
             );
         }
+        else if (ViewModel.HistoryManager != null)
+        {
+            // Not an address: nothing to capture, capturing goes on as before
+            ViewModel.HistoryManager.IsCapturingState = true;
+        }
 
         UpdatePositionSizePanel(ViewModel.SelectedLabelObject);
     }
@@ -2075,6 +2088,11 @@ public partial class MainPage : ContentPage
                 5
             );
         }
+        else if (ViewModel.HistoryManager != null)
+        {
+            // Not an address: nothing to capture, capturing goes on as before
+            ViewModel.HistoryManager.IsCapturingState = true;
+        }
 
         UpdatePositionSizePanel(ViewModel.SelectedLabelObject);
     }
@@ -2101,6 +2119,11 @@ public partial class MainPage : ContentPage
                 eventArgs.NewTextValue,
                 5
             );
+        }
+        else if (ViewModel.HistoryManager != null)
+        {
+            // Not an address: nothing to capture, capturing goes on as before
+            ViewModel.HistoryManager.IsCapturingState = true;
         }
 
         UpdatePositionSizePanel(ViewModel.SelectedLabelObject);

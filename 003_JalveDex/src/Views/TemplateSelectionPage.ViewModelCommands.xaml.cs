@@ -26,6 +26,15 @@ public partial class TemplateSelectionPage : ContentPage
         }
     }
 
+    protected override void OnDisappearing()
+    {
+        base.OnDisappearing();
+        if (BindingContext is TemplateSelectionViewModel viewModel)
+        {
+            viewModel.ScreenNavigationChanged -= OnScreenNavigationChanged;
+        }
+    }
+
     private void OnScreenNavigationChanged(object? sender, EventArgs e) =>
         MainThread.BeginInvokeOnMainThread(() =>
         {

@@ -11,6 +11,6 @@ namespace JalveDex.Services
         Task<bool> SaveTemplateAsync(LabelTemplate template);
         Task<bool> DeleteTemplateAsync(string id);
         Task<LabelDocument> CreateLabelFromTemplateAsync(LabelTemplate template);
-        Task<LabelTemplate> CreateTemplateFromLabelAsync(LabelDocument label, string name, string? description = null);
+        Task<LabelTemplate?> CreateTemplateFromLabelAsync(LabelDocument label, string name, string? description = null);
     }
 }

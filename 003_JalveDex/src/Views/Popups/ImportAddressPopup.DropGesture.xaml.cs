@@ -43,21 +43,6 @@ public partial class ImportAddressPopup : Popup
 
     private void RegisterDropEvent()
     {
-        // Register window drop event (Windows only)
-        #if WINDOWS
-        var mauiWindow = Microsoft.Maui.Controls.Application.Current.Windows[0];
-        if (mauiWindow?.Handler?.PlatformView is Microsoft.UI.Xaml.Window nativeWindow)
-        {
-            nativeWindow.AppWindow.Changed += async (sender, args) =>
-            {
-                if (args.DidPropertyChange(Microsoft.UI.Windowing.AppWindowPropertyKind.Presenter))
-                {
-                    await CommunityToolkit.Maui.Alerts.Toast.Make("ファイルがドロップされました", CommunityToolkit.Maui.Core.ToastDuration.Short).Show();
-                }
-            };
-        }
-        #endif
-
         // Register drop events for the drop zone
         var dropGestureRecognizer = new DropGestureRecognizer
         {
@@ -89,15 +74,18 @@ public partial class ImportAddressPopup : Popup
 
                     if (filePaths.Count > 0)
                     {
+                        await CommunityToolkit.Maui.Alerts.Toast.Make("ファイルがドロップされました", CommunityToolkit.Maui.Core.ToastDuration.Short).Show();
                         OnFilesDroppedWindows(filePaths);
                     }
                 }
                 #elif MACCATALYST
                 if (e.PlatformArgs.DropSession != null)
                 {
-                    var fileItems = e.PlatformArgs.DropSession.Items
-                        .Where(item => item.LocalObject is Foundation.NSUrl)
-                        .Select(item => item.LocalObject as Foundation.NSUrl)
+                    // Files dragged in from outside the app come through their item providers, not as local objects
+                    var droppedUrls = await Task.WhenAll(e.PlatformArgs.DropSession.Items
+                        .Select(item => item.ItemProvider.LoadItemAsync(UniformTypeIdentifiers.UTTypes.FileUrl.Identifier, null)));
+                    var fileItems = droppedUrls
+                        .OfType<Foundation.NSUrl>()
                         .Where(url => url.PathExtension.Equals("csv", StringComparison.OrdinalIgnoreCase))
                         .Select(url => url.Path)
                         .ToList();

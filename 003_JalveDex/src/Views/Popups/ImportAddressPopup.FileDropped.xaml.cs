@@ -181,6 +181,8 @@ namespace JalveDex.Views
                 // Log the error to console for debugging
                 Console.WriteLine($"Error in CompleteImport: {ex.Message}");
                 Console.WriteLine($"Stack trace: {ex.StackTrace}");
+                // The caller shows the error state
+                throw;
             }
         }
 
@@ -246,12 +248,14 @@ namespace JalveDex.Views
                 // Call the import callback
                 if (_importCompleteCallback != null)
                 {
-                    // Complete the import
+                    // Complete the import (it closes the popup)
                     await CompleteImport();
                 }
-
-                // Close the popup
-                await CloseAsync();
+                else
+                {
+                    // Close the popup
+                    await CloseAsync();
+                }
             }
             catch (Exception ex)
             {

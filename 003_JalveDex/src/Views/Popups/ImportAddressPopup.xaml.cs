@@ -127,6 +127,7 @@ namespace JalveDex.Views
             catch (Exception ex)
             {
                 LogHandler.LogError(ex);
+                await Application.Current.MainPage.DisplayAlert("Error", $"The file could not be imported: {ex.Message}", "OK");
             }
         }
 
@@ -136,9 +137,16 @@ namespace JalveDex.Views
             var current = "";
             var inQuotes = false;
 
-            foreach (char c in line)
+            for (int i = 0; i < line.Length; i++)
             {
-                if (c == '"')
+                char c = line[i];
+                if (c == '"' && inQuotes && i + 1 < line.Length && line[i + 1] == '"')
+                {
+                    // A doubled quote inside quotes is a literal quote
+                    current += c;
+                    i++;
+                }
+                else if (c == '"')
                 {
                     inQuotes = !inQuotes;
                 }

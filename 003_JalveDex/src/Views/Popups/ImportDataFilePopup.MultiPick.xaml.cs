@@ -48,21 +48,6 @@ public partial class ImportDataFilePopup : Popup
 
     private void RegisterDropEvent()
     {
-        #if WINDOWS
-        var mauiWindow = Microsoft.Maui.Controls.Application.Current.Windows[0];
-        if (mauiWindow.Handler?.PlatformView is Microsoft.UI.Xaml.Window nativeWindow)
-        {
-            nativeWindow.AppWindow.Changed += async (sender, args) =>
-            {
-                if (args.DidPropertyChange(Microsoft.UI.Windowing.AppWindowPropertyKind.Presenter))
-                {
-                    // ファイルドロップを処理
-                    await Toast.Make("ファイルがドロップされました", CommunityToolkit.Maui.Core.ToastDuration.Short).Show();
-                }
-            };
-        }
-        #endif
-
         // ドロップゾーンにドラッグアンドドロップイベントのハンドラを登録
         var dropGestureRecognizer = new DropGestureRecognizer
         {
@@ -73,6 +58,12 @@ public partial class ImportDataFilePopup : Popup
         dropGestureRecognizer.DragOver += (s, e) =>
         {
             e.AcceptedOperation = DataPackageOperation.Copy;
+        };
+
+        // ファイルドロップを処理
+        dropGestureRecognizer.Drop += async (s, e) =>
+        {
+            await Toast.Make("ファイルがドロップされました", CommunityToolkit.Maui.Core.ToastDuration.Short).Show();
         };
         
         // ドロップゾーンにジェスチャーレコグナイザーを追加
@@ -145,7 +136,8 @@ public partial class ImportDataFilePopup : Popup
         }
         catch (Exception ex)
         {
-            // ファイル選択中にエラーが発生した場合は静かに処理（ログなし）
+            // ファイル選択中にエラーが発生した場合はユーザーに知らせる
+            await Toast.Make($"ファイルの読み込みに失敗しました: {ex.Message}", CommunityToolkit.Maui.Core.ToastDuration.Long).Show();
         }
     }
 

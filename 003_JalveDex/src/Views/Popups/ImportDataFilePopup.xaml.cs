@@ -130,7 +130,13 @@ public partial class ImportDataFilePopup : Popup
         {
             char c = line[i];
 
-            if (c == '"')
+            if (c == '"' && inQuotes && i + 1 < line.Length && line[i + 1] == '"')
+            {
+                // A doubled quote inside quotes is a literal quote
+                currentVal.Append(c);
+                i++;
+            }
+            else if (c == '"')
             {
                 // Toggle quote state
                 inQuotes = !inQuotes;
