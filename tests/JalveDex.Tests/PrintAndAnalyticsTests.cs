@@ -49,6 +49,16 @@ public class PrintAndAnalyticsTests
                 select (uint)page.GetPixel(px, py)).ToArray();
     }
 
+    // A local address and port that nothing listens on
+    private static string FreeEndpoint()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var endpoint = listener.LocalEndpoint.ToString()!;
+        listener.Stop();
+        return endpoint;
+    }
+
     private static int Dark(uint[] pixels) => pixels.Count(p => new SKColor(p).Red < 96);
 
     [Fact]
@@ -116,10 +126,7 @@ public class PrintAndAnalyticsTests
     public async Task PrintPreviewWithNoPrinterConnectedFails()
     {
         // CUPS on a closed local port lists no printer
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var closed = listener.LocalEndpoint.ToString();
-        listener.Stop();
+        var closed = FreeEndpoint();
         Environment.SetEnvironmentVariable("CUPS_SERVER", closed);
         var services = MauiProgram.CreateMauiApp().Services;
         var vm = services.GetRequiredService<MainViewModel>();
@@ -136,10 +143,7 @@ public class PrintAndAnalyticsTests
     public async Task UpdateDownloadOfAFileAlreadyPartlyThereIsTheServersFileWhenTheServerSendsItWhole()
     {
         // An update server that ignores the range asked for and sends the whole file
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var url = $"http://{listener.LocalEndpoint}/JalveDex.zip";
-        listener.Stop();
+        var url = $"http://{FreeEndpoint()}/JalveDex.zip";
         using var server = new HttpListener { Prefixes = { url.Replace("JalveDex.zip", "") } };
         server.Start();
         _ = Task.Run(async () =>
@@ -193,10 +197,7 @@ public class PrintAndAnalyticsTests
         Assert.Equal((texts + 2, barcodes + 1, "8"), ((int)row["objectCounts.textObjects"]!, (int)row["objectCounts.barcodeObjects"]!, (string?)row["daysSinceLastUpload"]));
 
         // A text added while the next upload is under way is kept for the one after
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var url = $"http://{listener.LocalEndpoint}/";
-        listener.Stop();
+        var url = $"http://{FreeEndpoint()}/";
         using var slowZoho = new HttpListener { Prefixes = { url } };
         slowZoho.Start();
         _ = Task.Run(async () =>
